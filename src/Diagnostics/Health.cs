@@ -1,0 +1,4 @@
+using System.Text.Json;
+using Microsoft.Win32;
+
+namespace WindowsRepairAssistant.Diagnostics;

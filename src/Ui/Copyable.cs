@@ -1,0 +1,20 @@
+/*
+ * Interfaces that let a panel fetch the text a row copies, and ask a wrapping label how tall it
+ * must be at a given width.
+ */
+using System.Drawing.Drawing2D;
+
+namespace WindowsRepairAssistant.Ui;
+
+/// <summary>The plain text block a row copies when clicked anywhere along it.</summary>
+internal interface ICopyText
+{
+    string CopyText { get; }
+}
+
+/// <summary>A wrapping label whose preferred height depends on its width, so a panel can ask it
+/// to claim that height instead of clipping lines just below the space left over for it.</summary>
+internal interface IHeightForWidth
+{
+    int PreferredHeightFor(int width);
+}

@@ -1,0 +1,3 @@
+using System.Drawing.Drawing2D;
+
+namespace WindowsRepairAssistant.Ui;
