@@ -135,9 +135,9 @@ internal static class CrashReader
                     // does not parse becomes 0 instead of discarding the event. Example: "0x07,
                     // 0x02" gives [7, 2].
                     ulong[] parameters = bc.Groups["params"].Value
-                        .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                        .Split(',').Select(p => p.Trim()).Where(p => p.Length > 0)
                         .Select(p => ulong.TryParse(
-                            p.Replace("0x", "", StringComparison.OrdinalIgnoreCase),
+                            Regex.Replace(p, "0x", "", RegexOptions.IgnoreCase),
                             System.Globalization.NumberStyles.HexNumber,
                             null, out ulong v) ? v : 0UL)
                         .ToArray();

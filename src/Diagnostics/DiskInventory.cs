@@ -105,3 +105,9 @@ static class DiskInventory
         return indexes;
     }
 }
+
+/// <summary>One physical disk as Windows lists it, with a ready-made label for the pickers.</summary>
+internal sealed record PhysicalDisk(int Index, string Model, long SizeBytes, bool IsPrimary, string Label)
+{
+    public override string ToString() => Label;
+}

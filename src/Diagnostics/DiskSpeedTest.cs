@@ -159,9 +159,9 @@ internal static class DiskSpeedTest
                 // Share mode 0 opens the file exclusively. Delete-on-close removes the file when
                 // the handle is disposed at the end of the try block, before the finally block
                 // runs.
-                using var handle = CreateFileW(testFile, GenericRead | GenericWrite, 0, nint.Zero, CreateAlways,
+                using var handle = CreateFileW(testFile, GenericRead | GenericWrite, 0, IntPtr.Zero, CreateAlways,
                     FileAttributeTemporary | FileFlagNoBuffering | FileFlagWriteThrough | FileFlagDeleteOnClose,
-                    nint.Zero);
+                    IntPtr.Zero);
                 if (handle.IsInvalid)
                 {
                     // Error 5 gets the message that suggests running as administrator; every other
@@ -274,5 +274,56 @@ internal static class DiskSpeedTest
             if (done % 256 == 0) progress(sw.Elapsed.TotalSeconds / seconds);
         }
         return (done, Math.Max(0.001, sw.Elapsed.TotalSeconds));
+    }
+
+    /// <summary>
+    /// net48 has no NativeMemory: the aligned block is carved from a larger unmanaged one, whose
+    /// start is kept in the word just before it.
+    /// </summary>
+    private static unsafe class NativeMemory
+    {
+        public static void* AlignedAlloc(nuint size, nuint alignment)
+        {
+            var raw = Marshal.AllocHGlobal((nint)(size + alignment + (nuint)sizeof(nint)));
+            var aligned = ((nuint)(void*)raw + (nuint)sizeof(nint) + alignment - 1) & ~(alignment - 1);
+            ((nint*)aligned)[-1] = raw;
+            return (void*)aligned;
+        }
+
+        public static void AlignedFree(void* block) => Marshal.FreeHGlobal(((nint*)block)[-1]);
+    }
+
+    /// <summary>
+    /// net48 has no RandomAccess: the same positioned transfers go through ReadFile and WriteFile
+    /// with the file offset in an OVERLAPPED, as RandomAccess does on Windows.
+    /// </summary>
+    private static unsafe class RandomAccess
+    {
+        private const int ErrorHandleEof = 38;
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool ReadFile(SafeFileHandle file, byte* buffer, int count, out int done, NativeOverlapped* overlapped);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool WriteFile(SafeFileHandle file, byte* buffer, int count, out int done, NativeOverlapped* overlapped);
+
+        public static int Read(SafeFileHandle handle, Span<byte> buffer, long offset) => Transfer(handle, buffer, offset, false);
+
+        public static void Write(SafeFileHandle handle, ReadOnlySpan<byte> buffer, long offset) => Transfer(handle, buffer, offset, true);
+
+        private static int Transfer(SafeFileHandle handle, ReadOnlySpan<byte> buffer, long offset, bool write)
+        {
+            var at = new NativeOverlapped { OffsetLow = (int)offset, OffsetHigh = (int)(offset >> 32) };
+            fixed (byte* data = buffer)
+            {
+                int done;
+                if (write ? WriteFile(handle, data, buffer.Length, out done, &at) : ReadFile(handle, data, buffer.Length, out done, &at))
+                    return done;
+                // A read that starts past the end fails with ERROR_HANDLE_EOF, which RandomAccess reports as 0 bytes.
+                int error = Marshal.GetLastWin32Error();
+                if (!write && error == ErrorHandleEof) return 0;
+                throw new IOException($"The drive reported error {error}.");
+            }
+        }
     }
 }

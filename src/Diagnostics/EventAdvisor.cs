@@ -26,7 +26,7 @@ internal static class EventAdvisor
         // Removes the Microsoft-Windows- part and lowercases the rest, so
         // "Microsoft-Windows-Kernel-Power" becomes "kernel-power" and case differences never stop
         // a match.
-        var provider = source.Replace("Microsoft-Windows-", "", StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
+        var provider = System.Text.RegularExpressions.Regex.Replace(source, "Microsoft-Windows-", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).ToLowerInvariant();
 
         switch (provider)
         {

@@ -180,8 +180,8 @@ internal static class EventLogScanner
         // Takes the first line that isn't blank after trimming, so a multi-line description
         // shrinks to its opening line.
         var firstLine = description
-            .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .FirstOrDefault() ?? description;
+            .Split('\r', '\n').Select(line => line.Trim())
+            .FirstOrDefault(line => line.Length > 0) ?? description;
         firstLine = Regex.Replace(firstLine, @"\s+", " ");
         // A 250-character line becomes its first 179 characters plus an ellipsis, 180 in all,
         // which equals MaxMessageLength.

@@ -10,7 +10,6 @@
 using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
-using WindowsRepairAssistant.Services;
 
 namespace WindowsRepairAssistant.Diagnostics;
 

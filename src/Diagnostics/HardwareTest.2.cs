@@ -9,54 +9,8 @@
  * Unknown verdict.
  */
 using Microsoft.Win32;
-using WindowsRepairAssistant.Core;
-using WindowsRepairAssistant.PcInfo;
 
 namespace WindowsRepairAssistant.Diagnostics;
-
-/// <summary>
-/// Progress report while the hardware self-test is running.
-/// </summary>
-/// <param name="StageIndex">Zero-based number of the test being run.</param>
-/// <param name="StageCount">How many tests there are in total.</param>
-/// <param name="Title">Name of the test being run.</param>
-/// <param name="Part">Which part of the PC it checks.</param>
-/// <param name="OverallPercent">How far through the whole test we are.</param>
-/// <param name="Detail">What that test is doing right now.</param>
-/// <param name="Finished">The test that just finished and its verdict, if any.</param>
-internal sealed record HardwareTestProgress(
-    int StageIndex,
-    int StageCount,
-    string Title,
-    PcPart Part,
-    double OverallPercent,
-    string Detail,
-    CheckResult? Finished);
-
-/// <summary>
-/// Everything the self-test found about the PC as a whole.
-/// </summary>
-/// <param name="FinishedAt">When the test ran.</param>
-/// <param name="Runtime">How long it took.</param>
-/// <param name="Checks">Every test that ran, with its verdict.</param>
-/// <param name="System">The PC's make, model and Windows version.</param>
-/// <param name="Cancelled">True when the test was stopped early.</param>
-internal sealed record HardwareTestReport(
-    DateTime FinishedAt,
-    TimeSpan Runtime,
-    IReadOnlyList<CheckResult> Checks,
-    OperatingSystemInfo System,
-    bool Cancelled)
-{
-    /// <summary>How many of the checks found something worth looking at.</summary>
-    public int ProblemCount => Checks.Count(c => c.Status is CheckStatus.Problem or CheckStatus.Warning);
-
-    /// <summary>The single check that found the worst problem, if any.</summary>
-    public CheckResult? Worst => Checks
-        .Where(c => c.Status is CheckStatus.Problem or CheckStatus.Warning)
-        .OrderByDescending(c => c.Status)
-        .FirstOrDefault();
-}
 
 /// <summary>
 /// Puts the easy-to-test parts of the PC through their paces — processor, memory,
@@ -238,7 +192,7 @@ internal static class HardwareTestEngine
         report(0, "Reading temperatures at rest…");
         // Unlike the samples taken under load, a failure here is not caught, so it turns the whole
         // processor stage into an Unknown result and leaves Idle null.
-        temperatures.Idle = TemperatureReader.Read(allowElevation: true);
+        temperatures.Idle = TemperatureReader.Read(includeDisks: true);
         // The resting readings also seed the peaks. A sensor that is only readable at rest still
         // appears in the temperature stage.
         temperatures.Add(temperatures.Idle);
@@ -455,10 +409,10 @@ internal static class HardwareTestEngine
 
         // One pass without large steps. SyncProgress calls report directly on the tester's thread,
         // turning its 0–100 percent into the 0–1 fraction Run expects.
-        MemoryTestResult result = MemoryTester.Run(bytes, passes: 1, largeSteps: false,
+        MemoryTestResult result = MemoryTester.Run(bytes, passes: 1, thorough: false,
             progress: new SyncProgress<MemoryTestProgress>(p =>
                 report(p.Percent / 100, $"{p.Step} — {SystemProbes.FormatBytes(bytes)}")),
-            cancellationToken: token);
+            token: token);
 
         // If the tester returned normally after a cancel, this raises the cancellation Run
         // handles, so a partial pass is never reported as clean.
@@ -529,11 +483,11 @@ internal static class HardwareTestEngine
         if (drive is null)
             return Make(stage, CheckStatus.Unknown, "System drive not found", "The Windows drive could not be tested.");
 
-        // Runs with a 256 MB size and workSeconds of 2.5. Progress is forwarded the same way as in
+        // Runs with a 256 MB size and secondsPerTest of 2.5. Progress is forwarded the same way as in
         // the memory test.
-        SpeedTestResult result = DiskSpeedTest.Run(drive, 256L * 1024 * 1024, workSeconds: 2.5,
+        SpeedTestResult result = DiskSpeedTest.Run(drive, 256L * 1024 * 1024, secondsPerTest: 2.5,
             progress: new SyncProgress<SpeedTestProgress>(p => report(p.Percent / 100, p.Step)),
-            cancellationToken: token);
+            token: token);
 
         // Same reason as in the memory test: a cancelled run must not be scored.
         token.ThrowIfCancellationRequested();

@@ -4,7 +4,6 @@
  * separate record carries updates while the test runs.
  */
 using System.Text;
-using WindowsRepairAssistant.Core;
 
 namespace WindowsRepairAssistant.Diagnostics;
 
@@ -24,7 +23,13 @@ sealed record HardwareTestReport(
     /// enumeration.
     /// </summary>
     public IEnumerable<CheckResult> Issues => Results.Where(r =>
-        r.Status is CheckStatus.Error or CheckStatus.Warning);
+        r.Status is CheckStatus.Problem or CheckStatus.Warning);
+
+    /// <summary>How many of the checks found something worth looking at.</summary>
+    public int ProblemCount => Issues.Count();
+
+    /// <summary>The single check that found the worst problem, if any.</summary>
+    public CheckResult? Worst => Issues.OrderByDescending(c => c.Status).FirstOrDefault();
 
     /// <summary>The same content as a text file, for leaving something behind.</summary>
     public string ToText()

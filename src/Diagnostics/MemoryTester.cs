@@ -99,8 +99,8 @@ internal static class MemoryTester
             for (var start = 0L; start < bytes; start += ChunkBytes)
             {
                 token.ThrowIfCancellationRequested();
-                var chunk = VirtualAlloc(nint.Zero, (nuint)ChunkBytes, MemCommit | MemReserve, PageReadWrite);
-                if (chunk == nint.Zero)
+                var chunk = VirtualAlloc(IntPtr.Zero, (nuint)ChunkBytes, MemCommit | MemReserve, PageReadWrite);
+                if (chunk == IntPtr.Zero)
                 {
                     // start is the number of bytes already claimed here. The test continues with
                     // whatever chunks were obtained.
@@ -388,3 +388,10 @@ internal static class MemoryTester
         public long Count => Bytes / 8;
     }
 }
+
+/// <summary>How a memory test went: what was tested, the errors found and any notes about the run.</summary>
+internal sealed record MemoryTestResult(long TestedBytes, int PassesDone, int Passes, long Errors,
+    List<string> ErrorDetails, TimeSpan Duration, bool Cancelled, bool Locked, List<string> Notes);
+
+/// <summary>Reported while a memory test runs: percent done, the step, the pass and the errors so far.</summary>
+internal sealed record MemoryTestProgress(double Percent, string Step, int Pass, int Passes, long Errors);

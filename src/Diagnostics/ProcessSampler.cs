@@ -57,3 +57,6 @@ internal sealed class ProcessSampler
         return rows.OrderByDescending(row => row.Cpu).ThenByDescending(row => row.MemoryMb).ToList();
     }
 }
+
+/// <summary>One running process: its name, whether it has a window, CPU % (-1 before a second sample) and memory.</summary>
+internal sealed record ProcessRow(string Name, string Kind, double Cpu, double MemoryMb, int Pid);

@@ -168,3 +168,19 @@ internal static class StartupManager
         }
     }
 }
+
+/// <summary>One program that starts with Windows: its entry name, command, where it is kept and whether it is on.</summary>
+internal sealed record StartupItem(string Name, string Command, StartupSource Source, bool Enabled)
+{
+    /// <summary>The entry name as shown; a startup-folder item keeps its file name with the extension.</summary>
+    public string DisplayName => Name;
+
+    public string Where => Source switch
+    {
+        StartupSource.UserRun => "Registry (this user)",
+        StartupSource.MachineRun => "Registry (all users)",
+        StartupSource.MachineRun32 => "Registry (all users, 32-bit)",
+        StartupSource.UserFolder => "Startup folder (this user)",
+        _ => "Startup folder (all users)",
+    };
+}

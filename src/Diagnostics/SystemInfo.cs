@@ -92,7 +92,7 @@ internal static class SystemInfo
         // unparsable build leaves the name unchanged.
         if (int.TryParse(build.Split('.')[0], out int buildNumber) && buildNumber >= 22_000)
         {
-            product = product.Replace("Windows 10", "Windows 11", StringComparison.Ordinal);
+            product = product.Replace("Windows 10", "Windows 11");
         }
 
         return new OsSnapshot(product, release, build, Environment.MachineName, Environment.Is64BitOperatingSystem);

@@ -6,7 +6,6 @@
  * a note, so the snapshot explains its gaps. Each sensor derives its own limits, status and status
  * word from its kind, value and drive type.
  */
-using WindowsRepairAssistant.Core;
 
 namespace WindowsRepairAssistant.Diagnostics;
 

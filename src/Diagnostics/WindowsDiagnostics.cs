@@ -28,7 +28,7 @@ internal sealed record WifiInfo(
 
 internal sealed record InternetInfo(bool DnsWorks, bool InternetWorks, long? LatencyMs);
 
-internal sealed record BackupEstimate(long Bytes, int Files, bool Partial, List<(string Path, long Bytes)> Folders)
+internal sealed record BackupEstimate(long Bytes, int Files, bool Partial, List<(string Folder, long Bytes)> Folders)
 {
     public string SuggestedDrive
     {

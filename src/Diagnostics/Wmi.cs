@@ -29,11 +29,11 @@ internal static class Wmi
             var collection = services!.ExecQuery(wql);
             // Every row is copied fully inside the try, so callers never hold COM objects that
             // have already been released below.
-            foreach (var item in (System.Collections.IEnumerable)collection)
+            foreach (dynamic item in (System.Collections.IEnumerable)collection)
             {
                 // Case-insensitive keys let callers write property names in any casing.
                 var row = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-                foreach (var prop in (System.Collections.IEnumerable)item.Properties_)
+                foreach (dynamic prop in (System.Collections.IEnumerable)item.Properties_)
                 {
                     string name = prop.Name;
                     row[name] = prop.Value;

@@ -100,7 +100,7 @@ internal static class ResultBlocks
 
             // Folders with zero size are dropped, and at most the first six remaining ones are
             // listed, in the order the report gives; nothing is sorted here.
-            foreach (var (folder, size) in backup.Folders.Where(f => f.Size > 0).Take(6))
+            foreach (var (folder, size) in backup.Folders.Where(f => f.Bytes > 0).Take(6))
             {
                 card.Rows.Add(new InfoRow(folder, SystemProbes.FormatBytes(size), Tone.Muted));
             }
