@@ -76,7 +76,7 @@ static class DiskInventory
         HashSet<int> indexes = [];
         // For example, C:\Windows\system32 gives the root "C:\", and trimming the backslash leaves
         // "C:", the form that Win32_LogicalDisk.DeviceID takes.
-        string systemRoot = Path.GetPathRoot(Environment.SystemDirectory)!.TrimEnd('\\');
+        string systemRoot = Path.GetPathRoot(SystemInfo.SystemDirectory)!.TrimEnd('\\');
         dynamic? partitions = null;
         try
         {

@@ -65,7 +65,7 @@ internal static class DiskSpeedTest
     {
         // The system drive's root comes from the system directory, for example "C:\\", and falls
         // back to "C:\\" when none can be found.
-        var system = Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\";
+        var system = Path.GetPathRoot(SystemInfo.SystemDirectory) ?? "C:\\";
 
         var list = new List<SpeedTestDrive>();
         foreach (var d in DriveInfo.GetDrives())

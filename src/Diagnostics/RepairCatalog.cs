@@ -18,7 +18,7 @@ internal static class RepairCatalog
     /// C:\Windows\System32 has root "C:\", which becomes "C:". If no root is returned, "C:" is
     /// used.
     /// </summary>
-    private static string SystemDrive => (Path.GetPathRoot(Environment.SystemDirectory) ?? @"C:\").TrimEnd('\\');
+    private static string SystemDrive => (Path.GetPathRoot(SystemInfo.SystemDirectory) ?? @"C:\").TrimEnd('\\');
 
     /// <summary>
     /// CheckHealth and ScanHealth share InterpretDismScan, so both report results with the same

@@ -57,6 +57,14 @@ internal sealed record AdapterSnapshot(
 internal static class SystemInfo
 {
     /// <summary>
+    /// Windows' system folder. Mono leaves Environment.SystemDirectory empty (and Path.GetPathRoot
+    /// throws on an empty path), so there the runtime's own folder stands in: it lies on the drive
+    /// the system runs from.
+    /// </summary>
+    internal static string SystemDirectory =>
+        Environment.SystemDirectory is { Length: > 0 } folder ? folder : System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory();
+
+    /// <summary>
     /// Reads the current computer's operating-system facts once, so the description is computed
     /// from that one snapshot.
     /// </summary>
@@ -105,7 +113,7 @@ internal static class SystemInfo
     public static DriveSnapshot ReadSystemDrive()
     {
         // The system drive is the root of the system directory, so C:\Windows\System32 gives C:\.
-        var driveInfo = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory)!);
+        var driveInfo = new DriveInfo(Path.GetPathRoot(SystemDirectory)!);
 
         // AvailableFreeSpace is the space available to the current user, which can be less than
         // the drive's total free space when quotas apply.

@@ -41,7 +41,7 @@ internal sealed class DriveSpaceView : LoadingPage
         // GetPathRoot reduces the system directory to its drive root, e.g. C:\Windows\System32
         // gives C:\, the same form as DriveInfo.Name, so the case-insensitive comparison below can
         // match the system drive; the fallback covers a null root.
-        var systemRoot = Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\";
+        var systemRoot = Path.GetPathRoot(SystemInfo.SystemDirectory) ?? "C:\\";
         var drives = new List<DriveSpace>();
         foreach (var drive in DriveInfo.GetDrives())
         {
