@@ -48,6 +48,16 @@ public class EngineRulesTests
     }
 
     [Fact]
+    public void EventAdvisorKnowsRoutineNoiseAndUncleanShutdowns()
+    {
+        Assert.True(EventAdvisor.For("Microsoft-Windows-DistributedCOM", 10016, "", null)!.Harmless);
+        Assert.False(EventAdvisor.For("Microsoft-Windows-Kernel-Power", 41, "", null)!.Harmless);
+        Assert.True(EventAdvisor.For("HAL", 20, "status 0xc00000bb", null)!.Harmless);
+        Assert.Null(EventAdvisor.For("HAL", 20, "another status", null));
+        Assert.Null(EventAdvisor.For("Disk", 7, "", null));
+    }
+
+    [Fact]
     public void TemperatureLimitsDependOnThePart()
     {
         Assert.Equal(CheckStatus.Problem, new TemperatureSensor("d", "HDD", SensorKind.Disk, 62, "", IsHdd: true).Status);

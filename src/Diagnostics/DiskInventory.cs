@@ -17,8 +17,7 @@ static class DiskInventory
         List<PhysicalDisk> drives = [];
         // The locator is created by ProgID and used through dynamic late binding, so member names
         // are only checked at run time.
-        dynamic locator = Activator.CreateInstance(Type.GetTypeFromProgID("WbemScripting.SWbemLocator")
-            ?? throw new InvalidOperationException("Windows disk inventory is unavailable."))!;
+        dynamic locator = Microsoft.VisualBasic.Interaction.CreateObject("WbemScripting.SWbemLocator");
         dynamic services = locator.ConnectServer(".", "root\\cimv2");
         try
         {

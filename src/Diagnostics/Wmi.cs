@@ -18,9 +18,9 @@ internal static class Wmi
     public static List<Dictionary<string, object?>> Query(string wql, string ns = @"root\cimv2")
     {
         var rows = new List<Dictionary<string, object?>>();
-        // The ProgID is resolved at run time, so a machine without the scripting component fails
-        // here with a readable message.
-        dynamic locator = Activator.CreateInstance(Type.GetTypeFromProgID("WbemScripting.SWbemLocator") ?? throw new InvalidOperationException("Windows Management Instrumentation is unavailable."))!;
+        // The ProgID is resolved at run time (Visual Basic's CreateObject, which Mono also serves),
+        // so a machine without the scripting component fails here with a readable message.
+        dynamic locator = Microsoft.VisualBasic.Interaction.CreateObject("WbemScripting.SWbemLocator");
         dynamic? services = null;
         try
         {
