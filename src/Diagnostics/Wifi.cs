@@ -8,5 +8,5 @@ internal sealed record ChannelAdvice(string Band, IReadOnlyList<(int Channel, do
                                      int? Current, string Advice, bool CurrentIsFine);
 
 /// <summary>The networks found, the current connection, channel advice per band, and any problem met while scanning.</summary>
-internal sealed record WifiScanResult(List<WifiNetwork> Networks, WifiInfo Connection, ChannelAdvice Advice24,
-                                      ChannelAdvice Advice5, string? Problem, bool NeedsLocationPermission);
+internal sealed record WifiScanResult(List<WifiNetwork> Networks, WifiInfo? Connection, ChannelAdvice? Advice24,
+                                      ChannelAdvice? Advice5, string? Problem, bool NeedsLocationPermission);
