@@ -1,0 +1,24 @@
+using System.Text.Json.Nodes;
+
+namespace WindowsRepairAssistant.Tests;
+
+/// <summary>The stand-in machine the build laid out for the tests, and a way to change one of its facts.</summary>
+internal static class Machine
+{
+    public static string Folder => Environment.GetEnvironmentVariable("STANDIN_MACHINE")!;
+
+    /// <summary>Changes a fact in one of the machine's JSON files for the length of a test, then puts it back.</summary>
+    public static IDisposable Change(string file, Action<JsonNode> change)
+    {
+        string path = Path.Combine(Folder, file), before = File.ReadAllText(path);
+        var data = JsonNode.Parse(before)!;
+        change(data);
+        File.WriteAllText(path, data.ToJsonString());
+        return new Restore(() => File.WriteAllText(path, before));
+    }
+
+    private sealed class Restore(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
+}
