@@ -1,6 +1,6 @@
 /*
- * Interfaces that let a panel fetch the text a row copies, and ask a wrapping label how tall it
- * must be at a given width.
+ * Interfaces that let a panel fetch the text a row copies, learn that a card already carries its
+ * own Copy button, and ask a wrapping label how tall it must be at a given width.
  */
 using System.Drawing.Drawing2D;
 
@@ -10,6 +10,12 @@ namespace WindowsRepairAssistant.Ui;
 internal interface ICopyText
 {
     string CopyText { get; }
+}
+
+/// <summary>A copyable card that shows its own Copy button, so a stack doesn't add the corner
+/// one <see cref="CopySupport.Enhance"/> would.</summary>
+internal interface IOwnCopyButton
+{
 }
 
 /// <summary>A wrapping label whose preferred height depends on its width, so a panel can ask it
