@@ -58,7 +58,7 @@ sealed class MascotLoader : Control, IThemed, IHeightForWidth
     // Orbiting tool glyph, drawn from the icon font.
     private string ToolGlyph => Kind switch
     {
-        LoadingKind.Scanning => "\uE721",  // Search — magnifier over the scan
+        LoadingKind.Searching => "\uE721",  // Search — magnifier over the scan
         LoadingKind.Repairing => "\uE90F", // Repair/tools — wrench over the repair
         _ => "\uE72C",                      // Refresh — cycles back over the re-check
     };

@@ -392,12 +392,12 @@ internal sealed class MotherboardIllustration : Control, IThemed
     /// <summary>
     /// 0 maps to 0 and 1 maps to 1, with fast start and soft finish; 0.5 gives 0.875.
     /// </summary>
-    private static float EaseOutCubic(float t) => 1 - MathF.Pow(1 - t, 3);
+    private static float EaseOutCubic(float t) => 1 - (float)Math.Pow(1 - t, 3);
     /// <summary>
     /// With u = t - 1 this is 1 + 2.4u³ + 1.4u². It gives 0 at t = 0 and 1 at t = 1, and peaks at
     /// about 1.07 near u ≈ -0.39.
     /// </summary>
-    private static float EaseOutBack(float t) => 1 + 2.4f * MathF.Pow(t - 1, 3) + 1.4f * MathF.Pow(t - 1, 2);
+    private static float EaseOutBack(float t) => 1 + 2.4f * (float)Math.Pow(t - 1, 3) + 1.4f * (float)Math.Pow(t - 1, 2);
 
     /// <summary>The screen plane of a sheet at height <c>z</c>: model x/y map through the
     /// isometric axes and the sheet is raised by <c>z</c>, so every sheet is parallel.</summary>

@@ -14,6 +14,7 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using WindowsRepairAssistant.Diagnostics;
 
 namespace WindowsRepairAssistant.Ui;
 

@@ -106,7 +106,7 @@ internal sealed class BrowserCard : Control, IThemed
         Theme.DrawText(g, "\uE774", Theme.Icon(13f), new Rectangle(pad, pad, Theme.S(26), Theme.S(26)), p.Accent,
             TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
-        CheckStatus status = running ? CheckStatus.Info : CheckStatus.Ok;
+        CheckStatus status = running ? CheckStatus.Info : CheckStatus.Good;
         string label = running ? "Open — close it first" : "Closed — ready";
         // The pill is measured first so the name gets what is left: its box ends pillW plus
         // Theme.S(40) short of the padded width, and a long name ends in an ellipsis.

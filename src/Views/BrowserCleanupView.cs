@@ -17,7 +17,7 @@ internal sealed class BrowserCleanupView : LoadingPage
 {
     protected override string LoadingText => "Looking for browsers and measuring their data…";
 
-    protected override async Task<List<(Control Control, bool Fill)>> BuildAsync()
+    protected override async Task<List<(Control Card, bool Grow)>> BuildAsync()
     {
         // Task.Run keeps the scan off the UI thread; the rest continues on the UI context because
         // await captures it.

@@ -150,7 +150,7 @@ internal sealed class CheckupView : UserControl
         illustration.ClearHighlight();
         CheckupReport report = CheckupEngine.BuildReport(results, context);
 
-        resultsStack.SetBlocks(ResultBlocks.Build(report, commands, includeBackup: true), null);
+        resultsStack.SetBlocks(ResultBlocks.Build(report, commands, includeScore: true), null);
         stepPanel.Visible = false;
         resultsStack.Visible = true;
         Completed?.Invoke(report);

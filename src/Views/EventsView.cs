@@ -371,8 +371,8 @@ internal sealed class EventCard : Control, IThemed, IHeightForWidth, ICopyText, 
         bool harmless = entry.Advice?.Harmless == true;
         // Harmless advice outranks the level: an Error with harmless advice gets Info colours and
         // a pill reading "Usually harmless". Otherwise Critical maps to Problem and anything else
-        // to Suspect.
-        CheckStatus status = harmless ? CheckStatus.Info : (Critical ? CheckStatus.Problem : CheckStatus.Suspect);
+        // to Warning.
+        CheckStatus status = harmless ? CheckStatus.Info : (Critical ? CheckStatus.Problem : CheckStatus.Warning);
         var accent = Theme.StatusColor(status, p);
 
         Theme.FillRound(g, p.Surface, p.Border, Theme.Inner(this), Theme.S(8));

@@ -152,7 +152,7 @@ internal sealed class HardwareTestView : UserControl
             ? new Banner(BannerKind.Warning, "\uE7BA",
                 (report.Cancelled ? "Stopped early. " : "") + "We found some issues. Northwind Tech Help can fix this for you — call 555-555-0142.",
                 issues.Select(i => i.Title + ": " + i.Summary))
-            : new Banner(report.Cancelled ? BannerKind.Standard : BannerKind.Good, "\uE930",
+            : new Banner(report.Cancelled ? BannerKind.Info : BannerKind.Success, "\uE930",
                 report.Cancelled ? "Hardware test stopped early" : "All hardware passed",
                 [$"Took {report.Duration.TotalMinutes:0.0} minutes. Nothing on this PC was changed — the temporary speed-test file was deleted.",
                 "Something still not right? Northwind Tech Help can help — call 555-555-0142."]);
@@ -252,7 +252,7 @@ internal sealed class HardwareTestView : UserControl
 
         public void Reset()
         {
-            Array.Clear(results);
+            Array.Clear(results, 0, results.Length);
             running = -1;
             detail = "";
             Invalidate();
@@ -449,7 +449,7 @@ internal sealed class DiskHealthView : LoadingPage
         // the warning banner and the restart button.
         var elevated = !Elevation.IsAdministrator;
 
-        var banner = new Banner(elevated ? BannerKind.Warning : BannerKind.Standard,
+        var banner = new Banner(elevated ? BannerKind.Warning : BannerKind.Info,
             "\uEDA2",
             elevated ? "Restart as administrator to see full disk health (SMART, health %, temperature, hours)." : "Disk health — read-only. " + source,
             report.Notes);

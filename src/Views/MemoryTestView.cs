@@ -74,7 +74,7 @@ internal sealed class MemoryTestView : CardStack
             card.Rows.Add(new InfoRow("Free right now", SystemProbes.FormatBytes(status.AvailableBytes)));
             card.Rows.Add(new InfoRow("Can be tested now",
                 suggested > 0 ? SystemProbes.FormatBytes(suggested) : "Too little free memory — close some programs",
-                suggested > 0 ? Tone.Accent : Tone.Warning));
+                suggested > 0 ? Tone.Accent : Tone.Caution));
             // Both values guard against a zero total. The percent uses integer math and truncates:
             // 3 GiB testable of 16 GiB gives 300 / 16 = 18, not 18.75.
             card.Bar = new UsageBar(status.TotalBytes > 0 ? (double)suggested / status.TotalBytes : 0,
@@ -88,19 +88,19 @@ internal sealed class MemoryTestView : CardStack
         if (lastResult is { } result)
             blocks.Add((ResultCard(result), false));
 
-        SetBlocks(blocks, showWhenRunning: progressCard);
+        SetBlocks(blocks, progressCard);
     }
 
     private static InfoCard ResultCard(MemoryTestResult result)
     {
         // Errors outrank cancellation, so a stopped run that found errors still shows danger; the
         // title follows the same order.
-        var tone = result.Errors > 0 ? Tone.Danger : result.Cancelled ? Tone.Warning : Tone.Success;
+        var tone = result.Errors > 0 ? Tone.Danger : result.Cancelled ? Tone.Caution : Tone.Good;
         var card = new InfoCard(result.Errors > 0 ? $"{result.Errors:N0} memory errors found" : result.Cancelled ? "Test stopped" : "No memory errors found",
             result.Errors > 0 ? "\uE7BA" : "\uE930") { GlyphTone = tone };
         card.Rows.Add(new InfoRow("Memory tested", SystemProbes.FormatBytes(result.TestedBytes)));
         card.Rows.Add(new InfoRow("Passes", $"{result.PassesDone} of {result.Passes}"));
-        card.Rows.Add(new InfoRow("Errors", result.Errors.ToString("N0"), result.Errors > 0 ? Tone.Danger : Tone.Success));
+        card.Rows.Add(new InfoRow("Errors", result.Errors.ToString("N0"), result.Errors > 0 ? Tone.Danger : Tone.Good));
         card.Rows.Add(new InfoRow("Time", $"{result.Duration.TotalMinutes:0.0} minutes"));
         if (result.ErrorDetails.Count > 0) card.ListTitle = "First errors";
         // At most ten error details are listed, whatever the count.

@@ -44,7 +44,7 @@ internal static class ResultBlocks
     /// that wasn't skipped, and the backup recommendation when there is one.
     /// </summary>
     public static List<(Control Control, bool Fill)> Build(
-        CheckupReport report, AppCommands commands, bool includeScore)
+        CheckupReport report, AppCommands commands, bool includeScore = false)
     {
         var blocks = new List<(Control, bool)>();
 
@@ -76,11 +76,11 @@ internal static class ResultBlocks
         issuesBanner.AddButton(Button("Copy report", ButtonKind.Subtle, "\uE8C8", commands.CopyReport));
         blocks.Add((issuesBanner, false));
 
-        // Only Warning and Fail tiles get a click action that opens details; other statuses pass
+        // Only Warning and Problem tiles get a click action that opens details; other statuses pass
         // null.
         blocks.AddRange(report.Results
             .Where(r => r.Status != CheckStatus.Skipped)
-            .Select(r => ((Control)new ResultTile(r, r.Status is CheckStatus.Warning or CheckStatus.Fail
+            .Select(r => ((Control)new ResultTile(r, r.Status is CheckStatus.Warning or CheckStatus.Problem
                 ? () => commands.ShowDetails(r) : null), true)));
 
         if (report.Backup is { } backup)

@@ -35,19 +35,19 @@ internal sealed class SecurityView : LoadingPage
             av.Rows.Add(new InfoRow("Status", "No antivirus reported", Tone.Danger));
         foreach (var item in security.Antivirus)
             av.Rows.Add(new InfoRow(item.Name, item.Enabled ? (item.UpToDate ? "On, up to date" : "On, definitions out of date") : "Off",
-                item.Enabled ? (item.UpToDate ? Tone.Success : Tone.Warning) : Tone.Muted));
+                item.Enabled ? (item.UpToDate ? Tone.Good : Tone.Caution) : Tone.Muted));
         // The glyph is green if any product is enabled, even one with out-of-date definitions;
         // with no products Any is false and it shows danger.
-        av.GlyphTone = security.Antivirus.Any(a => a.Enabled) ? Tone.Success : Tone.Danger;
+        av.GlyphTone = security.Antivirus.Any(a => a.Enabled) ? Tone.Good : Tone.Danger;
         blocks.Add((av, true));
 
         var fw = new InfoCard("Windows Firewall", "\uEA18");
         foreach (var (profile, on) in security.Firewall)
             fw.Rows.Add(new InfoRow($"{profile} networks", on is null ? "Unknown" : on == true ? "On" : "Off",
-                on is null ? Tone.Muted : on == true ? Tone.Success : Tone.Danger));
+                on is null ? Tone.Muted : on == true ? Tone.Good : Tone.Danger));
         // Unknown profiles count as fine, so only a profile reported off turns the glyph red; an
         // empty map also gives success because All on nothing is true.
-        fw.GlyphTone = security.Firewall.Values.All(v => v != false) ? Tone.Success : Tone.Danger;
+        fw.GlyphTone = security.Firewall.Values.All(v => v != false) ? Tone.Good : Tone.Danger;
         blocks.Add((fw, true));
 
         var upd = new InfoCard("Windows Update", "\uE895");
@@ -58,9 +58,9 @@ internal sealed class SecurityView : LoadingPage
             var days = (int)(DateTime.Now - last).TotalDays;
             upd.Rows.Add(new InfoRow("Last update", last.ToString("MMMM d, yyyy"), Tone.Normal));
             upd.Rows.Add(new InfoRow("Days ago", days.ToString(),
-                days > 90 ? Tone.Danger : days > 45 ? Tone.Warning : Tone.Success));
+                days > 90 ? Tone.Danger : days > 45 ? Tone.Caution : Tone.Good));
             // The glyph stops at warning and never reaches danger, even past 90 days.
-            upd.GlyphTone = days > 45 ? Tone.Warning : Tone.Success;
+            upd.GlyphTone = days > 45 ? Tone.Caution : Tone.Good;
         }
         else upd.Rows.Add(new InfoRow("Last update", "Not reported", Tone.Muted));
         blocks.Add((upd, true));

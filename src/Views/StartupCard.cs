@@ -148,6 +148,6 @@ internal sealed class StartupRow : Control, IThemed
         Theme.DrawText(g, $"{item.Where} • {item.Command}", Theme.Ui(9f), new Rectangle(0, Theme.S(30), textWidth, Theme.S(20)), palette.SubText, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
 
         var label = item.Enabled ? "On" : "Off";
-        Theme.DrawText(g, label, Theme.Semibold(10f), new Rectangle(toggle.Left - Theme.S(60), 0, Theme.S(50), Height), Theme.StatusColor(item.Enabled ? CheckStatus.Ok : CheckStatus.Info, palette), TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
+        Theme.DrawText(g, label, Theme.Semibold(10f), new Rectangle(toggle.Left - Theme.S(60), 0, Theme.S(50), Height), Theme.StatusColor(item.Enabled ? CheckStatus.Good : CheckStatus.Info, palette), TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
     }
 }

@@ -171,7 +171,7 @@ internal sealed class TemperatureCard : Control, IThemed
     /// <summary>
     /// Placeholder until the first Update, so painting never reads a null sensor.
     /// </summary>
-    public TemperatureSensor Sensor { get; private set; } = new("", "", SensorKind.System, 0, "", false);
+    public TemperatureSensor Sensor { get; private set; } = new("", "", SensorKind.Other, 0, "", false);
 
     private readonly List<double> history = new();
 

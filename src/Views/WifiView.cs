@@ -21,7 +21,7 @@ sealed class WifiView : LoadingPage
 {
     protected override string LoadingText => "Scanning nearby Wi-Fi networks (about 5 seconds)…";
 
-    protected override async Task<List<(Control Control, bool Responsive)>> BuildAsync()
+    protected override async Task<List<(Control Card, bool Grow)>> BuildAsync()
     {
         // Task.Run keeps the scan of about five seconds off the UI thread, while the loading page
         // shows LoadingText.
@@ -41,7 +41,7 @@ sealed class WifiView : LoadingPage
                       "on the same channel interfere with each other.");
         else notes.Add(scan.Problem);
         notes.Add("Advice only — this app never changes your router or Wi-Fi settings.");
-        var banner = new Banner(scan.Problem is null ? BannerKind.Good : BannerKind.Warning,
+        var banner = new Banner(scan.Problem is null ? BannerKind.Success : BannerKind.Warning,
             "\uE968", "Wi-Fi channel check", notes);
         banner.AddButton(RefreshButton("Scan again"));
         // The extra button appears only when the scan flags missing location permission. It opens
