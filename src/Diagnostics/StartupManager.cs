@@ -62,6 +62,9 @@ internal static class StartupManager
             try
             {
                 string path = Environment.GetFolderPath(folder);
+                // Mono has no Startup folder; Windows keeps the user's in the roaming application data.
+                if (path.Length == 0 && folder == Environment.SpecialFolder.Startup)
+                    path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs", "Startup");
                 if (!Directory.Exists(path))
                 {
                     return;

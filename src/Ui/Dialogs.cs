@@ -120,6 +120,8 @@ internal sealed class ChoiceDialog : Form
         // Forcing layout here makes text.Height reflect the wrapped labels before it is used to
         // size the window.
         text.PerformLayout();
+        // Mono sizes the column from the labels' unwrapped heights; it must reach the body's end.
+        text.MinimumSize = new Size(0, body.Bottom);
 
         // The content area is as tall as the taller of the badge and the text column. If the text
         // column is 80 high, the client height is pad + 80 + pad + the height of the button row.

@@ -144,7 +144,7 @@ internal sealed class RepairCard : CardPanel, IHeightForWidth
         const TextFormatFlags wrap = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl;
         TextRenderer.DrawText(g, action.Description, Theme.Ui(10f), new Rectangle(pad, y, width, DescriptionHeight(Width)), p.Text, wrap);
         y += DescriptionHeight(Width) + Theme.S(4);
-        Theme.DrawText(g, "Takes " + action.Duration, Theme.Ui(9.5f), new Rectangle(pad, y, width, Theme.S(22)), p.SubText,
+        Theme.DrawText(g, "Time needed: " + action.Duration, Theme.Ui(9.5f), new Rectangle(pad, y, width, Theme.S(22)), p.SubText,
             TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         y += Theme.S(24);
         if (action.Warning is not null)
