@@ -1,8 +1,10 @@
+using System.Text.Json.Nodes;
+
 namespace WindowsRepairAssistant.Tests;
 
 /// <summary>
 /// The engine's probes over the stand-in machine (stubs/machine, laid out afresh by the build):
-/// each returns the facts that machine holds.
+/// each returns the facts that machine holds (and the Blue Screen page sums its crashes up).
 /// </summary>
 public class StandInMachineTests
 {
@@ -54,6 +56,33 @@ public class StandInMachineTests
         Assert.Equal("Windows crash report", newest.Source);
         Assert.Equal(("Netwtw10.sys", "high"), (newest.Driver, newest.DriverConfidence));
         Assert.Equal("Unexpected restart (no crash dump saved)", report.Crashes[1].Source);
+    }
+
+    [Fact]
+    public void BlueScreenPageCountsTheCrashesAndNamesTheCommonStopCodeAndDriver()
+    {
+        Ui.Run(() =>
+        {
+            var page = Ui.Loaded(new Views.CrashView());
+            var banner = Ui.All(page).OfType<WindowsRepairAssistant.Ui.Banner>().Single();
+            var lines = Ui.Field<List<string>>(banner, "lines");
+            Assert.Equal("3 blue-screen crashes in the last 12 months", Ui.Field<string>(banner, "title"));
+            Assert.StartsWith("2 in the last 30 days.", lines[0]);
+            Assert.Contains("Driver seen most often: Netwtw10.sys — Intel Wi-Fi driver.", lines);
+            Assert.DoesNotContain(lines, l => l.StartsWith("Most common"));
+            Assert.Equal(3, Ui.All(page).OfType<Views.CrashCard>().Count());
+
+            using (Machine.Change("events.json", events =>
+            {
+                var again = JsonNode.Parse(events["System"]!.AsArray().First(e => (int)e!["id"]! == 1001)!.ToJsonString())!;
+                again["ageMinutes"] = 100;
+                events["System"]!.AsArray().Add(again);
+            }))
+                page = Ui.Loaded(new Views.CrashView());
+            lines = Ui.Field<List<string>>(Ui.All(page).OfType<WindowsRepairAssistant.Ui.Banner>().Single(), "lines");
+            Assert.StartsWith("3 in the last 30 days.", lines[0]);
+            Assert.Contains("Most common: DRIVER_IRQL_NOT_LESS_OR_EQUAL (2 times).", lines);
+        });
     }
 
     [Fact]

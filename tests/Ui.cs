@@ -6,24 +6,42 @@ namespace WindowsRepairAssistant.Tests;
 /// <summary>Runs a window test as Program runs the app: on an STA thread with WinForms' own synchronization context.</summary>
 internal static class Ui
 {
+    /// <summary>
+    /// One STA thread for every window test: Mono's WinForms posts all awaited continuations to a
+    /// control made on the first thread that used it, so a second thread would never get them.
+    /// </summary>
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Tests = Start();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> Start()
+    {
+        var tests = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var test in tests.GetConsumingEnumerable()) test();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return tests;
+    }
+
     public static void Run(Action body)
     {
         Exception? failure = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Tests.Add(() =>
         {
             try
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 body();
             }
             catch (Exception ex)
             {
                 failure = ex;
             }
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (failure is not null) throw new Exception(failure.Message, failure);
     }
 
@@ -45,6 +63,46 @@ internal static class Ui
 
     public static T Field<T>(object target, string name) =>
         (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
+
+    /// <summary>Opens a page as MainForm does and waits until its cards are in.</summary>
+    public static T Loaded<T>(T page) where T : Views.LoadingPage
+    {
+        page.EnsureLoaded();
+        WaitFor(() => !All(page).OfType<WindowsRepairAssistant.Ui.MascotLoader>().Any());
+        return page;
+    }
+
+    /// <summary>
+    /// Answers the dialogs the page opens from now on, each with the next button caption, as a user
+    /// would; Said keeps each one's title and text (Mono's message box keeps it in a field, the
+    /// app's own dialogs in their last label).
+    /// </summary>
+    public static Answers Answer(params string[] buttons) => new(buttons);
+
+    public sealed class Answers : IDisposable
+    {
+        private readonly System.Windows.Forms.Timer timer = new() { Interval = 50 };
+        private Form? last;
+
+        public List<string> Said { get; } = [];
+
+        public Answers(string[] buttons)
+        {
+            timer.Tick += (_, _) =>
+            {
+                var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f != last);
+                if (dialog is null || Said.Count == buttons.Length) return;
+                last = dialog;
+                var text = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog) as string
+                           ?? All(dialog).OfType<Label>().Last().Text;
+                Said.Add(dialog.Text + ": " + text);
+                All(dialog).OfType<Button>().First(b => b.Text == buttons[Said.Count - 1]).PerformClick();
+            };
+            timer.Start();
+        }
+
+        public void Dispose() => timer.Dispose();
+    }
 
     public static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));

@@ -1,4 +1,7 @@
 using System.Text.Json.Nodes;
+using System.Windows.Forms;
+using WindowsRepairAssistant.Ui;
+using WindowsRepairAssistant.Views;
 
 namespace WindowsRepairAssistant.Tests;
 
@@ -55,7 +58,60 @@ public class WifiAndAccountsTests
         Assert.False(LocalAccounts.IsAdministratorEnabled());
     }
 
+    [Fact]
+    public void WifiPageDrawsABandCardEachAndOffersLocationSettingsOnlyWhenAsked()
+    {
+        Ui.Run(() =>
+        {
+            var page = Ui.Loaded(new WifiView());
+            Assert.Equal(BannerKind.Success, Ui.All(page).OfType<Banner>().Single().Kind);
+            Assert.Equal(2, Ui.All(page).OfType<WifiGraphCard>().Count());
+            Assert.Equal(2, Ui.All(page).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Count(r => ((string)r.Cells[0].Value).EndsWith("(yours)")));
+            using (Machine.Change("wifi.json", wifi => wifi["problem"] = "location"))
+                page = Ui.Loaded(new WifiView());
+            Assert.Equal(BannerKind.Warning, Ui.All(page).OfType<Banner>().Single().Kind);
+            Assert.Contains(Ui.All(page).OfType<Button>(), b => b.Text == "Open Location settings");
+            Assert.Empty(Ui.All(page).OfType<WifiGraphCard>());
+        });
+    }
+
+    [Fact]
+    public void AccountsPageAsksBeforeTheAdministratorSwitchAndThePasswordCardRefusesWhatItCant()
+    {
+        using var restore = Machine.Change("wmi.json", w => Account(w, "Sam").AsObject().Remove("PasswordLastSet"));
+        Ui.Run(() =>
+        {
+            var page = Ui.Loaded(new AccountsView());
+            using var answers = Ui.Answer("No", "Yes", "OK", "OK", "OK", "Yes", "OK");
+            var admin = Ui.All(page).OfType<AdministratorCard>().Single();
+            Ui.Call(admin, "Toggle");
+            Assert.False(LocalAccounts.IsAdministratorEnabled());
+            Ui.Call(admin, "Toggle");
+            Assert.True(LocalAccounts.IsAdministratorEnabled());
+            Assert.Null(LocalAccounts.SetAdministratorEnabled(false));
+
+            var card = new PasswordCard(LocalAccounts.List());
+            TextBox password = Ui.Field<TextBox>(card, "password"), confirm = Ui.Field<TextBox>(card, "confirm");
+            Ui.Call(card, "Change");
+            Ui.Field<ComboBox>(card, "users").SelectedIndex = 1;
+            Ui.Call(card, "Change");
+            (password.Text, confirm.Text) = ("one", "two");
+            Ui.Call(card, "Change");
+            Assert.Equal(("one", ""), (password.Text, confirm.Text));
+            Assert.Null(Account("Sam")["PasswordLastSet"]);
+            confirm.Text = "one";
+            Ui.Call(card, "Change");
+            Assert.NotNull(Account("Sam")["PasswordLastSet"]);
+            Assert.Equal(["Microsoft account: This account signs in with a Microsoft account. Change its password at account.microsoft.com.",
+                          "Change password: Type the new password first.",
+                          "Change password: The two passwords don't match. Type them again."], answers.Said.Skip(2).Take(3));
+            Assert.Equal("Done: The password for \"Sam\" has been changed.", answers.Said.Last());
+        });
+    }
+
+    private static JsonNode Account(JsonNode wmi, string name) =>
+        wmi["root\\cimv2"]!["Win32_UserAccount"]!.AsArray().First(u => (string?)u!["Name"] == name)!;
+
     private static JsonNode Account(string name) =>
-        JsonNode.Parse(File.ReadAllText(Path.Combine(Machine.Folder, "wmi.json")))!["root\\cimv2"]!["Win32_UserAccount"]!.AsArray()
-            .First(u => (string?)u!["Name"] == name)!;
+        Account(JsonNode.Parse(File.ReadAllText(Path.Combine(Machine.Folder, "wmi.json")))!, name);
 }
