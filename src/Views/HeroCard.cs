@@ -35,6 +35,7 @@ internal sealed class HeroCard : CardPanel
     {
         AutoSize = false,
         AutoEllipsis = true,
+        UseMnemonic = false,
         Tag = "sub",
         Font = Theme.Ui(9.5f)
     };
