@@ -20,7 +20,7 @@ public class EngineRulesTests
     {
         Assert.Equal("500 GB", new BackupEstimate(200_000_000_000, 1, false, []).SuggestedDrive);
         Assert.Equal("2 TB", new BackupEstimate(1_000_000_000_000, 1, false, []).SuggestedDrive);
-        Assert.Equal("8 TB or larger", new BackupEstimate(6_000_000_000_000, 1, false, []).SuggestedDrive);
+        Assert.Equal("8 TB", new BackupEstimate(6_000_000_000_000, 1, false, []).SuggestedDrive);
     }
 
     [Fact]

@@ -6,24 +6,42 @@ namespace WindowsRepairAssistant.Tests;
 /// <summary>Runs a window test as Program runs the app: on an STA thread with WinForms' own synchronization context.</summary>
 internal static class Ui
 {
+    /// <summary>
+    /// One STA thread for every window test: Mono's WinForms posts all awaited continuations to a
+    /// control made on the first thread that used it, so a second thread would never get them.
+    /// </summary>
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Tests = Start();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> Start()
+    {
+        var tests = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var test in tests.GetConsumingEnumerable()) test();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return tests;
+    }
+
     public static void Run(Action body)
     {
         Exception? failure = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Tests.Add(() =>
         {
             try
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 body();
             }
             catch (Exception ex)
             {
                 failure = ex;
             }
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (failure is not null) throw new Exception(failure.Message, failure);
     }
 

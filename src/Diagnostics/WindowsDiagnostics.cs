@@ -48,7 +48,7 @@ internal sealed record BackupEstimate(long Bytes, int Files, bool Partial, List<
                 }
             }
             // Reached only when the need exceeds 8,000 GB.
-            return "8 TB or larger";
+            return "8 TB";
         }
     }
 }
