@@ -39,10 +39,10 @@ internal sealed class DiskSpeedCard : CardPanel
     }
 
     /// <summary>The drive list is read the first time the card is shown.</summary>
-    protected override async void OnVisibleChanged(EventArgs e)
+    protected override async void OnCreateControl()
     {
-        base.OnVisibleChanged(e);
-        if (!Visible || listed) return;
+        base.OnCreateControl();
+        if (listed) return;
         listed = true;
         var list = await Task.Run(DiskSpeedTest.ListDrives);
         if (IsDisposed) return;

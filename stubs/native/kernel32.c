@@ -1,6 +1,7 @@
 /*
  * Stand-in for the kernel32.dll functions that SystemProbes, MemoryTester and DiskSpeedTest import,
- * doing the same work on Linux: memory figures from /proc/meminfo, processor times from /proc/stat,
+ * doing the same work on Linux: memory figures from /proc/meminfo (or the stand-in machine's own
+ * meminfo, in the same form, when it has one), processor times from /proc/stat,
  * memory claimed with mmap and pinned with mlock, and the speed test's unbuffered file (O_DIRECT)
  * read and written at an offset. Mono loads it through the dllmap in the program's App.config.
  * Windows error codes are left in errno, where Mono's SetLastError reads them.
@@ -26,9 +27,10 @@ struct Overlapped { uintptr_t internal, internalHigh; uint32_t offset, offsetHig
 
 static uint64_t meminfo(const char *key)
 {
-    char line[256];
+    char line[256], own[4096];
     unsigned long long kb = 0;
-    FILE *f = fopen("/proc/meminfo", "r");
+    snprintf(own, sizeof own, "%s/meminfo", getenv("STANDIN_MACHINE") ? getenv("STANDIN_MACHINE") : "/proc");
+    FILE *f = fopen(access(own, R_OK) == 0 ? own : "/proc/meminfo", "r");
     if (!f) return 0;
     size_t n = strlen(key);
     while (fgets(line, sizeof line, f))
