@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -6,25 +7,43 @@ namespace WindowsRepairAssistant.Tests;
 /// <summary>Runs a window test as Program runs the app: on an STA thread with WinForms' own synchronization context.</summary>
 internal static class Ui
 {
+    /// <summary>
+    /// Every window test runs on this one thread: Mono's WindowsFormsSynchronizationContext posts to
+    /// the thread that first made one, so awaits on a second UI thread would never come back.
+    /// </summary>
+    private static readonly BlockingCollection<Action> Bodies = StartThread();
+
     public static void Run(Action body)
     {
         Exception? failure = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Bodies.Add(() =>
         {
             try
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 body();
             }
             catch (Exception ex)
             {
                 failure = ex;
             }
+            done.Set();
         });
+        done.Wait();
+        if (failure is not null) throw new Exception(failure.Message, failure);
+    }
+
+    private static BlockingCollection<Action> StartThread()
+    {
+        var bodies = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var body in bodies.GetConsumingEnumerable()) body();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        thread.Join();
-        if (failure is not null) throw new Exception(failure.Message, failure);
+        return bodies;
     }
 
     /// <summary>Pumps the message loop until the condition holds, as a user waiting on the page would.</summary>
