@@ -4,7 +4,9 @@
  * meminfo, in the same form, when it has one), processor times from /proc/stat,
  * memory claimed with mmap and pinned with mlock, and the speed test's unbuffered file (O_DIRECT)
  * read and written at an offset. Mono loads it through the dllmap in the program's App.config.
- * Windows error codes are left in errno, where Mono's SetLastError reads them.
+ * Windows error codes are left in errno, where Mono's SetLastError reads them. Mono never closes a
+ * handle it didn't open, so the speed test's deleted file keeps its space until the next one is
+ * opened (which closes it here) or the program exits.
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -122,7 +124,12 @@ intptr_t CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void
     if (fd < 0 && errno == EINVAL) fd = open(path, mode, 0600); /* a file system without direct I/O */
     if (fd < 0) { errno = errno == EACCES || errno == EPERM ? 5 : errno; return -1; } /* ERROR_ACCESS_DENIED */
     /* Deleted on close: on Linux the name goes now and the data when the last handle closes. */
-    if (flags & FILE_FLAG_DELETE_ON_CLOSE) unlink(path);
+    static int earlier = -1;
+    if (flags & FILE_FLAG_DELETE_ON_CLOSE) {
+        unlink(path);
+        if (earlier >= 0) close(earlier);
+        earlier = fd;
+    }
     return fd;
 }
 
