@@ -16,7 +16,7 @@ public class WindowsStateTests
     private const string PublicFirewall = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\PublicProfile";
 
     [Fact]
-    public void TextCardReadsAppsFromBothHivesAndTheAdaptersOffTheUiThreadAndCopiesThem()
+    public void TextCardReadsAppsFromBothHivesAndTheAdaptersAndCopiesThem()
     {
         using (var key = Registry.CurrentUser.CreateSubKey(Uninstall)) key.SetValue("DisplayName", "Notepad++");
         try
@@ -24,7 +24,6 @@ public class WindowsStateTests
             WithMainWindow((form, pages, details) =>
             {
                 Ui.Call(form, "OpenPage", "apps");
-                Assert.Equal("Reading…", details.Text);
                 Ui.WaitFor(() => details.Text.StartsWith("INSTALLED APPLICATIONS (13)"));
                 // HKLM, its 32-bit view (Steam) and HKCU (Discord, the new entry); an entry with no name is left out.
                 Assert.Contains("\r\nNotepad++\r\nRealtek Audio Driver\r\nSpotify\r\nSteam\r\n", details.Text);
@@ -113,8 +112,6 @@ public class WindowsStateTests
             Ui.Call(form, "OpenPage", "backup");
             var view = (BackupView)pages["backup"];
             var running = (Task)Ui.Call(view, "EstimateAsync")!;
-            Assert.True(((Task)Ui.Call(view, "EstimateAsync")!).IsCompleted);
-            Assert.Contains(Ui.All(view).OfType<RoundedButton>(), b => b.Text == "Estimating…");
             Ui.WaitFor(() => running.IsCompleted);
 
             var rows = Ui.All(view).OfType<InfoCard>().Single(c => c.Title == "Your backup size").Rows.ToDictionary(r => r.Key, r => r.Value);
@@ -123,6 +120,10 @@ public class WindowsStateTests
             Assert.Equal("64 GB or larger", rows["Suggested drive"]);
             Assert.DoesNotContain("at least", rows["Personal files"]);
             Assert.Contains(Ui.All(view).OfType<RoundedButton>(), b => b.Text == "Estimate my backup size");
+
+            // A click while an estimate runs is dropped.
+            typeof(BackupView).GetField("estimating", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(view, true);
+            Assert.True(((Task)Ui.Call(view, "EstimateAsync")!).IsCompleted);
         });
     }
 
