@@ -9,7 +9,7 @@ namespace WindowsRepairAssistant.Diagnostics;
 
 internal static class AppSettings
 {
-    private const string KeyPath = @"Software\Bluepine PC Checker";
+    private const string KeyPath = @"Software\" + BusinessInfo.AppName;
 
     /// <summary>Whether repairs offer a System Restore point first. On by default.</summary>
     public static bool AskRestorePoint
