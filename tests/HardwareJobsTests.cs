@@ -153,6 +153,14 @@ public class HardwareJobsTests
             }.ToList(), Facts(windows));
         }
 
+        // A failing NVMe drive raises a critical warning too; the note doesn't soften the verdict.
+        using (Machine.Change("smartctl.json", d =>
+               {
+                   d["/dev/sda"]!["smart_status"]!["passed"] = false;
+                   d["/dev/sda"]!["nvme_smart_health_information_log"]!["critical_warning"] = 4;
+               }))
+            Assert.Equal((CheckStatus.Problem, "Failing"), DiskHealthReader.Read().Disks.Select(d => (d.Status, d.StatusText)).First());
+
         // The page: a card per drive, then the speed card with the drives it can test, system drive first.
         Ui.Run(() =>
         {

@@ -192,6 +192,12 @@ internal static class BrowserCleaner
                 try
                 {
                     process.Kill();
+                    // Kill returns before the process has ended: wait, bounded, until it has. Polled,
+                    // as Mono's WaitForExit doesn't wait for a process it didn't start.
+                    for (var until = DateTime.UtcNow.AddSeconds(5); !process.HasExited && DateTime.UtcNow < until;)
+                    {
+                        Thread.Sleep(100);
+                    }
                 }
                 catch
                 {

@@ -137,7 +137,7 @@ internal static class DiskHealthReader
 
         bool? passed = Find(drive, "smart_status", "passed") is { } p && p.ValueKind is JsonValueKind.True or JsonValueKind.False ? p.GetBoolean() : null;
         var reported = passed switch { true => CheckStatus.Good, false => CheckStatus.Problem, _ => CheckStatus.Unknown };
-        if (notes.Count > 0) reported = CheckStatus.Warning;
+        if (notes.Count > 0 && reported != CheckStatus.Problem) reported = CheckStatus.Warning;
         int? score = life is null ? Score(bad, hours) : null;
         var (status, text) = Verdict(reported, life, score, temperature, type == "HDD");
         return new DiskHealth(model, type, size, status, text, life, score, temperature, hours, bad, "smartmontools (SMART)", notes);

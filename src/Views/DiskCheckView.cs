@@ -46,7 +46,7 @@ internal sealed class DiskPairCard : CardPanel
             box.SelectedIndexChanged += (_, _) => Compare();
         }
         // The Windows disk is the usual source; the first other disk the usual destination.
-        source.SelectedIndex = Math.Max(0, disks.FindIndex(d => d.IsPrimary));
+        source.SelectedIndex = disks.Count == 0 ? -1 : Math.Max(0, disks.FindIndex(d => d.IsPrimary));
         target.SelectedIndex = disks.Count > 1 ? disks.FindIndex(d => d.Index != ((PhysicalDisk)source.SelectedItem!).Index) : -1;
         if (disks.Count < 2)
             report.Text = disks.Count == 0 ? "Windows didn't list any physical disks." : "Only one physical disk was found, so there is nothing to clone to.";
