@@ -2,7 +2,7 @@
  * Finds and clears the places where Windows, installers and programs leave temporary files: the
  * user's temp folder, Windows' own temp folder and the update installers Windows Update has
  * already downloaded. Only files older than 24 hours count, so Scan measures exactly what Clean
- * would delete; Clean also removes the old subfolders it leaves empty. Both walk the folders through FilesUnder, which skips folders it can't read and
+ * would delete. Both walk the folders through FilesUnder, which skips folders it can't read and
  * never follows a link out of the folder. A file that is locked, in use or protected is skipped
  * and counted, never forced.
  */
@@ -20,8 +20,8 @@ internal static class TempCleaner
     private static readonly TimeSpan MinimumAge = TimeSpan.FromHours(24);
 
     /// <summary>
-    /// The locations by name. Windows' folder is "" under Mono, so its two entries become relative
-    /// paths there and are dropped by the existence check in Locations.
+    /// The locations by name. Windows' folder is "" under Mono, so its two entries are left out
+    /// there.
     /// </summary>
     private static IEnumerable<(string Name, string Folder)> Candidates()
     {
@@ -63,7 +63,7 @@ internal static class TempCleaner
     }
 
     /// <summary>
-    /// Deletes every temporary file older than 24 hours, then the empty folders left behind.
+    /// Deletes every temporary file older than 24 hours.
     /// Progress names the location being cleared and, every 200 files, the running count.
     /// </summary>
     public static TempCleanResult Clean(IProgress<string>? progress)
@@ -74,9 +74,6 @@ internal static class TempCleaner
         foreach (var (name, folder) in Locations())
         {
             progress?.Report($"Clearing {name.ToLowerInvariant()}…");
-            // Subfolders untouched for 24 hours, noted before deleting changes their times; the
-            // location's own folder always stays.
-            var stale = FoldersUnder(folder).Skip(1).Where(d => d.LastWriteTime < cutoff).Select(d => d.FullName).ToList();
             // The list is taken first, so deleting never disturbs the walk.
             foreach (var file in FilesUnder(folder).Where(f => f.LastWriteTime < cutoff).ToList())
             {
@@ -92,21 +89,6 @@ internal static class TempCleaner
                 else
                 {
                     skipped++;
-                }
-            }
-            // Deepest first, so a folder holding only empty folders goes too; one that still
-            // holds something fails to delete and stays.
-            foreach (var path in stale.OrderByDescending(p => p.Length))
-            {
-                try
-                {
-                    if (!Directory.EnumerateFileSystemEntries(path).Any())
-                    {
-                        Directory.Delete(path);
-                    }
-                }
-                catch
-                {
                 }
             }
         }
