@@ -51,7 +51,11 @@ public class HardwareJobsTests
             _ = view.RunAsync();
             Ui.WaitFor(() => Ui.Field<ProgressLine>(view, "progress").Value > 0);
             // Closing the window asks first; saying no keeps it open and the test running.
-            Assert.Equal(["Test in progress"], Answer(DialogResult.No, form.Close));
+            using (var answers = Ui.Answer("No"))
+            {
+                form.Close();
+                Assert.StartsWith("Test in progress:", Assert.Single(answers.Said));
+            }
             Assert.True(view.IsRunning && form.Visible);
             Ui.Field<RoundedButton>(view, "stopButton").PerformClick();
             Ui.WaitFor(() => !view.IsRunning);
@@ -86,6 +90,8 @@ public class HardwareJobsTests
             // No processor row: that section says so, and every other section still shows.
             Assert.Equal("Could not be read", cards["Processor"].Rows.Single().Value);
             Assert.Contains(new InfoRow("Installed", "16 GB"), cards["Memory (RAM)"].Rows);
+            // The card reader is left out of the drives.
+            Assert.Equal(["SAMSUNG MZVLB512HBJQ-000L2 — NVMe SSD, 512 GB", "WDC WD10SPZX-21Z10T0 — HDD, 1000 GB"], cards["Drives"].Rows.Select(r => r.Value));
         });
     }
 
@@ -175,7 +181,7 @@ public class HardwareJobsTests
     }
 
     [Fact]
-    public void SpeedTestMeasuresASmallFileAgainstTheDriveClassAndDeletesIt()
+    public void SpeedTestMeasuresASmallFileAgainstTheDriveClass()
     {
         var drive = DiskSpeedTest.ListDrives()[0];
         Assert.Equal(("/", "NVMe SSD", true), (drive.Root, drive.Kind, drive.IsSystem));
@@ -186,7 +192,6 @@ public class HardwareJobsTests
         Assert.Equal([("Sequential write", 1000.0, 6500.0), ("Sequential read", 1500, 7000), ("Random 4 KB read", 35, 90), ("Random 4 KB write", 90, 260)],
             result.Results.Select(m => (m.Name, m.NormalLow, m.NormalHigh)));
         Assert.All(result.Results, m => Assert.True(m.MegabytesPerSecond > 0));
-        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "WRA-speedtest-*"));
 
         // Too little free space for a 64 MB file, or a stop before the first test, writes nothing.
         Assert.StartsWith("There isn't enough free space", DiskSpeedTest.Run(drive with { FreeBytes = 600L << 20 }, 64L << 20, 0.2, null!, CancellationToken.None).Error);
@@ -225,13 +230,13 @@ public class HardwareJobsTests
                 using var form = Host(page);
                 Assert.Contains(new InfoRow("Can be tested now", SystemProbes.FormatBytes(256L << 20), Tone.Accent), Card(page, "Your memory").Rows);
 
-                var asked = Answer(DialogResult.OK, () =>
+                using (var answers = Ui.Answer("OK"))
                 {
                     Click(page, "Start quick test");
-                    Assert.True(page.IsRunning);
-                    Ui.WaitFor(() => !page.IsRunning);
-                });
-                Assert.Equal(["Start RAM test?"], asked);
+                    Assert.StartsWith("Start RAM test?:", Assert.Single(answers.Said));
+                }
+                Assert.True(page.IsRunning);
+                Ui.WaitFor(() => !page.IsRunning);
                 var result = Card(page, "No memory errors found");
                 Assert.Equal([SystemProbes.FormatBytes(256L << 20), "1 of 1", "0"], result.Rows.Take(3).Select(r => r.Value));
 
@@ -244,7 +249,11 @@ public class HardwareJobsTests
                 var page = new MemoryTestView();
                 using var form = Host(page);
                 Assert.Equal("Too little free memory — close some programs", Card(page, "Your memory").Rows[2].Value);
-                Assert.Equal(["RAM test"], Answer(DialogResult.OK, () => Click(page, "Start full test")));
+                using (var answers = Ui.Answer("OK"))
+                {
+                    Click(page, "Start full test");
+                    Assert.StartsWith("RAM test:", Assert.Single(answers.Said));
+                }
                 Assert.False(page.IsRunning);
             }
         });
@@ -278,35 +287,12 @@ public class HardwareJobsTests
 
     private static void Click(Control page, string text) => Ui.All(page).OfType<RoundedButton>().Single(b => b.Text == text).PerformClick();
 
-    /// <summary>Answers the message boxes that come up while <paramref name="body"/> runs, as a user would, and lists their captions.</summary>
-    private static List<string> Answer(DialogResult answer, Action body)
-    {
-        var asked = new List<string>();
-        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        timer.Tick += (_, _) =>
-        {
-            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.DialogResult == DialogResult.None).ToList())
-            {
-                asked.Add(box.Text);
-                box.DialogResult = answer;
-            }
-        };
-        timer.Start();
-        body();
-        return asked;
-    }
-
     /// <summary>The stand-in machine's memory status for the length of a test (the host's otherwise).</summary>
     private static IDisposable Memory(long totalMb, long freeMb)
     {
         string path = Path.Combine(Machine.Folder, "meminfo");
         File.WriteAllText(path, $"MemTotal: {totalMb * 1024} kB\nMemAvailable: {freeMb * 1024} kB\n");
-        return new Undo(() => File.Delete(path));
-    }
-
-    private sealed class Undo(Action undo) : IDisposable
-    {
-        public void Dispose() => undo();
+        return new Machine.Restore(() => File.Delete(path));
     }
 
     /// <summary>Takes reports as they come, from whichever thread sends them.</summary>

@@ -17,7 +17,8 @@ internal static class Machine
         return new Restore(() => File.WriteAllText(path, before));
     }
 
-    private sealed class Restore(Action undo) : IDisposable
+    /// <summary>Puts something back when disposed.</summary>
+    public sealed class Restore(Action undo) : IDisposable
     {
         public void Dispose() => undo();
     }

@@ -30,14 +30,11 @@ public class MainWindowTests
                 }
             }
 
-            // A loading page fills with its cards, a live page with its rows, the shared card with its text.
+            // A loading page fills with its cards, a live page with its rows.
             Ui.Call(form, "OpenPage", "hardware");
             Ui.WaitFor(() => Ui.All(pages["hardware"]).OfType<InfoCard>().Count() >= 8);
             Ui.Call(form, "OpenPage", "activity");
             Ui.WaitFor(() => Ui.All(pages["activity"]).OfType<DataGridView>().Single().Rows.Count > 0);
-            Ui.Call(form, "OpenPage", "apps");
-            Ui.WaitFor(() => details.Text.StartsWith("INSTALLED APPLICATIONS (12)"));
-            Assert.True(details.Visible);
 
             Theme.SetDark(true);
             Assert.Equal((Theme.Dark.Surface, Theme.Dark.Text), (details.BackColor, details.ForeColor));

@@ -73,11 +73,12 @@ internal static class Ui
     }
 
     /// <summary>
-    /// Answers the dialogs the page opens from now on, each with the next button caption, as a user
-    /// would; Said keeps each one's title and text (Mono's message box keeps it in a field, the
-    /// app's own dialogs in their last label).
+    /// Answers the dialogs the page opens from now on, each with the next reply, as a user would:
+    /// a button's caption, or what to do in the window (such as typing a file name). Said keeps
+    /// each one's title and text (Mono's message box keeps it in a field, the app's own dialogs in
+    /// their last label).
     /// </summary>
-    public static Answers Answer(params string[] buttons) => new(buttons);
+    public static Answers Answer(params object[] replies) => new(replies);
 
     public sealed class Answers : IDisposable
     {
@@ -86,17 +87,18 @@ internal static class Ui
 
         public List<string> Said { get; } = [];
 
-        public Answers(string[] buttons)
+        public Answers(object[] replies)
         {
             timer.Tick += (_, _) =>
             {
                 var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f != last);
-                if (dialog is null || Said.Count == buttons.Length) return;
+                if (dialog is null || Said.Count == replies.Length) return;
                 last = dialog;
                 var text = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(dialog) as string
                            ?? All(dialog).OfType<Label>().Last().Text;
                 Said.Add(dialog.Text + ": " + text);
-                All(dialog).OfType<Button>().First(b => b.Text == buttons[Said.Count - 1]).PerformClick();
+                if (replies[Said.Count - 1] is Action<Form> reply) reply(dialog);
+                else All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == (string)replies[Said.Count - 1]).PerformClick();
             };
             timer.Start();
         }

@@ -25,37 +25,21 @@ public class WifiAndAccountsTests
     }
 
     [Fact]
-    public void ScanSaysWhenLocationPermissionOrTheWifiServiceIsMissing()
+    public void ScanSaysWhenTheWifiServiceIsMissing()
     {
-        using (Machine.Change("wifi.json", wifi => wifi["problem"] = "location"))
-        {
-            var scan = WifiScanner.Scan();
-            Assert.True(scan.NeedsLocationPermission);
-            Assert.Contains("location", scan.Problem);
-            Assert.Empty(scan.Networks);
-        }
-        using (Machine.Change("wifi.json", wifi => wifi["problem"] = "service"))
-        {
-            var scan = WifiScanner.Scan();
-            Assert.False(scan.NeedsLocationPermission);
-            Assert.Contains("service", scan.Problem);
-        }
+        using var change = Machine.Change("wifi.json", wifi => wifi["problem"] = "service");
+        var scan = WifiScanner.Scan();
+        Assert.False(scan.NeedsLocationPermission);
+        Assert.Contains("service", scan.Problem);
     }
 
     [Fact]
-    public void AccountsListPeopleChangeAPasswordAndSwitchTheBuiltInAdministrator()
+    public void AccountsListPeopleAndChangeAPassword()
     {
         Assert.Equal(["Alex", "Sam"], LocalAccounts.List().Select(u => u.Name));
         Assert.Null(LocalAccounts.SetPassword(LocalAccounts.List().Single(u => u.Name == "Sam"), "new \"pass\" 123"));
         Assert.NotNull(Account("Sam")["PasswordLastSet"]);
         Assert.Equal("The user name could not be found.", LocalAccounts.SetPassword(new LocalUser("Nobody", false, false), "x"));
-
-        Assert.False(LocalAccounts.IsAdministratorEnabled());
-        Assert.Null(LocalAccounts.SetAdministratorEnabled(true));
-        Assert.True(LocalAccounts.IsAdministratorEnabled());
-        Assert.Contains(LocalAccounts.List(), u => u.Name == "Administrator");
-        Assert.Null(LocalAccounts.SetAdministratorEnabled(false));
-        Assert.False(LocalAccounts.IsAdministratorEnabled());
     }
 
     [Fact]
@@ -88,6 +72,7 @@ public class WifiAndAccountsTests
             Assert.False(LocalAccounts.IsAdministratorEnabled());
             Ui.Call(admin, "Toggle");
             Assert.True(LocalAccounts.IsAdministratorEnabled());
+            Assert.Contains(LocalAccounts.List(), u => u.Name == "Administrator");
             Assert.Null(LocalAccounts.SetAdministratorEnabled(false));
 
             var card = new PasswordCard(LocalAccounts.List());

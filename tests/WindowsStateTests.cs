@@ -7,13 +7,41 @@ using WindowsRepairAssistant.Views;
 namespace WindowsRepairAssistant.Tests;
 
 /// <summary>
-/// The Windows state pages (J13, J14, J19, J20, J23–J26) as MainForm joins them, over the stand-in
+/// The Windows state pages (J7, J13, J14, J19, J20, J23–J26) as MainForm joins them, over the stand-in
 /// machine, and the rules they rest on.
 /// </summary>
 public class WindowsStateTests
 {
     private const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\NotepadPlusPlus";
     private const string PublicFirewall = @"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\PublicProfile";
+
+    [Fact]
+    public void BlueScreenPageCountsTheCrashesAndNamesTheCommonStopCodeAndDriver()
+    {
+        Environment.CurrentDirectory = Machine.Folder;
+        Ui.Run(() =>
+        {
+            var page = Ui.Loaded(new CrashView());
+            var banner = Ui.All(page).OfType<Banner>().Single();
+            var lines = Ui.Field<List<string>>(banner, "lines");
+            Assert.Equal("3 blue-screen crashes in the last 12 months", Ui.Field<string>(banner, "title"));
+            Assert.StartsWith("2 in the last 30 days.", lines[0]);
+            Assert.Contains("Driver seen most often: Netwtw10.sys — Intel Wi-Fi driver.", lines);
+            Assert.DoesNotContain(lines, l => l.StartsWith("Most common"));
+            Assert.Equal(3, Ui.All(page).OfType<CrashCard>().Count());
+
+            using (Machine.Change("events.json", events =>
+            {
+                var again = JsonNode.Parse(events["System"]!.AsArray().First(e => (int)e!["id"]! == 1001)!.ToJsonString())!;
+                again["ageMinutes"] = 100;
+                events["System"]!.AsArray().Add(again);
+            }))
+                page = Ui.Loaded(new CrashView());
+            lines = Ui.Field<List<string>>(Ui.All(page).OfType<Banner>().Single(), "lines");
+            Assert.StartsWith("3 in the last 30 days.", lines[0]);
+            Assert.Contains("Most common: DRIVER_IRQL_NOT_LESS_OR_EQUAL (2 times).", lines);
+        });
+    }
 
     [Fact]
     public void TextCardReadsAppsFromBothHivesAndTheAdaptersAndCopiesThem()
