@@ -39,7 +39,7 @@ internal static class TempCleaner
     /// </summary>
     private static List<(string Name, string Folder)> Locations() =>
         [.. Candidates()
-            .Where(c => c.Folder.Length > 0 && Directory.Exists(c.Folder))
+            .Where(c => Directory.Exists(c.Folder))
             .GroupBy(c => Path.GetFullPath(c.Folder).TrimEnd(Path.DirectorySeparatorChar), StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())];
 
