@@ -13,8 +13,25 @@ internal static class Machine
         string path = Path.Combine(Folder, file), before = File.ReadAllText(path);
         var data = JsonNode.Parse(before)!;
         change(data);
-        File.WriteAllText(path, data.ToJsonString());
-        return new Restore(() => File.WriteAllText(path, before));
+        Write(path, data.ToJsonString());
+        return new Restore(() => Write(path, before));
+    }
+
+    /// <summary>Writes a machine file, waiting while a page's worker thread has it open for reading, as Mono keeps Windows' sharing rules.</summary>
+    private static void Write(string path, string text)
+    {
+        for (var tries = 0; ; tries++)
+        {
+            try
+            {
+                File.WriteAllText(path, text);
+                return;
+            }
+            catch (IOException) when (tries < 100)
+            {
+                Thread.Sleep(20);
+            }
+        }
     }
 
     /// <summary>Puts something back when disposed.</summary>
