@@ -18,21 +18,18 @@ internal static class Machine
     }
 
     /// <summary>Writes a machine file, waiting while a page's worker thread has it open for reading, as Mono keeps Windows' sharing rules.</summary>
-    private static void Write(string path, string text)
+    private static void Write(string path, string text) => Ui.WaitFor(() =>
     {
-        for (var tries = 0; ; tries++)
+        try
         {
-            try
-            {
-                File.WriteAllText(path, text);
-                return;
-            }
-            catch (IOException) when (tries < 100)
-            {
-                Thread.Sleep(20);
-            }
+            File.WriteAllText(path, text);
+            return true;
         }
-    }
+        catch (IOException)
+        {
+            return false;
+        }
+    });
 
     /// <summary>Puts something back when disposed.</summary>
     public sealed class Restore(Action undo) : IDisposable
