@@ -530,8 +530,8 @@ internal static class HardwareTestEngine
 
         var details = new List<string>();
         // Starts as Good. Each branch below overwrites the status, summary and explanation, so
-        // with several adapters the last match wins, except the old-driver branch, which applies
-        // only while nothing worse has been found.
+        // with several adapters the last match wins, except that the basic-driver branch leaves a
+        // Problem in place and the old-driver branch applies only while nothing worse has been found.
         var worst = CheckStatus.Good;
         string summary = "Working normally";
         string explanation = "The graphics hardware and its driver are working.";
@@ -575,6 +575,8 @@ internal static class HardwareTestEngine
             // it also reports an error code.
             if (usingBasicDriver)
             {
+                // A problem an earlier adapter reported stays the verdict.
+                if (worst == CheckStatus.Problem) continue;
                 worst = CheckStatus.Warning;
                 summary = "No proper graphics driver";
                 explanation = "Windows is using its basic display driver, so graphics are slow and the "

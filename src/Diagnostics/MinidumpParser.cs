@@ -134,10 +134,10 @@ internal static class MinidumpParser
     /// <summary>Which bugcheck parameters are addresses, per the stop-code docs.</summary>
     private static IEnumerable<ulong> AddressParameters(uint code, ulong[] p) => code switch
     {
-        0x0A or 0xC5 or 0xD1 or 0xD6 => new[] { p[3] },
+        0x0A or 0xC5 or 0xD1 => new[] { p[3] },
         0x1E or 0x3B or 0x7E or 0x8E or 0x1000001E or 0x1000007E or 0x1000008E => new[] { p[1] },
-        0x50 or 0x1000050 => new[] { p[2] },
-        0xD5 => new[] { p[2] },
+        0x50 or 0x10000050 => new[] { p[2] },
+        0xD5 or 0xD6 => new[] { p[2] },
         0xFC => new[] { p[0] },
         0x139 => Array.Empty<ulong>(),
         _ => Array.Empty<ulong>()

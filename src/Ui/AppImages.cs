@@ -74,17 +74,19 @@ static class AppImages
         // gets scale 0.5 and is drawn at 100×50.
         float scale = Math.Min((float)bounds.Width / image.Width, (float)bounds.Height / image.Height);
         int width = (int)(image.Width * scale), height = (int)(image.Height * scale);
-        // Only the three Left alignments pin the image to the left edge; every other alignment
-        // centres it horizontally.
+        // The three Left alignments pin the image to the left edge and the three Right ones to the
+        // right; the Center ones centre it horizontally.
         int x = align is ContentAlignment.MiddleLeft or ContentAlignment.BottomLeft or ContentAlignment.TopLeft
             ? bounds.X
-            : bounds.X + (bounds.Width - width) / 2;
-        // Top alignments pin it to the top and the two listed Middle alignments centre it
-        // vertically. Anything else, including the BottomCenter default, puts it at the bottom: in
-        // the 100×50 example, 50 pixels above bounds.Bottom.
-        int y = align is ContentAlignment.TopLeft or ContentAlignment.TopCenter
+            : align is ContentAlignment.MiddleRight or ContentAlignment.BottomRight or ContentAlignment.TopRight
+                ? bounds.Right - width
+                : bounds.X + (bounds.Width - width) / 2;
+        // Top alignments pin it to the top and Middle alignments centre it vertically. The Bottom
+        // ones, including the BottomCenter default, put it at the bottom: in the 100×50 example,
+        // 50 pixels above bounds.Bottom.
+        int y = align is ContentAlignment.TopLeft or ContentAlignment.TopCenter or ContentAlignment.TopRight
             ? bounds.Y
-            : align is ContentAlignment.MiddleLeft or ContentAlignment.MiddleCenter
+            : align is ContentAlignment.MiddleLeft or ContentAlignment.MiddleCenter or ContentAlignment.MiddleRight
                 ? bounds.Y + (bounds.Height - height) / 2
                 : bounds.Bottom - height;
         var target = new Rectangle(x, y, width, height);

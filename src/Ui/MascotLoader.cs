@@ -149,7 +149,7 @@ sealed class MascotLoader : Control, IThemed, IHeightForWidth
             // travel is 210 px, so phase 0 puts x at 105, the middle.
             float x = (float)((Math.Sin(phase * Math.PI * 2) * 0.5) + 0.5) * travel;
             using GraphicsPath clip = Theme.RoundRect(track, track.Height / 2);
-            Region saveClip = g.Clip;
+            using Region saveClip = g.Clip;
             // Clipping to the rounded track trims the segment at the track's curved ends. The
             // previous clip is put back right after the fill.
             g.SetClip(clip, CombineMode.Replace);

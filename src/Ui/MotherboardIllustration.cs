@@ -323,7 +323,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
         g.TranslateTransform(-ViewLeft, -ViewTop);
 
         // The fitted transform is kept so Plane can build each sheet matrix on top of it.
-        Matrix view = g.Transform;
+        using Matrix view = g.Transform;
         // One timestamp per frame keeps every part, glow and fan in step.
         double now = Now;
 
@@ -445,7 +445,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
         GraphicsState lift = g.Save();
         // Traces, screw holes and text are given in board coordinates and are sheared by this
         // matrix, so they lie flat on the board.
-        g.Transform = Plane(view, 0);
+        using (var plane = Plane(view, 0)) g.Transform = plane;
         var rect = new RectangleF(0, 0, BoardWidth, BoardDepth);
         using (var path = Theme.RoundRect(rect, 6))
         using (var brush = new LinearGradientBrush(rect, Shade(core, 1.18f), core, 45f))
@@ -533,7 +533,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
         if (lift > 0.5f)
         {
             GraphicsState save = g.Save();
-            g.Transform = Plane(view, 0);
+            using (var plane = Plane(view, 0)) g.Transform = plane;
             // Darker and wider with height. At lift 9 the alpha is min(90, 81) = 81 and the
             // footprint grows by 2 + 2.7 = 4.7 units on each side.
             using (var shadow = new SolidBrush(Color.FromArgb((int)Math.Min(90, lift * 9), 0, 0, 0)))
@@ -566,7 +566,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
         GraphicsState save = g.Save();
         // The top face is drawn in the sheet at the prism's upper height, so its rounded corners
         // follow the isometric shear.
-        g.Transform = Plane(view, z1);
+        using (var plane = Plane(view, z1)) g.Transform = plane;
         using (var path = Theme.RoundRect(r, 2.5f))
         using (var brush = new LinearGradientBrush(RectangleF.Inflate(r, 1, 1), Shade(top, 1.1f), Shade(top, 0.94f), 45f))
             g.FillPath(brush, path);
@@ -583,7 +583,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
     private void DecorateTop(Graphics g, Matrix view, Box box, RectangleF r, float z, Color top, Palette p, double now)
     {
         GraphicsState save = g.Save();
-        g.Transform = Plane(view, z);
+        using (var plane = Plane(view, z)) g.Transform = plane;
         // Fans turn only on the part being checked while the check runs. At now / 4 degrees that
         // is 250° per second, or one turn every 1.44 s.
         float angle = box.Part is not null && current == box.Part && running ? (float)(now / 4 % 360) : 0;
@@ -731,7 +731,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
         GraphicsState save = g.Save();
         // Half a unit above the board, so the glow covers the board's traces but stays under the
         // lifted part.
-        g.Transform = Plane(view, 0.5f);
+        using (var plane = Plane(view, 0.5f)) g.Transform = plane;
         // The widest, faintest pass goes first. Alpha runs from (26 + 30·pulse) / 3 up to the full
         // value, and the margin shrinks from 16 to 8 units (plus up to 3 from the pulse).
         for (int pass = 3; pass >= 1; pass--)
@@ -755,7 +755,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
         // One pass every 1.3 s. span runs from 0 to 1 and jumps back to 0.
         float span = (float)(now % 1300 / 1300.0);
         GraphicsState save = g.Save();
-        g.Transform = Plane(view, z + 0.2f);
+        using (var plane = Plane(view, z + 0.2f)) g.Transform = plane;
         // Clipping to the rounded top keeps the band on the face. Restore removes the clip.
         using (var path = Theme.RoundRect(r, 2.5f)) g.SetClip(path);
         // The band starts 20 units before the left edge and ends 20 past the right edge, so it

@@ -159,7 +159,8 @@ internal sealed class MemoryTestView : CardStack
         }
         catch (Exception ex)
         {
-            // On failure lastResult keeps whatever value it had before this run.
+            // On failure no result is shown, so an earlier run's result isn't taken for this one's.
+            lastResult = null;
             MessageBox.Show(FindForm(), "The RAM test could not run: " + ex.Message, "RAM test");
         }
         finally

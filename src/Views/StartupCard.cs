@@ -116,10 +116,11 @@ internal sealed class StartupRow : Control, IThemed
 
         if (failure is null)
         {
-            // The item, switch and accessible name are changed only here, after SetEnabled
+            // The item, switch and accessible names are changed only here, after SetEnabled
             // succeeded. A cancel or a failure leaves the old item in place.
             item = item with { Enabled = turnOn };
             toggle.On = turnOn;
+            toggle.AccessibleName = $"{item.DisplayName}: {(turnOn ? "on" : "off")}";
             AccessibleName = $"{item.DisplayName}, {(turnOn ? "starts with Windows" : "turned off")}";
             Invalidate();
         }

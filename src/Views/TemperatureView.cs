@@ -8,6 +8,7 @@
  * limits.
  */
 using System.Drawing.Drawing2D;
+using System.Text.RegularExpressions;
 using WindowsRepairAssistant.Diagnostics;
 using WindowsRepairAssistant.Ui;
 
@@ -81,17 +82,21 @@ internal sealed class TemperatureView : CardStack, ILivePage
                 sensors.AddRange(cards.Values.Where(c => c.Sensor.Kind == SensorKind.Disk).Select(c => c.Sensor));
             }
 
-            // On quick passes, any note containing "Drive" (ordinal, case-sensitive) is left out.
+            // On quick passes, any note containing "Drive" (ordinal, case-sensitive) is left out, and
+            // the drive notes of the last full pass are kept, as the disk cards are.
             var notes = snapshot.Notes.Where(n => includeDisks || !n.Contains("Drive", StringComparison.Ordinal)).ToList();
+            if (!includeDisks) notes.AddRange(lastNotes.Where(n => Regex.IsMatch(n, @"\bdrives?\b", RegexOptions.IgnoreCase)));
             Show(sensors, notes);
         }
         catch (Exception exception)
         {
             // The whole stack is replaced with a single warning banner, unless the view was
-            // disposed during the read.
+            // disposed during the read. The cards are kept, and the layout is forgotten so the
+            // next good read shows them again.
             if (!IsDisposed)
             {
-                SetBlocks([(new Banner(BannerKind.Warning, "\uE7BA", "Temperatures could not be read", [exception.Message]), false)]);
+                SetBlocks([(new Banner(BannerKind.Warning, "\uE7BA", "Temperatures could not be read", [exception.Message]), false)], cards.Values);
+                layoutKey = "";
             }
         }
         finally

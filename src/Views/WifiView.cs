@@ -316,7 +316,7 @@ sealed class WifiGraphCard : Control, IThemed, IHeightForWidth
 
         // Curve paths are clipped to the plot area so a network sitting near the top
         // never spills over the advice line or the card's header.
-        var priorClip = g.Clip;
+        using var priorClip = g.Clip;
         // The clip reaches Theme.S(2) above plotTop so the stroke on a 100% peak is not cut flat.
         g.SetClip(new RectangleF(left, plotTop - Theme.S(2), plotWidth, chartHeight + Theme.S(2)));
 
