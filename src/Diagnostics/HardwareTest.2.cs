@@ -132,7 +132,7 @@ internal static class HardwareTestEngine
 
         // The Windows details are read after the loop, so they appear whether the run completed or
         // was cancelled.
-        return new HardwareTestReport(startedAt, clock.Elapsed, results,
+        return new HardwareTestReport(startedAt + clock.Elapsed, clock.Elapsed, results,
             SystemInfo.ReadOperatingSystem(), cancelled);
     }
 
