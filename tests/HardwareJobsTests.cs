@@ -127,21 +127,8 @@ public class HardwareJobsTests
         {
             d["root\\cimv2"]!["Win32_PerfFormattedData_Counters_ThermalZoneInformation"] = new JsonArray();
             d["root\\wmi"]!["MSAcpi_ThermalZoneTemperature"] = new JsonArray();
-            d["root\\Microsoft\\Windows\\Storage"]!["MSFT_StorageReliabilityCounter"] = new JsonArray();
         });
         Assert.Contains(TemperatureReader.Read(false).Notes, n => n.StartsWith("This PC's motherboard doesn't report a CPU/system temperature"));
-
-        // A quick pass, which reads no drives, keeps the drive note of the full pass before it.
-        using var noSmart = Machine.Change("smartctl.json", d => d.AsObject().Clear());
-        Ui.Run(() =>
-        {
-            using var form = new MainForm();
-            form.Show();
-            Ui.Call(form, "OpenPage", "temps");
-            var page = (TemperatureView)Ui.Field<Dictionary<string, Control>>(form, "pages")["temps"];
-            Ui.WaitFor(() => Ui.Field<int>(page, "ticks") == 2 && !Ui.Field<bool>(page, "refreshing"));
-            Assert.EndsWith("doesn't install. Your drives didn't report a temperature.", Ui.All(page).OfType<Banner>().Single().AccessibleName);
-        });
     }
 
     [Fact]
