@@ -2,10 +2,6 @@
  * Holds the business's display name, contact and website constants, and builds the help and issues
  * messages from the phone constant at compile time.
  */
-using WindowsRepairAssistant.Diagnostics;
-using WindowsRepairAssistant.Ui;
-using WindowsRepairAssistant.Views;
-
 namespace WindowsRepairAssistant;
 
 internal static class BusinessInfo

@@ -6,8 +6,6 @@
  * latest report of each kind and pushes it to the dashboard and events page when those views
  * exist. Export and copy combine whichever reports are present.
  */
-using System.Diagnostics;
-using System.Security.Principal;
 using WindowsRepairAssistant.Diagnostics;
 using WindowsRepairAssistant.Ui;
 using WindowsRepairAssistant.Views;

@@ -5,9 +5,6 @@
  * page strings, which are collected as constants in Keys. DetailsPage's answer can therefore go
  * straight into GetIntro and GetActions.
  */
-using System.Drawing.Drawing2D;
-using System.Net.Http.Headers;
-using Microsoft.Win32;
 using WindowsRepairAssistant.Diagnostics;
 
 namespace WindowsRepairAssistant;
@@ -156,7 +153,7 @@ internal static class Navigation
     {
         "remote" => [new("Open Remote Support", RemoteSupportUrl)],
         "printing" => [new("Open PDF Print Handoff", RemoteSupportUrl)],
-        "errors" or "logs" => [new("Open Event Viewer (System log)", ShellLauncher.EventViewer, "/c:System")],
+        "errors" or "logs" => [new("Open Event Viewer (System log)", ShellLauncher.EventViewer, ShellLauncher.EventViewerSystemLog)],
         "tools" => [new("Task Manager", "taskmgr.exe"), new("Device Manager", "devmgmt.msc"),
                     new("Disk Management", "diskmgmt.msc"), new("System Configuration", "msconfig.exe"),
                     new("Services", "services.msc"), new("Event Viewer", "eventvwr.exe", "/c:System"),
