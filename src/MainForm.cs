@@ -85,7 +85,7 @@ internal sealed class MainForm : Form
         viewHost = new Panel { Dock = DockStyle.Fill };
         detailsCard = new CardPanel { Dock = DockStyle.Fill, Inset = Theme.S(22) };
         details = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None, Font = Theme.Ui(10.5f) };
-        themeButton = new RoundedButton("Dark mode", ButtonKind.Subtle, "\uE708");
+        themeButton = new RoundedButton("Dark mode", ButtonKind.Subtle, Glyphs.Moon);
         // The async commands are started and discarded with "_ =", so views can call them as plain
         // actions without awaiting.
         commands = new AppCommands
@@ -179,8 +179,8 @@ internal sealed class MainForm : Form
         var appTitle = new Label { Text = "Geeks PC Checker", Font = Theme.Display(20), AutoSize = true, Location = new Point(0, Theme.S(26)) };
 
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, Theme.S(18), 0, 0) };
-        var book = new RoundedButton("Book a technician", ButtonKind.Accent, "\uE787");
-        var call = new RoundedButton("Call us 555-010-0100", ButtonKind.Standard, "\uE717");
+        var book = new RoundedButton("Book a technician", ButtonKind.Accent, Glyphs.Calendar);
+        var call = new RoundedButton("Call us 555-010-0100", ButtonKind.Standard, Glyphs.Phone);
         foreach (var button in new[] { book, call, themeButton })
         {
             button.Margin = new Padding(Theme.S(8), 0, 0, 0);
@@ -234,7 +234,7 @@ internal sealed class MainForm : Form
     {
         var dark = Theme.Current.IsDark;
         themeButton.Text = dark ? "Light mode" : "Dark mode";
-        themeButton.Glyph = dark ? "\uE706" : "\uE708";
+        themeButton.Glyph = dark ? Glyphs.Sun : Glyphs.Moon;
         themeButton.AccessibleName = "Switch to " + (dark ? "light" : "dark") + " mode";
     }
 
@@ -485,7 +485,7 @@ internal sealed class MainForm : Form
 
         foreach (var action in actions)
         {
-            var button = new RoundedButton(action.Label, ButtonKind.Standard, "\uE8A7") { Margin = new Padding(0, 0, Theme.S(8), Theme.S(8)) };
+            var button = new RoundedButton(action.Label, ButtonKind.Standard, Glyphs.OpenExternal) { Margin = new Padding(0, 0, Theme.S(8), Theme.S(8)) };
             // Each button opens its own action's target with its arguments through ShellLauncher.
             button.Click += (_, _) => ShellLauncher.Open(action.Target, action.Arguments);
             actionPanel.Controls.Add(button);
