@@ -4,7 +4,6 @@
  * button label, adds the loader and blocks a second scan. EstimateAsync sets the flag and redraws,
  * then scans on a worker with a 60-second limit, and finally redraws with the result.
  */
-using System.Windows.Forms;
 using WindowsRepairAssistant.Diagnostics;
 using WindowsRepairAssistant.Ui;
 

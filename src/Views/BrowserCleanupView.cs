@@ -3,7 +3,6 @@
  * found. Running browsers are named in the note and switch the banner from Success to Info. When
  * any card raises Changed, the whole page reloads, so sizes and running state are measured again.
  */
-using System.Windows.Forms;
 using WindowsRepairAssistant.Diagnostics;
 using WindowsRepairAssistant.Ui;
 

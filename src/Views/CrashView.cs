@@ -8,7 +8,6 @@
  * aloud agrees. The card's PreferredHeightFor and OnPaint step down by the same amounts and must
  * change together.
  */
-using System.Linq;
 using WindowsRepairAssistant.Diagnostics;
 using WindowsRepairAssistant.Ui;
 

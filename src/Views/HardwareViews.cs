@@ -7,7 +7,6 @@
  * implement its BuildAsync to turn hardware sections and per-drive readings into InfoCards with
  * toned rows and bars.
  */
-using System.Drawing.Drawing2D;
 using WindowsRepairAssistant.Diagnostics;
 using WindowsRepairAssistant.Ui;
 

@@ -1,9 +1,6 @@
 /*
  * Lets the app start a page's live updates when shown and stop them on navigation.
  */
-using WindowsRepairAssistant.Diagnostics;
-using WindowsRepairAssistant.Ui;
-
 namespace WindowsRepairAssistant.Views;
 
 /// <summary>A page that keeps its data up to date while it is shown, so the rest of the app knows

@@ -6,7 +6,6 @@
  * while feeding progress into one reused card, and redraws with the result. The Stop button only
  * signals the token; RunAsync's completion path disposes the source and resets the page.
  */
-using System.Windows.Forms;
 using WindowsRepairAssistant.Diagnostics;
 using WindowsRepairAssistant.Ui;
 

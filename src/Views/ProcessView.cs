@@ -3,8 +3,6 @@
  * both call RefreshAsync, which samples on a worker thread and replaces every grid row. Start and
  * Stop, from ILivePage, run and halt the timer.
  */
-using System.Drawing;
-using System.Windows.Forms;
 using WindowsRepairAssistant.Diagnostics;
 using WindowsRepairAssistant.Ui;
 

@@ -4,7 +4,6 @@
  * control with a flag: the notice banner is passed false and the three status cards true. Each
  * card picks its glyph tone from the same data its rows use.
  */
-using System.Windows.Forms;
 using WindowsRepairAssistant.Diagnostics;
 using WindowsRepairAssistant.Ui;
 
