@@ -407,7 +407,7 @@ internal sealed class HardwareView : LoadingPage
 
             // The battery card leads with its wear figure and a bar of the capacity left.
             if (section.Title == "Battery" &&
-                section.Rows.FirstOrDefault().Item2 is { } wear && wear.EndsWith('%') &&
+                section.Rows.FirstOrDefault().Value is { } wear && wear.EndsWith('%') &&
                 double.TryParse(wear.TrimEnd('%', ' '), out var worn))
             {
                 // For example, 32% worn gives the caution tone, a bar at 0.68, and the text "68%
@@ -444,15 +444,15 @@ internal sealed class DiskHealthView : LoadingPage
         var source = report.SmartctlUsable
             ? "Using smartmontools (SMART)."
             : "Using Windows' built-in disk counters.";
-        // elevated is true when the process is not running as administrator. That state triggers
-        // the warning banner and the restart button.
-        var elevated = !Elevation.IsAdministrator;
+        // needsElevation is true when the process is not running as administrator. That state
+        // triggers the warning banner and the restart button.
+        var needsElevation = !Elevation.IsAdministrator;
 
-        var banner = new Banner(elevated ? BannerKind.Warning : BannerKind.Info,
+        var banner = new Banner(needsElevation ? BannerKind.Warning : BannerKind.Info,
             "\uEDA2",
-            elevated ? "Restart as administrator to see full disk health (SMART, health %, temperature, hours)." : "Disk health — read-only. " + source,
+            needsElevation ? "Restart as administrator to see full disk health (SMART, health %, temperature, hours)." : "Disk health — read-only. " + source,
             report.Notes);
-        if (elevated)
+        if (needsElevation)
             banner.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, "\uE83D",
                 () => Elevation.RestartAsAdministrator(FindForm())));
         banner.AddButton(RefreshButton("Refresh"));
@@ -480,7 +480,7 @@ internal sealed class DiskHealthView : LoadingPage
             // The row says why health % is missing: it needs administrator rights, or this drive
             // does not report it.
             if (disk.HealthPercent is null)
-                card.Rows.Add(new InfoRow("Health %", elevated ? "Needs administrator" : "Not reported by this drive", Tone.Muted));
+                card.Rows.Add(new InfoRow("Health %", needsElevation ? "Needs administrator" : "Not reported by this drive", Tone.Muted));
             // A temperature of 60 °C or above is danger and 50 °C or above is caution. A missing
             // temperature matches neither pattern and stays normal.
             card.Rows.Add(new InfoRow("Temperature", disk.TemperatureC is { } c ? $"{c} °C" : "Not available",
