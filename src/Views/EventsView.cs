@@ -389,18 +389,18 @@ internal sealed class EventCard : Control, IThemed, IHeightForWidth, ICopyText, 
         Theme.DrawPill(g, label, new Point(Width - pad - pillWidth, pad + Theme.S(2)), status, p);
 
         Theme.DrawText(g, $"{entry.Time:dddd, MMMM d, yyyy 'at' h:mm:ss tt}  •  {entry.Level}  •  {entry.Log} log", Theme.Ui(9.5f), new Rectangle(pad, pad + Theme.S(28), w, Theme.S(20)), p.SubText, TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
-        int adviceY = pad + Theme.S(56);
-        const TextFormatFlags advicFlags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl;
+        int y = pad + Theme.S(56);
+        const TextFormatFlags wrap = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl;
         if (AdviceLine is { } advice)
         {
             int adviceHeight = Theme.MeasureWrappedHeight(advice, Theme.Semibold(9.5f), w);
-            TextRenderer.DrawText(g, advice, Theme.Semibold(9.5f), new Rectangle(pad, adviceY, w, adviceHeight), harmless ? p.Good : p.Caution, advicFlags);
+            TextRenderer.DrawText(g, advice, Theme.Semibold(9.5f), new Rectangle(pad, y, w, adviceHeight), harmless ? p.Good : p.Caution, wrap);
             // The message starts below the advice when there is advice, otherwise directly at pad
             // + S(56).
-            adviceY += adviceHeight + Theme.S(8);
+            y += adviceHeight + Theme.S(8);
         }
 
         int messageHeight = Theme.MeasureWrappedHeight(entry.Message, Theme.Ui(10), w);
-        TextRenderer.DrawText(g, entry.Message, Theme.Ui(10), new Rectangle(pad, adviceY, w, messageHeight), p.Text, advicFlags);
+        TextRenderer.DrawText(g, entry.Message, Theme.Ui(10), new Rectangle(pad, y, w, messageHeight), p.Text, wrap);
     }
 }
