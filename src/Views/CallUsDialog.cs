@@ -25,7 +25,7 @@ internal sealed class CallUsDialog : Form
 
         var card = new CardPanel { Dock = DockStyle.Fill };
 
-        var icon2 = new Label { Text = "\uE717", Font = Theme.Icon(22f), Tag = "accent", AutoSize = true, Location = new Point(Theme.S(8), Theme.S(10)) };
+        var phoneGlyph = new Label { Text = "\uE717", Font = Theme.Icon(22f), Tag = "accent", AutoSize = true, Location = new Point(Theme.S(8), Theme.S(10)) };
         var head = new Label { Text = "Need help? Call us", Font = Theme.Semibold(13f), AutoSize = true, Location = new Point(Theme.S(56), Theme.S(12)) };
         var sub = new Label { Text = "Brightpath Tech Help", Font = Theme.Ui(10f), Tag = "sub", AutoSize = true, Location = new Point(Theme.S(57), Theme.S(42)) };
 
@@ -69,7 +69,7 @@ internal sealed class CallUsDialog : Form
             }
         };
 
-        card.Controls.AddRange(new Control[] { icon2, head, sub, phone, site, copy, close });
+        card.Controls.AddRange(new Control[] { phoneGlyph, head, sub, phone, site, copy, close });
 
         // The card fills a panel padded by Theme.S(16) on every side, which gives the card its
         // margin from the dialog's edges.
