@@ -55,11 +55,11 @@ sealed class WifiView : LoadingPage
         // A card is added only when the scanner produced advice for that band. Its networks are
         // chosen by an exact match on the band string, so the labels here must match what
         // WifiScanner writes.
-        if (scan.Advice24 is { } w24)
-            blocks.Add((new WifiGraphCard("2.4 GHz", w24,
+        if (scan.Advice24 is { } advice24)
+            blocks.Add((new WifiGraphCard("2.4 GHz", advice24,
                 [.. scan.Networks.Where(n => n.Band == "2.4 GHz")], ownSsid), false));
-        if (scan.Advice5 is { } w5)
-            blocks.Add((new WifiGraphCard("5 GHz", w5,
+        if (scan.Advice5 is { } advice5)
+            blocks.Add((new WifiGraphCard("5 GHz", advice5,
                 [.. scan.Networks.Where(n => n.Band == "5 GHz")], ownSsid), false));
 
         if (scan.Networks.Count > 0)
