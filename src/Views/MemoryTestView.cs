@@ -128,8 +128,7 @@ internal sealed class MemoryTestView : CardStack
         int passes = thorough ? 3 : 1;
         // Rough per-GB-per-pass estimate so the user knows what they're signing up for.
         int minutes = Math.Max(1, (int)Math.Ceiling(bytes / (1024.0 * 1024 * 1024) * (thorough ? 0.9 : 0.15)));
-        var parent = FindForm();
-        var answer = MessageBox.Show(parent,
+        var answer = MessageBox.Show(FindForm(),
             $"Test {SystemProbes.FormatBytes(bytes)} of memory with the {(thorough ? "full" : "quick")} test ({passes} pass{(passes == 1 ? "" : "es")})?\r\n\r\n" +
             $"It takes about {minutes} minute{(minutes == 1 ? "" : "s")}. The PC will be slow while it runs. Nothing is changed or saved — the memory is given back afterwards.\r\n\r\n" +
             "Save your work in other programs first.",
