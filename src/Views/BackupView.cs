@@ -30,19 +30,19 @@ internal sealed class BackupView : CardStack
 
     private void ShowIntro(BackupEstimate? estimate)
     {
-        var intro = new Banner(BannerKind.Info, "\uEBC4", "Protect your files with a backup",
+        var intro = new Banner(BannerKind.Info, Glyphs.Backup, "Protect your files with a backup",
             "Drives fail without warning. A backup on an external drive (and an online copy of the most important files) keeps your photos and documents safe.",
             "Automatic full, selective and scheduled backups are coming in the Backup update. Need one set up now? We can do it for you.");
         intro.AddButton(ResultBlocks.Button(estimating ? "Estimating…" : "Estimate my backup size",
-            ButtonKind.Accent, "\uE721", () => _ = EstimateAsync()));
-        intro.AddButton(ResultBlocks.Button("Call us 555-010-0199", ButtonKind.Standard, "\uE717", commands.CallUs));
+            ButtonKind.Accent, Glyphs.Scan, () => _ = EstimateAsync()));
+        intro.AddButton(ResultBlocks.Button("Call us 555-010-0199", ButtonKind.Standard, Glyphs.Phone, commands.CallUs));
 
         var blocks = new List<(Control, bool)> { (intro, false) };
         if (estimating) blocks.Add((new MascotLoader(LoadingKind.Searching, "Calculating backup size…"), false));
 
         if (estimate is not null)
         {
-            var card = new InfoCard("Your backup size", "\uEBC4");
+            var card = new InfoCard("Your backup size", Glyphs.Backup);
             // When the estimate is marked Partial, the size gets an "at least" prefix, so a value
             // of 12 GB reads "at least 12 GB".
             card.Rows.Add(new InfoRow("Personal files", (estimate.Partial ? "at least " : "") + SystemProbes.FormatBytes(estimate.Bytes), Tone.Normal));

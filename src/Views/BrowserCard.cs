@@ -22,7 +22,7 @@ internal sealed class BrowserCard : Control, IThemed
     private readonly CheckBox cache;
     private readonly CheckBox history;
     private readonly CheckBox cookies;
-    private readonly RoundedButton cleanButton = new("Clean selected", ButtonKind.Accent, "\uEA99");
+    private readonly RoundedButton cleanButton = new("Clean selected", ButtonKind.Accent, Glyphs.Broom);
     private readonly RoundedButton closeButton;
 
     /// <summary>
@@ -44,7 +44,7 @@ internal sealed class BrowserCard : Control, IThemed
         history = Box($"Clear history — {SystemProbes.FormatBytes(browser.Sizes[BrowserData.History])}" + (browser.IsFirefox ? " (bookmarks are kept)" : ""), false);
         cookies = Box($"Cookies — {SystemProbes.FormatBytes(browser.Sizes[BrowserData.Cookies])} (signs you out of websites)", false);
 
-        closeButton = new RoundedButton($"Close {ShortName} for me", ButtonKind.Standard, "\uE72B") { Visible = running };
+        closeButton = new RoundedButton($"Close {ShortName} for me", ButtonKind.Standard, Glyphs.Back) { Visible = running };
 
         Controls.AddRange(new Control[] { cache, history, cookies, cleanButton, closeButton });
         cleanButton.Click += async (_, _) => await CleanAsync();
@@ -103,7 +103,7 @@ internal sealed class BrowserCard : Control, IThemed
         Theme.FillRound(g, p.Surface, p.Border, Theme.Inner(this), Theme.S(8));
 
         int pad = Theme.S(18);
-        Theme.DrawText(g, "\uE774", Theme.Icon(13f), new Rectangle(pad, pad, Theme.S(26), Theme.S(26)), p.Accent,
+        Theme.DrawText(g, Glyphs.Globe, Theme.Icon(13f), new Rectangle(pad, pad, Theme.S(26), Theme.S(26)), p.Accent,
             TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
         CheckStatus status = running ? CheckStatus.Info : CheckStatus.Good;

@@ -38,7 +38,7 @@ internal sealed class BrowserCleanupView : LoadingPage
 
         var header = new Banner(
             open.Count > 0 ? BannerKind.Info : BannerKind.Success,
-            "\uE774",
+            Glyphs.Globe,
             browsers.Count == 0
                 ? "No supported browsers found (Chrome, Edge, Brave, Firefox)"
                 : "Clean each browser separately",

@@ -25,7 +25,7 @@ internal sealed class CallUsDialog : Form
 
         var card = new CardPanel { Dock = DockStyle.Fill };
 
-        var phoneGlyph = new Label { Text = "\uE717", Font = Theme.Icon(22f), Tag = "accent", AutoSize = true, Location = new Point(Theme.S(8), Theme.S(10)) };
+        var phoneGlyph = new Label { Text = Glyphs.Phone, Font = Theme.Icon(22f), Tag = "accent", AutoSize = true, Location = new Point(Theme.S(8), Theme.S(10)) };
         var head = new Label { Text = "Need help? Call us", Font = Theme.Semibold(13f), AutoSize = true, Location = new Point(Theme.S(56), Theme.S(12)) };
         var sub = new Label { Text = "Brightpath Tech Help", Font = Theme.Ui(10f), Tag = "sub", AutoSize = true, Location = new Point(Theme.S(57), Theme.S(42)) };
 
@@ -47,7 +47,7 @@ internal sealed class CallUsDialog : Form
         };
         site.LinkClicked += (_, _) => ShellLauncher.Open("https://brightpath.example");
 
-        var copy = new RoundedButton("Copy number", ButtonKind.Standard, "\uE8C8");
+        var copy = new RoundedButton("Copy number", ButtonKind.Standard, Glyphs.Copy);
         var close = new RoundedButton("Close", ButtonKind.Accent) { DialogResult = DialogResult.OK };
         copy.Location = new Point(Theme.S(4), Theme.S(196));
         close.Location = new Point(copy.Right + Theme.S(8), Theme.S(196));
@@ -61,7 +61,7 @@ internal sealed class CallUsDialog : Form
             {
                 Clipboard.SetText("555-010-0199");
                 copy.Text = "Copied";
-                copy.Glyph = "\uE930";
+                copy.Glyph = Glyphs.Completed;
             }
             catch (Exception ex)
             {

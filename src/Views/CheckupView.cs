@@ -30,8 +30,8 @@ internal sealed class CheckupView : UserControl
     private readonly MotherboardIllustration illustration = new();
     private readonly StepCard card = new();
     private readonly MascotBubble tip = new() { MascotWidth = Theme.S(96) };
-    private readonly RoundedButton nextButton = new("Next", ButtonKind.Accent, "\uE72A") { Large = true };
-    private readonly RoundedButton stopButton = new("Stop checkup", ButtonKind.Subtle, "\uE72B");
+    private readonly RoundedButton nextButton = new("Next", ButtonKind.Accent, Glyphs.Next) { Large = true };
+    private readonly RoundedButton stopButton = new("Stop checkup", ButtonKind.Subtle, Glyphs.Back);
     private readonly CardPanel illustrationCard = new() { Inset = Theme.S(12) };
 
     /// <summary>

@@ -31,7 +31,7 @@ internal sealed class CrashView : LoadingPage
         // below are added to it either way.
         if (report.Crashes.Count == 0)
         {
-            summary = new Banner(BannerKind.Success, "\uE930",
+            summary = new Banner(BannerKind.Success, Glyphs.Completed,
                 "No blue-screen crashes in the last 12 months",
                 "Windows hasn't recorded any stop errors. Read-only — nothing is changed.");
         }
@@ -68,13 +68,13 @@ internal sealed class CrashView : LoadingPage
             // The report's own notes come last, after the advice line.
             lines.AddRange(report.Notes);
 
-            summary = new Banner(BannerKind.Warning, "\uE7BA",
+            summary = new Banner(BannerKind.Warning, Glyphs.Warning,
                 $"{report.Crashes.Count} blue-screen crash{(report.Crashes.Count == 1 ? "" : "es")} in the last 12 months",
                 lines);
             // Only the crash branch gets the call button; the dialog is owned by the page's form
             // and disposed once it closes.
             summary.AddButton(ResultBlocks.Button("Call us 555-0100", ButtonKind.Accent,
-                "\uE717",
+                Glyphs.Phone,
                 () =>
                 {
                     using (var dialog = new CallUsDialog()) { dialog.ShowDialog(FindForm()); }
@@ -88,7 +88,7 @@ internal sealed class CrashView : LoadingPage
         {
             summary.AddButton(ResultBlocks.Button("Restart as administrator",
                 report.Crashes.Count == 0 ? ButtonKind.Standard : ButtonKind.Accent,
-                "\uE83D",
+                Glyphs.Defender,
                 () => Elevation.RestartAsAdministrator(FindForm())));
         }
 
@@ -158,7 +158,7 @@ internal sealed class CrashCard : Control, IThemed, IHeightForWidth, ICopyText, 
         // time.
         buttons.Controls.Add(CopySupport.Button(() => CopyText, "Copy", ButtonKind.Standard));
         RoundedButton search = ResultBlocks.Button("Search online", ButtonKind.Standard,
-            "\uE774", () => ShellLauncher.Open(SearchUrl));
+            Glyphs.Globe, () => ShellLauncher.Open(SearchUrl));
         search.Margin = new Padding(0, 0, Theme.S(8), 0);
         buttons.Controls.Add(search);
         // Keep equal spacing between the two buttons.

@@ -54,18 +54,18 @@ internal sealed class DashboardView : CardStack
             // One issue gives "1 thing to look at" and three give "3 things". With none, the
             // banner is a success and the list after the run time is empty.
             int issues = hardware.Issues.Count();
-            var banner = new Banner(issues > 0 ? BannerKind.Warning : BannerKind.Success, "\uE950",
+            var banner = new Banner(issues > 0 ? BannerKind.Warning : BannerKind.Success, Glyphs.Processor,
                 issues > 0
                     ? $"Full hardware test: {issues} thing{(issues == 1 ? "" : "s")} to look at"
                     : "Full hardware test: all hardware passed",
                 $"Ran {hardware.CreatedAt:MMMM d 'at' h:mm tt}. " +
                 string.Join(" • ", hardware.Issues.Select(i => i.Title + ": " + i.Summary)));
-            banner.AddButton(ResultBlocks.Button("View results", ButtonKind.Standard, "\uEE92",
+            banner.AddButton(ResultBlocks.Button("View results", ButtonKind.Standard, Glyphs.Checklist,
                 commands.ShowHardwareResults));
             // Export PDF is offered here only while no checkup report is stored.
             if (report is null)
             {
-                banner.AddButton(ResultBlocks.Button("Export PDF report", ButtonKind.Standard, "\uE8A5",
+                banner.AddButton(ResultBlocks.Button("Export PDF report", ButtonKind.Standard, Glyphs.Pdf,
                     commands.ExportPdf));
             }
             blocks.Add((banner, false));

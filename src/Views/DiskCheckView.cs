@@ -16,7 +16,7 @@ internal sealed class DiskCheckView : LoadingPage
     protected override async Task<List<(Control Card, bool Grow)>> BuildAsync()
     {
         var disks = await Task.Run(DiskInventory.ReadPhysicalDisks);
-        var banner = new Banner(BannerKind.Info, "\uEDA2", "Disk cloning — read-only check",
+        var banner = new Banner(BannerKind.Info, Glyphs.HardDrive, "Disk cloning — read-only check",
             ["Pick the disk to copy from and the disk to copy to. This page only compares them; it never writes to a disk.",
              "The clone itself is made with Clonezilla from its own USB stick: see the guide below."]);
         banner.AddButton(RefreshButton("Check again"));
@@ -34,7 +34,7 @@ internal sealed class DiskPairCard : CardPanel
     public DiskPairCard(List<PhysicalDisk> disks)
     {
         Title = "Compare two disks";
-        Glyph = "\uEDA2";
+        Glyph = Glyphs.HardDrive;
         Inset = Theme.S(18);
         Height = Theme.S(470);
         var from = new Label { Text = "Copy from", Tag = "sub", AutoSize = true, Font = Theme.Ui(9.5f) };

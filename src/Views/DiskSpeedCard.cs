@@ -16,7 +16,7 @@ internal sealed class DiskSpeedCard : CardPanel
     private const double SecondsPerTest = 5;
 
     private readonly ComboBox drives = new() { DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.Ui(10) };
-    private readonly RoundedButton runButton = new("Test speed", ButtonKind.Accent, "\uE9D9");
+    private readonly RoundedButton runButton = new("Test speed", ButtonKind.Accent, Glyphs.Activity);
     private readonly ProgressLine progress = new();
     private CancellationTokenSource? cancel;
     private SpeedTestResult? result;
@@ -30,7 +30,7 @@ internal sealed class DiskSpeedCard : CardPanel
     public DiskSpeedCard()
     {
         Title = "Drive speed test";
-        Glyph = "\uE9D9";
+        Glyph = Glyphs.Activity;
         Inset = Theme.S(18);
         Height = ResultsTop + Theme.S(30) + 4 * RowHeight + Theme.S(18);
         runButton.Click += async (_, _) => await RunOrStopAsync();

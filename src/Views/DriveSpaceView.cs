@@ -24,7 +24,7 @@ internal sealed class DriveSpaceView : LoadingPage
 
         if (drives.Count == 0)
         {
-            blocks.Add((new Banner(BannerKind.Info, "\uEDA2",
+            blocks.Add((new Banner(BannerKind.Info, Glyphs.HardDrive,
                 "No drives with space information were found."), false));
         }
 
@@ -136,7 +136,7 @@ internal sealed class DrivePieCard : Control, IThemed
 
         int pad = Theme.S(18);
         var title = drive.Name.TrimEnd('\\') + (drive.Label.Length > 0 ? "  " + drive.Label : "") + (drive.IsSystem ? "  (Windows)" : "");
-        Theme.DrawText(g, "\uEDA2", Theme.Icon(13f), new Rectangle(pad, pad, Theme.S(26), Theme.S(26)), drive.IsLow ? Theme.StatusColor(CheckStatus.Problem, p) : p.Accent, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
+        Theme.DrawText(g, Glyphs.HardDrive, Theme.Icon(13f), new Rectangle(pad, pad, Theme.S(26), Theme.S(26)), drive.IsLow ? Theme.StatusColor(CheckStatus.Problem, p) : p.Accent, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
         Theme.DrawText(g, title, Theme.Semibold(11.5f), new Rectangle(pad + Theme.S(32), pad, Width - pad * 2 - Theme.S(32), Theme.S(26)), p.Text, TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 
         // Pie on the left.

@@ -16,7 +16,7 @@ namespace WindowsRepairAssistant.Views;
 internal sealed class EventsView : UserControl, IThemed
 {
     private readonly DataGridView grid = new() { Dock = DockStyle.Fill };
-    private readonly RoundedButton refreshButton = new("Refresh event report", ButtonKind.Accent, "\uE72C");
+    private readonly RoundedButton refreshButton = new("Refresh event report", ButtonKind.Accent, Glyphs.Refresh);
     private readonly Label status = new() { AutoSize = true, Font = Theme.Semibold(10) };
     private readonly CardPanel gridCard = new()
     {
@@ -104,7 +104,7 @@ internal sealed class EventsView : UserControl, IThemed
         gridCard.Visible = false;
         filtered.Visible = true;
         filtered.SetBlocks([
-            (new Banner(BannerKind.Info, "\uE72C", "Reading the events…"), false),
+            (new Banner(BannerKind.Info, Glyphs.Refresh, "Reading the events…"), false),
         ], null);
 
         (List<EventEntry> Events, List<string> Notes) result;
@@ -117,7 +117,7 @@ internal sealed class EventsView : UserControl, IThemed
             if (!IsDisposed && generation == filterGeneration)
             {
                 filtered.SetBlocks([
-                    (new Banner(BannerKind.Warning, "\uE7BA", "The events could not be read", [ex.Message]), false),
+                    (new Banner(BannerKind.Warning, Glyphs.Warning, "The events could not be read", [ex.Message]), false),
                 ], null);
             }
 
@@ -147,7 +147,7 @@ internal sealed class EventsView : UserControl, IThemed
         info.Add("Use Search online on an event to see what others found, or call us if one keeps coming back.");
         info.AddRange(result.Notes);
 
-        var header = new Banner(BannerKind.Info, "\uE81C", filter.Title, info);
+        var header = new Banner(BannerKind.Info, Glyphs.History, filter.Title, info);
         if (events.Count > 0)
         {
             // The text is built when the button is clicked, from each event's ToText with a blank
@@ -157,7 +157,7 @@ internal sealed class EventsView : UserControl, IThemed
                 "Copy all", ButtonKind.Standard));
         }
 
-        header.AddButton(ResultBlocks.Button("Show all errors", ButtonKind.Standard, "\uE72B", ShowGrouped));
+        header.AddButton(ResultBlocks.Button("Show all errors", ButtonKind.Standard, Glyphs.Back, ShowGrouped));
 
         var blocks = new List<(Control, bool)> { (header, false) };
         blocks.AddRange(events.Select(static e => ((Control)new EventCard(e), false)));
@@ -306,7 +306,7 @@ internal sealed class EventCard : Control, IThemed, IHeightForWidth, ICopyText, 
 
         var copy = CopySupport.Button(() => CopyText, "Copy", ButtonKind.Standard);
 
-        var search = ResultBlocks.Button("Search online", ButtonKind.Standard, "\uE774",
+        var search = ResultBlocks.Button("Search online", ButtonKind.Standard, Glyphs.Globe,
             () => ShellLauncher.Open(entry.SearchUrl));
 
         foreach (var button in new RoundedButton[] { copy, search })

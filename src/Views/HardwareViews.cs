@@ -33,7 +33,7 @@ internal sealed class HardwareTestView : UserControl
     private readonly CardPanel boardCard = new() { Inset = Theme.S(12) };
     private readonly MotherboardIllustration board = new() { Dock = DockStyle.Fill };
     private readonly StageList stages = new();
-    private readonly RoundedButton stopButton = new("Stop test", ButtonKind.Standard, "\uE72B");
+    private readonly RoundedButton stopButton = new("Stop test", ButtonKind.Standard, Glyphs.Back);
 
     /// <summary>
     /// Non-null only while a run is in progress. IsRunning and the re-entry guard in RunAsync both
@@ -148,19 +148,19 @@ internal sealed class HardwareTestView : UserControl
         // Any issue gives a warning banner that lists each issue as "Title: Summary". With none, a
         // stopped run gets a neutral banner and a completed run gets a good one.
         var banner = issues.Count > 0
-            ? new Banner(BannerKind.Warning, "\uE7BA",
+            ? new Banner(BannerKind.Warning, Glyphs.Warning,
                 (report.Cancelled ? "Stopped early. " : "") + "We found some issues. Northwind Tech Help can fix this for you — call 555-555-0142.",
                 issues.Select(i => i.Title + ": " + i.Summary))
-            : new Banner(report.Cancelled ? BannerKind.Info : BannerKind.Success, "\uE930",
+            : new Banner(report.Cancelled ? BannerKind.Info : BannerKind.Success, Glyphs.Completed,
                 report.Cancelled ? "Hardware test stopped early" : "All hardware passed",
                 [$"Took {report.Duration.TotalMinutes:0.0} minutes. Nothing on this PC was changed — the temporary speed-test file was deleted.",
                 "Something still not right? Northwind Tech Help can help — call 555-555-0142."]);
         // The call button is emphasised only when issues were found.
-        banner.AddButton(ResultBlocks.Button("Call us 555-555-0142", issues.Count > 0 ? ButtonKind.Accent : ButtonKind.Subtle, "\uE717", commands.CallUs));
-        banner.AddButton(ResultBlocks.Button("Export PDF report", ButtonKind.Standard, "\uE8A5", commands.ExportPdf));
-        banner.AddButton(ResultBlocks.Button("Save as text", ButtonKind.Subtle, "\uE74E", commands.SaveText));
+        banner.AddButton(ResultBlocks.Button("Call us 555-555-0142", issues.Count > 0 ? ButtonKind.Accent : ButtonKind.Subtle, Glyphs.Phone, commands.CallUs));
+        banner.AddButton(ResultBlocks.Button("Export PDF report", ButtonKind.Standard, Glyphs.Pdf, commands.ExportPdf));
+        banner.AddButton(ResultBlocks.Button("Save as text", ButtonKind.Subtle, Glyphs.Save, commands.SaveText));
         banner.AddButton(CopySupport.Button(report.ToText, "Copy report", ButtonKind.Subtle));
-        banner.AddButton(ResultBlocks.Button("Run again", ButtonKind.Subtle, "\uE72C", commands.HardwareTest));
+        banner.AddButton(ResultBlocks.Button("Run again", ButtonKind.Subtle, Glyphs.Refresh, commands.HardwareTest));
         blocks.Add((banner, false));
 
         // Skipped checks get no card. Every other result gets one card, with its status row and up
@@ -194,14 +194,14 @@ internal sealed class HardwareTestView : UserControl
     /// <summary>A glyph that matches the card's theme — each test is a different part of a computer.</summary>
     private static string GlyphFor(PcPart part) => part switch
     {
-        PcPart.Processor => "\uE950",
-        PcPart.Memory => "\uEEA0",
-        PcPart.Storage or PcPart.DiskHealth => "\uEDA2",
-        PcPart.Graphics => "\uE964",
-        PcPart.Battery => "\uE83F",
-        PcPart.Cooling => "\uE9CA",
-        PcPart.Devices => "\uE772",
-        _ => "\uE946"
+        PcPart.Processor => Glyphs.Processor,
+        PcPart.Memory => Glyphs.Memory,
+        PcPart.Storage or PcPart.DiskHealth => Glyphs.HardDrive,
+        PcPart.Graphics => Glyphs.Display,
+        PcPart.Battery => Glyphs.Battery,
+        PcPart.Cooling => Glyphs.Temperature,
+        PcPart.Devices => Glyphs.Devices,
+        _ => Glyphs.Info
     };
 
     /// <summary>
@@ -376,7 +376,7 @@ internal abstract class LoadingPage : CardStack
         catch (Exception ex)
         {
             if (!IsDisposed)
-                SetBlocks([(new Banner(BannerKind.Warning, "\uE7BA", "This page could not be read", [ex.Message]), false)], Persistent);
+                SetBlocks([(new Banner(BannerKind.Warning, Glyphs.Warning, "This page could not be read", [ex.Message]), false)], Persistent);
         }
         finally
         {
@@ -385,7 +385,7 @@ internal abstract class LoadingPage : CardStack
     }
 
     protected RoundedButton RefreshButton(string text = "Refresh") =>
-        ResultBlocks.Button(text, ButtonKind.Standard, "\uE72C", () => _ = ReloadAsync());
+        ResultBlocks.Button(text, ButtonKind.Standard, Glyphs.Refresh, () => _ = ReloadAsync());
 }
 
 /// <summary>What kind of PC this is — one card per hardware section.</summary>
@@ -449,18 +449,18 @@ internal sealed class DiskHealthView : LoadingPage
         var needsElevation = !Elevation.IsAdministrator;
 
         var banner = new Banner(needsElevation ? BannerKind.Warning : BannerKind.Info,
-            "\uEDA2",
+            Glyphs.HardDrive,
             needsElevation ? "Restart as administrator to see full disk health (SMART, health %, temperature, hours)." : "Disk health — read-only. " + source,
             report.Notes);
         if (needsElevation)
-            banner.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, "\uE83D",
+            banner.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, Glyphs.Defender,
                 () => Elevation.RestartAsAdministrator(FindForm())));
         banner.AddButton(RefreshButton("Refresh"));
         blocks.Add((banner, false));
 
         foreach (var disk in report.Disks)
         {
-            var card = new InfoCard(disk.Model.Length > 0 ? disk.Model : "Disk", "\uEDA2") { GlyphTone = ToTone(disk.Status) };
+            var card = new InfoCard(disk.Model.Length > 0 ? disk.Model : "Disk", Glyphs.HardDrive) { GlyphTone = ToTone(disk.Status) };
             card.Rows.Add(new InfoRow("Health", disk.HealthPercent is { } h ? $"{disk.StatusText} ({h}%)" : disk.StatusText, ToTone(disk.Status)));
             card.Rows.Add(new InfoRow("Type", disk.Type, Tone.Normal));
             card.Rows.Add(new InfoRow("Size", SystemProbes.FormatBytes(disk.SizeBytes)));

@@ -23,10 +23,10 @@ internal sealed class HeroCard : CardPanel
 
     private readonly MascotBubble bubble = new MascotBubble();
     private readonly ScoreRing ring = new ScoreRing();
-    private readonly RoundedButton checkupButton = new RoundedButton(CheckupLong, ButtonKind.Accent, "\uEE92") { Large = true };
-    private readonly RoundedButton quickButton = new RoundedButton("Quick Scan", ButtonKind.Standard, "\uE721") { Large = true };
-    private readonly RoundedButton hardwareButton = new RoundedButton("Full Hardware Test", ButtonKind.Standard, "\uE950") { Large = true };
-    private readonly RoundedButton blueScreenButton = new RoundedButton("Blue Screen", ButtonKind.Standard, "\uE7BA") { Large = true };
+    private readonly RoundedButton checkupButton = new RoundedButton(CheckupLong, ButtonKind.Accent, Glyphs.Checklist) { Large = true };
+    private readonly RoundedButton quickButton = new RoundedButton("Quick Scan", ButtonKind.Standard, Glyphs.Scan) { Large = true };
+    private readonly RoundedButton hardwareButton = new RoundedButton("Full Hardware Test", ButtonKind.Standard, Glyphs.Processor) { Large = true };
+    private readonly RoundedButton blueScreenButton = new RoundedButton("Blue Screen", ButtonKind.Standard, Glyphs.Warning) { Large = true };
     /// <summary>
     /// Hidden until SetBusy(true) and hidden again when the scan ends.
     /// </summary>

@@ -40,7 +40,7 @@ internal sealed class MemoryTestView : CardStack
     private void ShowState()
     {
         bool running = cancel is not null;
-        var banner = new Banner(BannerKind.Info, "\uEEA0",
+        var banner = new Banner(BannerKind.Info, Glyphs.Memory,
             "Test your RAM without restarting",
             "The test fills free memory with patterns (addresses, checkerboards, random data, moving inversions) and checks every bit comes back the same. Faulty RAM causes blue screens, freezes and damaged files.",
             "Quick test: 1 pass, 4 patterns. Full test: 3 passes, 7 patterns — the most thorough. Close other programs first so more memory can be tested.",
@@ -49,15 +49,15 @@ internal sealed class MemoryTestView : CardStack
         // set.
         if (running)
         {
-            banner.AddButton(ResultBlocks.Button("Stop test", ButtonKind.Accent, "\uE72B", () => cancel?.Cancel()));
+            banner.AddButton(ResultBlocks.Button("Stop test", ButtonKind.Accent, Glyphs.Back, () => cancel?.Cancel()));
         }
         else
         {
-            banner.AddButton(ResultBlocks.Button("Start quick test", ButtonKind.Accent, "\uE721",
+            banner.AddButton(ResultBlocks.Button("Start quick test", ButtonKind.Accent, Glyphs.Scan,
                 () => _ = RunAsync(thorough: false)));
-            banner.AddButton(ResultBlocks.Button("Start full test", ButtonKind.Standard, "\uEEA0",
+            banner.AddButton(ResultBlocks.Button("Start full test", ButtonKind.Standard, Glyphs.Memory,
                 () => _ = RunAsync(thorough: true)));
-            banner.AddButton(ResultBlocks.Button("Windows Memory Diagnostic", ButtonKind.Subtle, "\uE8A7",
+            banner.AddButton(ResultBlocks.Button("Windows Memory Diagnostic", ButtonKind.Subtle, Glyphs.OpenExternal,
                 () => ShellLauncher.Open("mdsched.exe")));
         }
 
@@ -68,7 +68,7 @@ internal sealed class MemoryTestView : CardStack
         {
             var status = SystemProbes.ReadMemoryStatus();
             long suggested = MemoryTester.SuggestedBytes();
-            var card = new InfoCard("Your memory", "\uEEA0");
+            var card = new InfoCard("Your memory", Glyphs.Memory);
             card.Rows.Add(new InfoRow("Installed", SystemProbes.FormatBytes(status.TotalBytes)));
             card.Rows.Add(new InfoRow("Free right now", SystemProbes.FormatBytes(status.AvailableBytes)));
             card.Rows.Add(new InfoRow("Can be tested now",
@@ -96,7 +96,7 @@ internal sealed class MemoryTestView : CardStack
         // title follows the same order.
         var tone = result.Errors > 0 ? Tone.Danger : result.Cancelled ? Tone.Caution : Tone.Good;
         var card = new InfoCard(result.Errors > 0 ? $"{result.Errors:N0} memory errors found" : result.Cancelled ? "Test stopped" : "No memory errors found",
-            result.Errors > 0 ? "\uE7BA" : "\uE930") { GlyphTone = tone };
+            result.Errors > 0 ? Glyphs.Warning : Glyphs.Completed) { GlyphTone = tone };
         card.Rows.Add(new InfoRow("Memory tested", SystemProbes.FormatBytes(result.TestedBytes)));
         card.Rows.Add(new InfoRow("Passes", $"{result.PassesDone} of {result.Passes}"));
         card.Rows.Add(new InfoRow("Errors", result.Errors.ToString("N0"), result.Errors > 0 ? Tone.Danger : Tone.Good));

@@ -23,7 +23,7 @@ internal sealed class ProcessView : UserControl, ILivePage
     {
         Dock = DockStyle.Fill;
         var head = new Panel { Dock = DockStyle.Top, Height = Theme.S(52) };
-        var refreshNow = new RoundedButton("Refresh now", ButtonKind.Accent, "\uE72C") { Location = new Point(0, Theme.S(2)) };
+        var refreshNow = new RoundedButton("Refresh now", ButtonKind.Accent, Glyphs.Refresh) { Location = new Point(0, Theme.S(2)) };
         var note = new Label
         {
             Text = "Read-only • CPU refreshes every 2 seconds • Nothing is stopped automatically",

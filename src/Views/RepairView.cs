@@ -20,13 +20,13 @@ internal sealed class RepairView : CardStack
     public RepairView()
     {
         intro = Elevation.IsAdministrator
-            ? new Banner(BannerKind.Info, "\uE90F", "Windows' own repair tools",
+            ? new Banner(BannerKind.Info, Glyphs.Repair, "Windows' own repair tools",
                 ["Each repair is explained before it runs, and nothing starts until you say so.",
                  "Keep the PC plugged in while a repair runs."])
-            : new Banner(BannerKind.Warning, "\uE7BA", "Restart as administrator to run repairs",
+            : new Banner(BannerKind.Warning, Glyphs.Warning, "Restart as administrator to run repairs",
                 ["Windows' repair tools only run with administrator rights."]);
         if (!Elevation.IsAdministrator)
-            intro.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, "\uE83D",
+            intro.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, Glyphs.Defender,
                 () => Elevation.RestartAsAdministrator(FindForm())));
         cards = [.. RepairCatalog.Actions.Select(a => new RepairCard(a, () => _ = RunAsync(a)))];
         Show();
@@ -81,7 +81,7 @@ internal sealed class RepairView : CardStack
     private static InfoCard Outcome(RepairAction action, List<RepairStep> steps, List<StepOutcome> outcomes)
     {
         var worst = outcomes.Select(o => o.Status).DefaultIfEmpty(CheckStatus.Good).Max(s => s switch { CheckStatus.Problem => 2, CheckStatus.Warning => 1, _ => 0 });
-        var card = new InfoCard($"{action.Title} — finished", worst == 0 ? "\uE930" : "\uE7BA")
+        var card = new InfoCard($"{action.Title} — finished", worst == 0 ? Glyphs.Completed : Glyphs.Warning)
         {
             GlyphTone = worst switch { 2 => Tone.Danger, 1 => Tone.Caution, _ => Tone.Good },
             Footnote = action.AfterNote,

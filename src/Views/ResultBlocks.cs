@@ -59,7 +59,7 @@ internal static class ResultBlocks
 
         var issuesBanner = issues.Count > 0
             ? IssuesBanner(issues, commands)
-            : new Banner(BannerKind.Success, "\uE930",
+            : new Banner(BannerKind.Success, Glyphs.Completed,
                 "No major issues found",
                 [
                     "Everything we checked looks healthy.",
@@ -69,11 +69,11 @@ internal static class ResultBlocks
         // success banner.
         issuesBanner.AddButton(Button(
             "Call us 555-010-0199", issues.Count > 0 ? ButtonKind.Accent : ButtonKind.Standard,
-            "\uE717", commands.CallUs));
-        issuesBanner.AddButton(Button("Book a technician", ButtonKind.Standard, "\uE787", commands.Book));
-        issuesBanner.AddButton(Button("Export PDF report", ButtonKind.Standard, "\uE8A5", commands.ExportPdf));
-        issuesBanner.AddButton(Button("Save as text", ButtonKind.Subtle, "\uE74E", commands.SaveText));
-        issuesBanner.AddButton(Button("Copy report", ButtonKind.Subtle, "\uE8C8", commands.CopyReport));
+            Glyphs.Phone, commands.CallUs));
+        issuesBanner.AddButton(Button("Book a technician", ButtonKind.Standard, Glyphs.Calendar, commands.Book));
+        issuesBanner.AddButton(Button("Export PDF report", ButtonKind.Standard, Glyphs.Pdf, commands.ExportPdf));
+        issuesBanner.AddButton(Button("Save as text", ButtonKind.Subtle, Glyphs.Save, commands.SaveText));
+        issuesBanner.AddButton(Button("Copy report", ButtonKind.Subtle, Glyphs.Copy, commands.CopyReport));
         blocks.Add((issuesBanner, false));
 
         // Only Warning and Problem tiles get a click action that opens details; other statuses pass
@@ -85,7 +85,7 @@ internal static class ResultBlocks
 
         if (report.Backup is { } backup)
         {
-            var card = new InfoCard("Backup recommendation", "\uEBC4")
+            var card = new InfoCard("Backup recommendation", Glyphs.Backup)
             {
                 GlyphTone = Tone.Accent,
             };
@@ -116,7 +116,7 @@ internal static class ResultBlocks
     {
         var banner = new Banner(
             BannerKind.Warning,
-            "\uE7BA",
+            Glyphs.Warning,
             "We found some issues. Brightline Tech Help can fix this for you — call 555-010-0199.",
             issues.Select(i => i.Title + ": " + i.Summary));
 

@@ -21,14 +21,14 @@ internal sealed class SecurityView : LoadingPage
         var blocks = new List<(Control, bool)>();
 
         // transparency notice
-        var notice = new Banner(BannerKind.Info, "\uE83D", "Protection status — read-only",
+        var notice = new Banner(BannerKind.Info, Glyphs.Defender, "Protection status — read-only",
             "Defender scans and trusted second-opinion scanners (Sophos, Emsisoft, Microsoft Safety Scanner) are coming in the Security update.");
-        notice.AddButton(ResultBlocks.Button("Open Windows Security", ButtonKind.Accent, "\uE83D",
+        notice.AddButton(ResultBlocks.Button("Open Windows Security", ButtonKind.Accent, Glyphs.Defender,
             () => ShellLauncher.Open("windowsdefender:")));
         notice.AddButton(RefreshButton("Refresh"));
         blocks.Add((notice, false));
 
-        var av = new InfoCard("Antivirus", "\uEA18");
+        var av = new InfoCard("Antivirus", Glyphs.Shield);
         // An empty antivirus list still gets a danger row, so the card is never blank.
         if (security.Antivirus.Count == 0)
             av.Rows.Add(new InfoRow("Status", "No antivirus reported", Tone.Danger));
@@ -40,7 +40,7 @@ internal sealed class SecurityView : LoadingPage
         av.GlyphTone = security.Antivirus.Any(a => a.Enabled) ? Tone.Good : Tone.Danger;
         blocks.Add((av, true));
 
-        var fw = new InfoCard("Windows Firewall", "\uEA18");
+        var fw = new InfoCard("Windows Firewall", Glyphs.Shield);
         foreach (var (profile, on) in security.Firewall)
             fw.Rows.Add(new InfoRow($"{profile} networks", on is null ? "Unknown" : on == true ? "On" : "Off",
                 on is null ? Tone.Muted : on == true ? Tone.Good : Tone.Danger));
@@ -49,7 +49,7 @@ internal sealed class SecurityView : LoadingPage
         fw.GlyphTone = security.Firewall.Values.All(v => v != false) ? Tone.Good : Tone.Danger;
         blocks.Add((fw, true));
 
-        var upd = new InfoCard("Windows Update", "\uE895");
+        var upd = new InfoCard("Windows Update", Glyphs.Update);
         if (security.LastUpdate is { } last)
         {
             // The cast truncates, so 45.9 days counts as 45. Over 90 is danger, 46 to 90 is

@@ -21,7 +21,7 @@ internal sealed class StartupCard : CardPanel
         var on = items.Count(i => i.Enabled);
         // Counted once at construction, so the title doesn't follow later switches in the rows.
         Title = $"Startup programs — {on} of {items.Count} turned on";
-        Glyph = "\uE7E8";
+        Glyph = Glyphs.Power;
         Inset = Theme.S(18);
         // Reserves at least one row so the empty-list label fits. Three items give
         // S(18)+S(38)+3×S(58)+S(18).

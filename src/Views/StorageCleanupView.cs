@@ -19,9 +19,9 @@ internal sealed class StorageCleanupView : LoadingPage
 
         if (!Elevation.IsAdministrator)
         {
-            var banner = new Banner(BannerKind.Warning, "\uE7BA", "Restart as administrator to clear files or change startup programs",
+            var banner = new Banner(BannerKind.Warning, Glyphs.Warning, "Restart as administrator to clear files or change startup programs",
                 ["The figures below are read-only until then."]);
-            banner.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, "\uE83D",
+            banner.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, Glyphs.Defender,
                 () => Elevation.RestartAsAdministrator(FindForm())));
             blocks.Add((banner, false));
         }

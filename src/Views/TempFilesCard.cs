@@ -38,7 +38,7 @@ internal sealed class TempFilesCard : Control, IThemed
 
         // Enabled only for an administrator and only when some bytes are reported, so an empty
         // list (sum 0) leaves it disabled.
-        cleanButton = new RoundedButton("Clear temporary files", ButtonKind.Accent, "\uEA99") { Enabled = Elevation.IsAdministrator && locations.Sum(l => l.Bytes) > 0 };
+        cleanButton = new RoundedButton("Clear temporary files", ButtonKind.Accent, Glyphs.Broom) { Enabled = Elevation.IsAdministrator && locations.Sum(l => l.Bytes) > 0 };
         cleanButton.Click += async (_, _) => await CleanAsync();
         Controls.Add(cleanButton);
 
@@ -117,7 +117,7 @@ internal sealed class TempFilesCard : Control, IThemed
         var width = Width - padding * 2;
         var total = locations.Sum(l => l.Bytes);
 
-        Theme.DrawText(g, "\uEA99", Theme.Icon(13), new Rectangle(padding, padding, Theme.S(26), Theme.S(26)), palette.Accent, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
+        Theme.DrawText(g, Glyphs.Broom, Theme.Icon(13), new Rectangle(padding, padding, Theme.S(26), Theme.S(26)), palette.Accent, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
         Theme.DrawText(g, "Temporary files", Theme.Semibold(11.5f), new Rectangle(padding + Theme.S(32), padding, width - Theme.S(200), Theme.S(26)), palette.Text, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         // Drawn across the full width but right-aligned. The title box above stops S(200) short,
         // so the two don't overlap.

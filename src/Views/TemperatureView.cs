@@ -40,7 +40,7 @@ internal sealed class TemperatureView : CardStack, ILivePage
         timer.Tick += async (_, _) => await RefreshAsync();
         Disposed += (_, _) => timer.Dispose();
 
-        SetBlocks([(new Banner(BannerKind.Info, "\uE9CA", "Reading temperatures…"), false)]);
+        SetBlocks([(new Banner(BannerKind.Info, Glyphs.Temperature, "Reading temperatures…"), false)]);
     }
 
     /// <summary>
@@ -95,7 +95,7 @@ internal sealed class TemperatureView : CardStack, ILivePage
             // next good read shows them again.
             if (!IsDisposed)
             {
-                SetBlocks([(new Banner(BannerKind.Warning, "\uE7BA", "Temperatures could not be read", [exception.Message]), false)], cards.Values);
+                SetBlocks([(new Banner(BannerKind.Warning, Glyphs.Warning, "Temperatures could not be read", [exception.Message]), false)], cards.Values);
                 layoutKey = "";
             }
         }
@@ -149,11 +149,11 @@ internal sealed class TemperatureView : CardStack, ILivePage
         var lines = new List<string> { "Refreshes every 3 seconds while this page is open. Green is normal, yellow is warm, red is hot." };
         lines.AddRange(lastNotes);
 
-        var banner = new Banner(sensors.Count == 0 ? BannerKind.Info : BannerKind.Success, "\uE9CA", sensors.Count == 0 ? "This PC isn't sharing any temperatures with Windows" : "Live temperatures — read-only", lines);
+        var banner = new Banner(sensors.Count == 0 ? BannerKind.Info : BannerKind.Success, Glyphs.Temperature, sensors.Count == 0 ? "This PC isn't sharing any temperatures with Windows" : "Live temperatures — read-only", lines);
 
         if (!Elevation.IsAdministrator)
         {
-            banner.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, "\uE83D", () => Elevation.RestartAsAdministrator(FindForm())));
+            banner.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, Glyphs.Defender, () => Elevation.RestartAsAdministrator(FindForm())));
         }
 
         var sections = new List<(Control Control, bool Expands)> { (banner, false) };
@@ -223,7 +223,7 @@ internal sealed class TemperatureCard : Control, IThemed
 
         var padding = Theme.S(18);
 
-        Theme.DrawText(g, Sensor.Kind switch { SensorKind.Gpu => "\uE964", SensorKind.Disk => "\uEDA2", _ => "\uE950" }, Theme.Icon(13), new Rectangle(padding, padding, Theme.S(26), Theme.S(26)), palette.Accent, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
+        Theme.DrawText(g, Sensor.Kind switch { SensorKind.Gpu => Glyphs.Display, SensorKind.Disk => Glyphs.HardDrive, _ => Glyphs.Processor }, Theme.Icon(13), new Rectangle(padding, padding, Theme.S(26), Theme.S(26)), palette.Accent, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
 
         var statusWord = Sensor.StatusWord;
         // The pill's width is measured first so the name box can stop short of it.

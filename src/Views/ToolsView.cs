@@ -15,7 +15,7 @@ sealed class ToolsView : CardStack
 {
     public ToolsView()
     {
-        var banner = new Banner(BannerKind.Info, "\uE9E9", "Windows tools and settings",
+        var banner = new Banner(BannerKind.Info, Glyphs.Tools, "Windows tools and settings",
             ["Shortcuts to Windows' own built-in tools are at the bottom of this page. " +
             "Review each action before using it — some of them can change your device.",
             "App settings are below."]);
@@ -34,7 +34,7 @@ sealed class SettingsCard : CardPanel
     public SettingsCard()
     {
         Title = "Settings";
-        Glyph = "\uE9E9";
+        Glyph = Glyphs.Tools;
         Inset = Theme.S(18);
         // The card has a fixed height: the Theme.S(18) inset, a Theme.S(38) band above the row,
         // Theme.S(66) for the row area and Theme.S(6) below it, all added together.

@@ -42,13 +42,13 @@ sealed class WifiView : LoadingPage
         else notes.Add(scan.Problem);
         notes.Add("Advice only — this app never changes your router or Wi-Fi settings.");
         var banner = new Banner(scan.Problem is null ? BannerKind.Success : BannerKind.Warning,
-            "\uE968", "Wi-Fi channel check", notes);
+            Glyphs.Network, "Wi-Fi channel check", notes);
         banner.AddButton(RefreshButton("Scan again"));
         // The extra button appears only when the scan flags missing location permission. It opens
         // the Windows location privacy page.
         if (scan.NeedsLocationPermission)
             banner.AddButton(ResultBlocks.Button("Open Location settings",
-                ButtonKind.Accent, "\uE8A7", () => ShellLauncher.Open("ms-settings:privacy-location")));
+                ButtonKind.Accent, Glyphs.OpenExternal, () => ShellLauncher.Open("ms-settings:privacy-location")));
         blocks.Add((banner, false));
 
         string? ownSsid = scan.Connection?.Ssid;
@@ -80,7 +80,7 @@ sealed class WifiView : LoadingPage
             var tableCard = new CardPanel
             {
                 Title = "Nearby networks",
-                Glyph = "\uE968",
+                Glyph = Glyphs.Network,
                 Inset = Theme.S(10),
             };
             tableCard.Controls.Add(grid);
@@ -230,7 +230,7 @@ sealed class WifiGraphCard : Control, IThemed, IHeightForWidth
         int contentW = Width - pad * 2;
 
         // Header.
-        Theme.DrawText(g, "\uE968", Theme.Icon(13f),
+        Theme.DrawText(g, Glyphs.Network, Theme.Icon(13f),
             new Rectangle(pad, pad, Theme.S(26), Theme.S(26)), p.Accent, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         // The title box is Theme.S(160) narrower than the content width to leave room for the
         // "Best" pill drawn at the right.
