@@ -5,11 +5,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace WindowsRepairAssistant.Diagnostics;
 

@@ -1,5 +1,3 @@
-using System.Diagnostics.Eventing.Reader;
-
 namespace WindowsRepairAssistant.Diagnostics;
 
 /// <summary>What Windows recorded about its own crashes.</summary>

@@ -6,7 +6,6 @@
  * order: sequential write, sequential read, random read and random write. The later tests only
  * touch the bytes the sequential write put down.
  */
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using Microsoft.Win32.SafeHandles;

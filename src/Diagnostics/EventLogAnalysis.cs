@@ -3,9 +3,6 @@
  * link, the filter for choosing events, and a recurring problem grouped by log, source and event
  * ID with a count and the latest time.
  */
-using System.Diagnostics.Eventing.Reader;
-using System.Diagnostics.CodeAnalysis;
-
 namespace WindowsRepairAssistant.Diagnostics;
 
 // One concrete occurrence from the event log — which often matters more than the

@@ -7,7 +7,6 @@
  * ReadBattery are public so other code can fetch just those values, and ReadBattery also feeds the
  * battery section here.
  */
-using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
 

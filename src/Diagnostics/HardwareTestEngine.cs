@@ -8,8 +8,6 @@
  * them. Cancellation ends the run, while any other exception only turns the current stage into an
  * Unknown verdict.
  */
-using Microsoft.Win32;
-
 namespace WindowsRepairAssistant.Diagnostics;
 
 /// <summary>

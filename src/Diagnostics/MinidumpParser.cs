@@ -6,7 +6,6 @@
  * stack slots. Every lookup result feeds one ranking that prefers modules outside the kernel core.
  * Reads go through U32 and U64, which return 0 past the end of the data instead of throwing.
  */
-using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.Text;
 

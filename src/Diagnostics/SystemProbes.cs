@@ -6,7 +6,6 @@
  * is shared, so the probes can run in any order. CPU sampling, the fetch, netsh and the folder
  * walk all block the calling thread.
  */
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;

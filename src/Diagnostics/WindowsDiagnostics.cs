@@ -3,12 +3,7 @@
  * BackupEstimate computes anything, turning its byte total into a suggested drive size.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
-using System.IO;
-using System.Security.Principal;
-using IOPath = System.IO.Path;
 
 namespace WindowsRepairAssistant.Diagnostics;
 
