@@ -159,7 +159,7 @@ internal static class RepairCatalog
         return new RepairStep(title, file, args, false,
             (code, output) => code == 0
                 ? new StepOutcome(CheckStatus.Good, success)
-                : new StepOutcome(failStatus, $"Finished with code {code}. {FirstMeaningfulLine(output)}".Trim()));
+                : new StepOutcome(failStatus, $"Finished with code {code}. {LastMeaningfulLine(output)}".Trim()));
     }
 
     // ----- interpreting tool output into plain-language outcomes -----
@@ -186,7 +186,7 @@ internal static class RepairCatalog
         // The exit code is consulted only when none of the phrases matched.
         if (code != 0)
         {
-            return new StepOutcome(CheckStatus.Problem, $"DISM stopped with error {code}. {FirstMeaningfulLine(output)}".Trim());
+            return new StepOutcome(CheckStatus.Problem, $"DISM stopped with error {code}. {LastMeaningfulLine(output)}".Trim());
         }
         return new StepOutcome(CheckStatus.Good, "The check finished without reporting damage.");
     }
@@ -205,7 +205,7 @@ internal static class RepairCatalog
         {
             return new StepOutcome(CheckStatus.Good, "Windows' component store is healthy (any damage was repaired).");
         }
-        return new StepOutcome(CheckStatus.Problem, $"The repair stopped with error {code}. {FirstMeaningfulLine(output)}".Trim());
+        return new StepOutcome(CheckStatus.Problem, $"The repair stopped with error {code}. {LastMeaningfulLine(output)}".Trim());
     }
 
     private static StepOutcome InterpretSfc(int code, string output)
@@ -264,7 +264,7 @@ internal static class RepairCatalog
         // Any other non-zero code is a Problem, and the message quotes a line from the output.
         if (code != 0)
         {
-            return new StepOutcome(CheckStatus.Problem, $"CHKDSK stopped with code {code}. {FirstMeaningfulLine(output)}".Trim());
+            return new StepOutcome(CheckStatus.Problem, $"CHKDSK stopped with code {code}. {LastMeaningfulLine(output)}".Trim());
         }
         return new StepOutcome(CheckStatus.Good, "The scan finished without problems.");
     }
@@ -276,7 +276,7 @@ internal static class RepairCatalog
         {
             return new StepOutcome(CheckStatus.Good, "Scheduled. The full check runs the next time you restart.");
         }
-        return new StepOutcome(CheckStatus.Problem, $"CHKDSK could not be scheduled. {FirstMeaningfulLine(output)}".Trim());
+        return new StepOutcome(CheckStatus.Problem, $"CHKDSK could not be scheduled. {LastMeaningfulLine(output)}".Trim());
     }
 
     /// <summary>
@@ -286,7 +286,7 @@ internal static class RepairCatalog
     /// example, "Error: 87\r\n\r\nThe parameter is incorrect.\r\n" yields "The parameter is
     /// incorrect.".
     /// </summary>
-    public static string FirstMeaningfulLine(string output)
+    public static string LastMeaningfulLine(string output)
     {
         var lines = output.Split('\n').Select(l => l.Trim());
         return lines.LastOrDefault(l => l.Length > 8 && !l.Contains('%') && !l.StartsWith('[')) ?? "";

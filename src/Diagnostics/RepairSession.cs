@@ -42,7 +42,7 @@ internal static class RepairSession
                 return code == 0
                     ? new StepOutcome(CheckStatus.Good, "A restore point was created.")
                     : new StepOutcome(CheckStatus.Problem,
-                        $"Windows couldn't create a restore point — System Restore may be turned off for this drive. {RepairCatalog.FirstMeaningfulLine(output)}".Trim());
+                        $"Windows couldn't create a restore point — System Restore may be turned off for this drive. {RepairCatalog.LastMeaningfulLine(output)}".Trim());
             });
     }
 
