@@ -19,7 +19,7 @@ sealed record HardwareTestReport(
     bool Cancelled
 ) {
     /// <summary>
-    /// Only Error and Warning results count as issues; the LINQ query re-reads Results on each
+    /// Only Problem and Warning results count as issues; the LINQ query re-reads Results on each
     /// enumeration.
     /// </summary>
     public IEnumerable<CheckResult> Issues => Results.Where(r =>

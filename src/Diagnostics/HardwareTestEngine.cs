@@ -45,7 +45,7 @@ internal static class HardwareTestEngine
     public static HardwareTestReport Run(IProgress<HardwareTestProgress> progress, CancellationToken token)
     {
         DateTime startedAt = DateTime.Now;
-        // Times the whole run for the report's Runtime, separately from the stopwatch inside the
+        // Times the whole run for the report's Duration, separately from the stopwatch inside the
         // processor stage.
         var clock = System.Diagnostics.Stopwatch.StartNew();
         var results = new List<CheckResult>();
@@ -77,7 +77,7 @@ internal static class HardwareTestEngine
             // Maps a stage's own 0–1 fraction onto the whole run. Example with a total of 76: the
             // memory stage starts after 26 points (processor 25, temperatures 1), so halfway
             // through it reports 100 × (26 + 25 × 0.5) / 76 ≈ 50.7%. Clamping keeps an
-            // overshooting fraction from spilling into the next stage's share. Finished is null
+            // overshooting fraction from spilling into the next stage's share. Completed is null
             // because the stage has not ended yet.
             void report(double fraction, string detail) =>
                 progress.Report(new HardwareTestProgress(
@@ -270,7 +270,7 @@ internal static class HardwareTestEngine
                 // which is roughly every third tick.
                 if ((int)seconds % 3 == 0)
                 {
-                    // Reads without elevation and ignores failures, so a sensor problem never ends
+                    // Reads without the drives and ignores failures, so a sensor problem never ends
                     // the stress phase.
                     try { temperatures.Add(TemperatureReader.Read(false)); } catch { }
                 }
