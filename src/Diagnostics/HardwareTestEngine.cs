@@ -280,11 +280,11 @@ internal static class HardwareTestEngine
                 var row = Wmi.TryQuery(
                     "SELECT PercentProcessorPerformance FROM Win32_PerfFormattedData_Counters_ProcessorInformation WHERE Name = '_Total'")
                     .FirstOrDefault();
-                long? mhz = row is null ? null : Wmi.Long(row, "PercentProcessorPerformance");
+                long? percent = row is null ? null : Wmi.Long(row, "PercentProcessorPerformance");
                 // Keeps only values strictly between 0 and 400, and only once more than four
                 // seconds have passed, so the first few ticks are left out.
-                if (mhz is > 0 and < 400 && seconds > 4)
-                    clocks.Add(mhz.Value);
+                if (percent is > 0 and < 400 && seconds > 4)
+                    clocks.Add(percent.Value);
             }
         }
         finally
@@ -548,9 +548,9 @@ internal static class HardwareTestEngine
                     ? parsed : null;
 
             string line = $"{name}: driver {Wmi.Str(gpu, "DriverVersion")}" + (driverDate is { } dd ? $" ({dd:MMM yyyy})" : "");
-            long? cpw = Wmi.Long(gpu, "CurrentHorizontalResolution");
+            long? width = Wmi.Long(gpu, "CurrentHorizontalResolution");
             // Resolution is added only when the horizontal value is present and above zero.
-            if (cpw is { } w && w > 0)
+            if (width is { } w && w > 0)
                 line += $", {w}×{Wmi.Long(gpu, "CurrentVerticalResolution")}";
 
             // The peak reading of this adapter's own sensor, if one matches it.
