@@ -100,8 +100,8 @@ internal static class TemperatureReader
 
         // The CPU note is added whenever no Processor or Other reading exists, whichever source
         // was tried.
-        var anyOtherThanFan = sensors.Any(s => s.Kind is SensorKind.Processor or SensorKind.Other);
-        if (!anyOtherThanFan)
+        var anyCpuOrSystem = sensors.Any(s => s.Kind is SensorKind.Processor or SensorKind.Other);
+        if (!anyCpuOrSystem)
         {
             notes.Add("This PC's motherboard doesn't report a CPU/system temperature to Windows. " +
                       "Reading the CPU's own sensor needs a kernel driver, which this app deliberately " +
@@ -256,8 +256,7 @@ internal static class TemperatureReader
             // Counters are matched to disks by exact DeviceId. A disk with no counter gets null,
             // then 0, and is skipped like any value outside 1–119 °C.
             var counter = reliability.FirstOrDefault(c => Wmi.Str(c, "DeviceId") == Wmi.Str(disk, "DeviceId"));
-            var celsius1 = counter is null ? null : Wmi.Long(counter, "Temperature");
-            var celsius = celsius1 ?? 0;
+            var celsius = (counter is null ? null : Wmi.Long(counter, "Temperature")) ?? 0;
             if (celsius <= 0 || celsius >= 120)
             {
                 continue;
@@ -282,15 +281,15 @@ internal static class TemperatureReader
             // SMART fallback.
             try
             {
-                foreach (var (model, sysType, c) in DiskHealthReader.ReadTemperatures())
+                foreach (var (model, type, celsius) in DiskHealthReader.ReadTemperatures())
                 {
                     sensors.Add(new TemperatureSensor(
                         Id: "disk:" + model,
                         Name: model,
                         Kind: SensorKind.Disk,
-                        Celsius: c,
-                        Source: sysType + " • SMART",
-                        IsHdd: sysType == "HDD"));
+                        Celsius: celsius,
+                        Source: type + " • SMART",
+                        IsHdd: type == "HDD"));
                 }
             }
             catch
