@@ -95,8 +95,7 @@ internal static class GpuTemperatures
                     if (!Query(info.Handle, KmtqaitypeAdapterPerfData, ref perf)) continue;
 
                     // Zero or above 150°C means the driver has no reading.
-                    var celsius = perf.Temperature;
-                    if (celsius is > 1500 or 0) continue;
+                    if (perf.Temperature is > 1500 or 0) continue;
 
                     // The fallback number counts only the sensors already added, so if the first
                     // adapter has no reading, the next one becomes "Graphics card 1".
