@@ -39,7 +39,7 @@ internal static class MinidumpParser
         // Once the signature matches, this code and these parameters are always returned, even if
         // the driver search fails.
         uint code = BitConverter.ToUInt32(data, 0x38);
-        var p = new ulong[]
+        var parameters = new ulong[]
         {
             U64(data, 0x40),
             U64(data, 0x48),
@@ -59,7 +59,7 @@ internal static class MinidumpParser
                 var suspects = new List<Module>();
 
                 // Each address parameter names at most one module, the first whose range holds it.
-                foreach (var param in AddressParameters(code, p))
+                foreach (var param in AddressParameters(code, parameters))
                 {
                     var m = modules.FirstOrDefault(mod => mod.Contains(param));
                     if (m is not null) suspects.Add(m);
@@ -127,17 +127,17 @@ internal static class MinidumpParser
         catch { /* best effort: a dump we cannot fully read still named the stop code */ }
 
         // driver stays null and confidence empty when no module matched any address.
-        return new Result(code, p, driver, confidence);
+        return new Result(code, parameters, driver, confidence);
     }
 
     /// <summary>Which bugcheck parameters are addresses, per the stop-code docs.</summary>
-    private static IEnumerable<ulong> AddressParameters(uint code, ulong[] p) => code switch
+    private static IEnumerable<ulong> AddressParameters(uint code, ulong[] parameters) => code switch
     {
-        0x0A or 0xC5 or 0xD1 => new[] { p[3] },
-        0x1E or 0x3B or 0x7E or 0x8E or 0x1000001E or 0x1000007E or 0x1000008E => new[] { p[1] },
-        0x50 or 0x10000050 => new[] { p[2] },
-        0xD5 or 0xD6 => new[] { p[2] },
-        0xFC => new[] { p[0] },
+        0x0A or 0xC5 or 0xD1 => new[] { parameters[3] },
+        0x1E or 0x3B or 0x7E or 0x8E or 0x1000001E or 0x1000007E or 0x1000008E => new[] { parameters[1] },
+        0x50 or 0x10000050 => new[] { parameters[2] },
+        0xD5 or 0xD6 => new[] { parameters[2] },
+        0xFC => new[] { parameters[0] },
         0x139 => Array.Empty<ulong>(),
         _ => Array.Empty<ulong>()
     };
@@ -197,9 +197,9 @@ internal static class MinidumpParser
             for (int i = 0; i < Math.Min(entryCount, 40u) && good; i++)
             {
                 // The first 4 bytes of each entry are taken as the file offset of its name.
-                uint e = U32(data, (int)(listOffset + i * (long)s));
-                good = e >= namesStart && e < namesStart + namesSize &&
-                       ReadName(data, e) is { Length: > 3 };
+                uint nameOffset = U32(data, (int)(listOffset + i * (long)s));
+                good = nameOffset >= namesStart && nameOffset < namesStart + namesSize &&
+                       ReadName(data, nameOffset) is { Length: > 3 };
             }
             if (good) stride = s;
         }
