@@ -49,7 +49,7 @@ internal sealed record CheckupReport(
         }
 
         sb.AppendLine();
-        // Rating bands as traced: a score of 85 reads Good, 55 reads Needs attention, and 54 reads
+        // Rating bands: a score of 85 reads Good, 55 reads Needs attention, and 54 reads
         // At risk.
         sb.AppendLine($"HEALTH SCORE: {Score}/100 — {Rating}");
         // Only Warning or Problem results count as issues, so Info and Skipped results alone still
