@@ -8,8 +8,6 @@
  * them. Cancellation ends the run, while any other exception only turns the current stage into an
  * Unknown verdict.
  */
-using Microsoft.Win32;
-
 namespace WindowsRepairAssistant.Diagnostics;
 
 /// <summary>
@@ -47,7 +45,7 @@ internal static class HardwareTestEngine
     public static HardwareTestReport Run(IProgress<HardwareTestProgress> progress, CancellationToken token)
     {
         DateTime startedAt = DateTime.Now;
-        // Times the whole run for the report's Runtime, separately from the stopwatch inside the
+        // Times the whole run for the report's Duration, separately from the stopwatch inside the
         // processor stage.
         var clock = System.Diagnostics.Stopwatch.StartNew();
         var results = new List<CheckResult>();
@@ -79,7 +77,7 @@ internal static class HardwareTestEngine
             // Maps a stage's own 0–1 fraction onto the whole run. Example with a total of 76: the
             // memory stage starts after 26 points (processor 25, temperatures 1), so halfway
             // through it reports 100 × (26 + 25 × 0.5) / 76 ≈ 50.7%. Clamping keeps an
-            // overshooting fraction from spilling into the next stage's share. Finished is null
+            // overshooting fraction from spilling into the next stage's share. Completed is null
             // because the stage has not ended yet.
             void report(double fraction, string detail) =>
                 progress.Report(new HardwareTestProgress(
@@ -272,7 +270,7 @@ internal static class HardwareTestEngine
                 // which is roughly every third tick.
                 if ((int)seconds % 3 == 0)
                 {
-                    // Reads without elevation and ignores failures, so a sensor problem never ends
+                    // Reads without the drives and ignores failures, so a sensor problem never ends
                     // the stress phase.
                     try { temperatures.Add(TemperatureReader.Read(false)); } catch { }
                 }
@@ -282,11 +280,11 @@ internal static class HardwareTestEngine
                 var row = Wmi.TryQuery(
                     "SELECT PercentProcessorPerformance FROM Win32_PerfFormattedData_Counters_ProcessorInformation WHERE Name = '_Total'")
                     .FirstOrDefault();
-                long? mhz = row is null ? null : Wmi.Long(row, "PercentProcessorPerformance");
+                long? percent = row is null ? null : Wmi.Long(row, "PercentProcessorPerformance");
                 // Keeps only values strictly between 0 and 400, and only once more than four
                 // seconds have passed, so the first few ticks are left out.
-                if (mhz is > 0 and < 400 && seconds > 4)
-                    clocks.Add(mhz.Value);
+                if (percent is > 0 and < 400 && seconds > 4)
+                    clocks.Add(percent.Value);
             }
         }
         finally
@@ -550,9 +548,9 @@ internal static class HardwareTestEngine
                     ? parsed : null;
 
             string line = $"{name}: driver {Wmi.Str(gpu, "DriverVersion")}" + (driverDate is { } dd ? $" ({dd:MMM yyyy})" : "");
-            long? cpw = Wmi.Long(gpu, "CurrentHorizontalResolution");
+            long? width = Wmi.Long(gpu, "CurrentHorizontalResolution");
             // Resolution is added only when the horizontal value is present and above zero.
-            if (cpw is { } w && w > 0)
+            if (width is { } w && w > 0)
                 line += $", {w}×{Wmi.Long(gpu, "CurrentVerticalResolution")}";
 
             // The peak reading of this adapter's own sensor, if one matches it.
