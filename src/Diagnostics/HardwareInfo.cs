@@ -55,7 +55,7 @@ internal static class HardwareInfo
             // fails as "Processor" and ReadBatterySection as "BatterySection"; the exception
             // message goes in as the note.
             sections.Add(new HardwareSection(
-                read.Method.Name.Replace("Read", ""), "\uE946",
+                read.Method.Name.Replace("Read", ""), Glyphs.Info,
                 [("Status", "Could not be read")], e.Message));
         }
     }
@@ -77,7 +77,7 @@ internal static class HardwareInfo
         Dictionary<string, object> cpu = Wmi.Query("SELECT Name, NumberOfCores, " +
             "NumberOfLogicalProcessors, MaxClockSpeed, Manufacturer " +
             "FROM Win32_Processor").First();
-        return new HardwareSection("Processor (CPU)", "\uE950",
+        return new HardwareSection("Processor (CPU)", Glyphs.Processor,
         [
             ("Model", Wmi.Str(cpu, "Name")),
             ("Cores / threads", $"{Wmi.Long(cpu, "NumberOfCores")} / " +
@@ -101,7 +101,7 @@ internal static class HardwareInfo
         string date = Wmi.Str(bios, "ReleaseDate");
         Dictionary<string, object> computer = Wmi.TryQuery(
             "SELECT Manufacturer, Model FROM Win32_ComputerSystem").FirstOrDefault() ?? [];
-        return new HardwareSection("Motherboard", "\uEEA1",
+        return new HardwareSection("Motherboard", Glyphs.Board,
         [
             ("Computer", (Wmi.Str(computer, "Manufacturer") + " " +
                 Wmi.Str(computer, "Model")).Trim()),
@@ -147,7 +147,7 @@ internal static class HardwareInfo
             rows.Add(("Module", ($"{(Wmi.Long(m, "Capacity") ?? 0) / 1024.0 / 1024 / 1024:0.#} GB " +
                 $"{Wmi.Str(m, "Manufacturer")} {Wmi.Str(m, "PartNumber")}").Trim()));
         }
-        return new HardwareSection("Memory (RAM)", "\uEEA0", rows);
+        return new HardwareSection("Memory (RAM)", Glyphs.Memory, rows);
     }
 
     private static HardwareSection ReadGraphics()
@@ -160,7 +160,7 @@ internal static class HardwareInfo
             rows.Add(("Card", Wmi.Str(g, "Name")));
             rows.Add(("Driver", Wmi.Str(g, "DriverVersion")));
         }
-        return new HardwareSection("Graphics (GPU)", "\uE964", rows);
+        return new HardwareSection("Graphics (GPU)", Glyphs.Display, rows);
     }
 
     private static HardwareSection ReadDrives()
@@ -178,7 +178,7 @@ internal static class HardwareInfo
                 $"{DiskHealthReader.DescribeType(Wmi.Long(disk, "MediaType"), Wmi.Long(disk, "BusType"))}, " +
                 $"{(Wmi.Long(disk, "Size") ?? 0) / 1e9:0} GB"))
             .ToList();
-        return new HardwareSection("Drives", "\uEDA2", rows,
+        return new HardwareSection("Drives", Glyphs.HardDrive, rows,
             "See Disk health for SMART details.");
     }
 
@@ -198,7 +198,7 @@ internal static class HardwareInfo
             .ToList();
         // This keeps the section from being empty when nothing passes the filters.
         if (rows.Count == 0) rows.Add(("Status", "No connected adapters"));
-        return new HardwareSection("Network", "\uE968", rows);
+        return new HardwareSection("Network", Glyphs.Network, rows);
     }
 
     private static HardwareSection ReadSound()
@@ -212,7 +212,7 @@ internal static class HardwareInfo
                     ? " (" + Wmi.Str(d, "Status") + ")" : "")))
             .ToList();
         if (rows.Count == 0) rows.Add(("Status", "No sound devices found"));
-        return new HardwareSection("Sound", "\uE767", rows);
+        return new HardwareSection("Sound", Glyphs.Sound, rows);
     }
 
     private static HardwareSection ReadDisplays()
@@ -240,18 +240,18 @@ internal static class HardwareInfo
         {
             rows.Add(("Refresh rate", $"{Wmi.Long(v, "CurrentRefreshRate")} Hz"));
         }
-        return new HardwareSection("Display", "\uE7F4", rows);
+        return new HardwareSection("Display", Glyphs.Monitor, rows);
     }
 
     private static HardwareSection ReadBatterySection()
     {
         // A null result means no battery rows were found, and that is shown as a desktop PC.
         BatteryInfo? battery = ReadBattery();
-        if (battery is null) return new HardwareSection("Battery", "\uE83F",
+        if (battery is null) return new HardwareSection("Battery", Glyphs.Battery,
             [("Status", "No battery (desktop PC)")]);
         // Capacities are divided by 1000 for Wh, so a design of 50000 and a full charge of 42000
         // give "50.0 Wh" and "42.0 Wh" and a wear of 1 - 0.84 = 16%.
-        return new HardwareSection("Battery", "\uE83F",
+        return new HardwareSection("Battery", Glyphs.Battery,
         [
             ("Wear", $"{battery.WearFraction:P0}"),
             ("Design capacity", $"{battery.DesignCapacity / 1000.0:0.0} Wh"),

@@ -72,7 +72,7 @@ internal static class RepairCatalog
         new(
             "run-all",
             "Run all: DISM then SFC",
-            "\uE90F",
+            Glyphs.Repair,
             "Checks and repairs Windows itself (DISM), cleans up old update files, then checks " +
             "every system file (SFC). The best first step for crashes, errors and odd behaviour.",
             "30–60 minutes",
@@ -84,42 +84,42 @@ internal static class RepairCatalog
                 "RestoreHealth may download files from Windows Update, so stay connected to the internet.",
             AfterNote: "When it's done, restart the PC so any repaired files are used."),
         new(
-            "dism-check", "DISM: quick health check", "\uEE92",
+            "dism-check", "DISM: quick health check", Glyphs.Checklist,
             "A fast look at whether Windows has recorded any damage to its component store.",
             "Under 1 minute", [DismCheck],
             ConfirmText: "DISM /Online /Cleanup-Image /CheckHealth checks for damage Windows already knows about. It doesn't change anything."),
         new(
-            "dism-scan", "DISM: full scan", "\uE721",
+            "dism-scan", "DISM: full scan", Glyphs.Scan,
             "A thorough scan of Windows' component store for damage. Doesn't repair anything.",
             "5–15 minutes", [DismScan],
             ConfirmText: "DISM /Online /Cleanup-Image /ScanHealth scans every Windows component for damage."),
         new(
-            "dism-restore", "DISM: repair Windows", "\uE90F",
+            "dism-restore", "DISM: repair Windows", Glyphs.Repair,
             "Repairs damaged Windows components, downloading clean copies from Windows Update if needed.",
             "10–30 minutes", [DismRestore],
             ConfirmText: "DISM /Online /Cleanup-Image /RestoreHealth repairs Windows' component store.",
             Warning: "Stay connected to the internet — DISM may download replacement files.",
             AfterNote: "Run the System File Checker afterwards, then restart."),
         new(
-            "dism-cleanup", "DISM: clean up update files", "\uEA99",
+            "dism-cleanup", "DISM: clean up update files", Glyphs.Broom,
             "Removes superseded Windows update files to free space. Older updates can't be " +
             "uninstalled afterwards.",
             "5–20 minutes", [DismCleanup],
             ConfirmText: "DISM /Online /Cleanup-Image /StartComponentCleanup removes old versions of updated Windows components.",
             Warning: "After this, updates that were already replaced can no longer be uninstalled."),
         new(
-            "sfc", "System File Checker", "\uE83D",
+            "sfc", "System File Checker", Glyphs.Defender,
             "Checks every protected Windows file and replaces damaged ones. Best run after DISM.",
             "10–20 minutes", [Sfc],
             ConfirmText: "sfc /scannow checks all protected system files and repairs any that are damaged.",
             AfterNote: "Restart the PC when it's done."),
         new(
-            "chkdsk-scan", "CHKDSK: scan drive", "\uEDA2",
+            "chkdsk-scan", "CHKDSK: scan drive", Glyphs.HardDrive,
             $"Scans the {SystemDrive} drive's file system for errors while Windows keeps running. Scan only.",
             "5–20 minutes", [ChkdskScan],
             ConfirmText: $"chkdsk {SystemDrive} /scan looks for file-system errors on {SystemDrive} without taking the drive offline."),
         new(
-            "chkdsk-full", "CHKDSK: full repair at next restart", "\uE7E8",
+            "chkdsk-full", "CHKDSK: full repair at next restart", Glyphs.Power,
             $"Schedules a complete check and repair of {SystemDrive}, including a surface scan for bad sectors, " +
             "the next time the PC restarts.",
             "Scheduling: seconds. The repair itself: 1–6 hours", [ChkdskSchedule],
@@ -131,7 +131,7 @@ internal static class RepairCatalog
                 "when in doubt, call us first.",
             AfterNote: "Nothing runs until you restart. Restart when you can leave the PC alone for a few hours."),
         new(
-            "netfix", "Network fix", "\uE968",
+            "netfix", "Network fix", Glyphs.Network,
             "Clears the DNS cache, gets a fresh IP address and resets Winsock. Fixes many " +
             "\"connected but no internet\" problems.",
             "About 1 minute",
