@@ -1,3 +1,0 @@
-using System.Drawing.Drawing2D;
-
-namespace WindowsRepairAssistant.Ui;
