@@ -109,7 +109,7 @@ internal sealed class RoundedButton : Button, IThemed
     private void FitToText()
     {
         int labelWidth = string.IsNullOrEmpty(Text) ? 0 : TextRenderer.MeasureText(Text, Font).Width;
-        int glyphWidth = glyph == null ? 0 : (int)Theme.S(large ? 20 : 16) + (labelWidth > 0 ? Theme.S(8) : 0);
+        int glyphWidth = glyph == null ? 0 : Theme.S(large ? 20 : 16) + (labelWidth > 0 ? Theme.S(8) : 0);
         Width = labelWidth + glyphWidth + Theme.S(labelWidth > 0 ? (large ? 44 : 28) : 20);
     }
 
@@ -186,10 +186,10 @@ internal sealed class RoundedButton : Button, IThemed
         }
 
         // The corner radius is 8 for large buttons and 5 otherwise.
-        Theme.FillRound(graphics, fill, border, Theme.Inner(this), (int)Theme.S(large ? 8 : 5));
+        Theme.FillRound(graphics, fill, border, Theme.Inner(this), Theme.S(large ? 8 : 5));
 
         int labelWidth = string.IsNullOrEmpty(Text) ? 0 : TextRenderer.MeasureText(Text, Font).Width;
-        int glyphSize = glyph == null ? 0 : (int)Theme.S(large ? 20 : 16);
+        int glyphSize = glyph == null ? 0 : Theme.S(large ? 20 : 16);
         int gap = glyph != null && labelWidth > 0 ? Theme.S(8) : 0;
         // Centers the glyph, gap and label as one block. With Width 112 and content 16 + 8 + 60 =
         // 84, x = 14, which matches half of the 28 padding added in FitToText.
@@ -198,9 +198,9 @@ internal sealed class RoundedButton : Button, IThemed
         {
             // The glyph box is given Theme.S(4) more than the glyph size as slack.
             Theme.DrawText(graphics, glyph, Theme.Icon(large ? 13 : 11),
-                new Rectangle(x, 0, (int)glyphSize + Theme.S(4), Height), text,
+                new Rectangle(x, 0, glyphSize + Theme.S(4), Height), text,
                 TextFormatFlags.NoPadding | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
-            x += (int)glyphSize + gap;
+            x += glyphSize + gap;
         }
 
         if (labelWidth > 0)
@@ -253,7 +253,7 @@ internal sealed class Sidebar : Panel, IThemed
     public Sidebar()
     {
         Dock = DockStyle.Left;
-        Width = (int)Theme.S(252);
+        Width = Theme.S(252);
         Padding = new Padding(Theme.S(8), Theme.S(8), Theme.S(8), Theme.S(12));
         BackColor = Theme.SidebarBack;
 
@@ -600,7 +600,7 @@ internal sealed class MascotBubble : Control, IThemed
     /// <summary>
     /// Width reserved at the left for the mascot image. The bubble is laid out to the right of it.
     /// </summary>
-    public int MascotWidth { get; set; } = (int)Theme.S(120);
+    public int MascotWidth { get; set; } = Theme.S(120);
 
     private string? heading;
     private string message = "";
