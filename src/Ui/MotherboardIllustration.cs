@@ -408,10 +408,10 @@ internal sealed class MotherboardIllustration : Control, IThemed
         var m = view.Clone();
         // Maps (x, y) to (C·x - C·y, S·x + S·y - z), the same projection as P, so flat drawing
         // lines up with projected points at height z.
-        using var third = new Matrix(C, S, -C, S, 0, -z);
+        using var sheet = new Matrix(C, S, -C, S, 0, -z);
         // Prepend makes the sheet mapping apply before the view fit, so model units go in and
         // device pixels come out.
-        m.Multiply(third, MatrixOrder.Prepend);
+        m.Multiply(sheet, MatrixOrder.Prepend);
         return m;
     }
 
@@ -442,7 +442,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
         // Both side faces are drawn before the top face so the top covers their upper edges.
         Face(g, [P(BoardWidth, 0, 0), P(BoardWidth, BoardDepth, 0), P(BoardWidth, BoardDepth, -BoardThickness), P(BoardWidth, 0, -BoardThickness)], Shade(core, 0.45f));
 
-        GraphicsState lift = g.Save();
+        GraphicsState save = g.Save();
         // Traces, screw holes and text are given in board coordinates and are sheared by this
         // matrix, so they lie flat on the board.
         using (var plane = Plane(view, 0)) g.Transform = plane;
@@ -490,7 +490,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
             g.DrawString("SATA", small, dim, 296, 170);
         }
         // Restores the fitted view so later projected drawing is not sheared twice.
-        g.Restore(lift);
+        g.Restore(save);
     }
 
     /// <summary>
@@ -832,13 +832,13 @@ internal sealed class MotherboardIllustration : Control, IThemed
         PointF anchor = P(r.X + r.Width / 2, r.Y + r.Height / 2, z);
         // Pin the tag to the highest of the part's footprint corners so it stays
         // above the model rather than over a neighbour.
-        float tail = new[] { P(r.X, r.Y, z), P(r.Right, r.Y, z), P(r.X, r.Bottom, z) }.Min(pt => pt.Y);
+        float highest = new[] { P(r.X, r.Y, z), P(r.Right, r.Y, z), P(r.X, r.Bottom, z) }.Min(pt => pt.Y);
 
         using var font = new Font(Theme.Semibold(9).FontFamily, 15, FontStyle.Bold, GraphicsUnit.Pixel);
         SizeF size = g.MeasureString(label, font);
         // The tag is 28 units tall and its top sits 38 units above the highest footprint corner,
         // which leaves a 10-unit gap for the leader.
-        var tag = new RectangleF(anchor.X - size.Width / 2 - 10, tail - 38, size.Width + 20, 28);
+        var tag = new RectangleF(anchor.X - size.Width / 2 - 10, highest - 38, size.Width + 20, 28);
         // Kept 2 units inside the view box horizontally, so tags for edge parts such as the backup
         // drive are not cut off.
         tag.X = Math.Clamp(tag.X, ViewLeft + 2, ViewLeft + ViewWidth - tag.Width - 2);
