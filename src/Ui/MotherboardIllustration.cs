@@ -842,8 +842,8 @@ internal sealed class MotherboardIllustration : Control, IThemed
         // Kept 2 units inside the view box horizontally, so tags for edge parts such as the backup
         // drive are not cut off.
         tag.X = Math.Clamp(tag.X, ViewLeft + 2, ViewLeft + ViewWidth - tag.Width - 2);
-        // -76 is ViewTop plus 2, so the tag never rises out of the view.
-        tag.Y = Math.Max(-76, tag.Y);
+        // Kept 2 units below ViewTop, so the tag never rises out of the view.
+        tag.Y = Math.Max(ViewTop + 2, tag.Y);
 
         // Runs from the tag's bottom down to 2 units above the top-face centre. Max keeps the line
         // from turning upward if the anchor sits higher than the tag.
