@@ -204,21 +204,21 @@ internal sealed class ResultTile : Control, IThemed, ICopyText
     protected override void OnPaint(PaintEventArgs e)
     {
         Palette palette = Theme.Current;
-        Graphics painted = e.Graphics;
-        painted.Clear(BackColor);
-        Theme.Prepare(painted);
+        Graphics graphics = e.Graphics;
+        graphics.Clear(BackColor);
+        Theme.Prepare(graphics);
         Color status = Theme.StatusColor(Result.Status, palette);
-        Theme.FillRound(painted, palette.Surface, HoverAnimation.Blend(palette.Border, status, hover.Value), Theme.Inner(this), Theme.S(8));
+        Theme.FillRound(graphics, palette.Surface, HoverAnimation.Blend(palette.Border, status, hover.Value), Theme.Inner(this), Theme.S(8));
         // A status-coloured stripe on the left edge, inset from top and bottom.
-        Theme.FillRound(painted, status, null, new RectangleF(Theme.S(1), Theme.S(14), Theme.S(4), Height - Theme.S(28)), Theme.S(2));
+        Theme.FillRound(graphics, status, null, new RectangleF(Theme.S(1), Theme.S(14), Theme.S(4), Height - Theme.S(28)), Theme.S(2));
         int left = Theme.S(18);
         // The title width leaves room for the status pill and CopySupport.CornerReserve.
-        Theme.DrawText(painted, Result.Title, Theme.Semibold(10.5f), new Rectangle(left, Theme.S(12), Width - left - Theme.S(130) - CopySupport.CornerReserve, Theme.S(24)), palette.Text, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+        Theme.DrawText(graphics, Result.Title, Theme.Semibold(10.5f), new Rectangle(left, Theme.S(12), Width - left - Theme.S(130) - CopySupport.CornerReserve, Theme.S(24)), palette.Text, TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         string pill = Theme.StatusLabel(Result.Status);
         int badgeWidth = TextRenderer.MeasureText(pill, Theme.Semibold(9f)).Width + Theme.S(14);
-        Theme.DrawPill(painted, pill, new Point(Width - badgeWidth - Theme.S(14) - CopySupport.CornerReserve + Theme.S(6), Theme.S(13)), Result.Status, palette);
+        Theme.DrawPill(graphics, pill, new Point(Width - badgeWidth - Theme.S(14) - CopySupport.CornerReserve + Theme.S(6), Theme.S(13)), Result.Status, palette);
         // The summary's right margin clears the details button plus spacing when one is present.
         int reserved = detailsButton is null ? Theme.S(14) : detailsButton.Width + Theme.S(24);
-        TextRenderer.DrawText(painted, Result.Summary, Theme.Ui(9.5f), new Rectangle(left, Theme.S(40), Width - left - reserved, Height - Theme.S(46)), palette.SubText, TextFormatFlags.Left | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+        TextRenderer.DrawText(graphics, Result.Summary, Theme.Ui(9.5f), new Rectangle(left, Theme.S(40), Width - left - reserved, Height - Theme.S(46)), palette.SubText, TextFormatFlags.Left | TextFormatFlags.WordBreak | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
 }
