@@ -1,7 +1,6 @@
 /*
  * Defines the three kinds of notification banner: info, warning, success.
  */
-using System.Drawing.Drawing2D;
 
 namespace WindowsRepairAssistant.Ui;
 

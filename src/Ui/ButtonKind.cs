@@ -1,7 +1,6 @@
 /*
  * Defines the three visual styles a flat button can take.
  */
-using System.Drawing.Drawing2D;
 
 namespace WindowsRepairAssistant.Ui;
 

@@ -2,7 +2,6 @@
  * Interfaces that let a panel fetch the text a row copies, learn that a card already carries its
  * own Copy button, and ask a wrapping label how tall it must be at a given width.
  */
-using System.Drawing.Drawing2D;
 
 namespace WindowsRepairAssistant.Ui;
 

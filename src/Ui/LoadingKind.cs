@@ -1,7 +1,6 @@
 /*
  * Defines which activity a loading indicator describes while work runs.
  */
-using System.Drawing.Drawing2D;
 
 namespace WindowsRepairAssistant.Ui;
 
