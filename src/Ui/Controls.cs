@@ -460,7 +460,7 @@ internal sealed class BrandBlock : Control, IThemed
         RectangleF markRect = new(Theme.S(10), Theme.S(12), mark, mark);
         Theme.FillRound(graphics, Theme.SidebarAccent, null, markRect, Theme.S(9));
         // The glyph is centered inside the mark's rounded square.
-        Theme.DrawText(graphics, "\uE90F", Theme.Icon(16), Rectangle.Round(markRect), Theme.BrandNavy,
+        Theme.DrawText(graphics, Glyphs.Repair, Theme.Icon(16), Rectangle.Round(markRect), Theme.BrandNavy,
             TextFormatFlags.NoPadding | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
         int textX = Theme.S(62);
@@ -563,7 +563,7 @@ internal sealed class ContactCard : Control, IThemed
         int contentWidth = (int)card.Width - Theme.S(28);
         int y = Theme.S(14);
 
-        Theme.DrawText(graphics, "\uE717", Theme.Icon(12), new Rectangle(x, y, Theme.S(22), Theme.S(24)),
+        Theme.DrawText(graphics, Glyphs.Phone, Theme.Icon(12), new Rectangle(x, y, Theme.S(22), Theme.S(24)),
             Theme.SidebarAccent, TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
         Theme.DrawText(graphics, "Need help?", Theme.Semibold(11), new Rectangle(x + Theme.S(28), y, contentWidth - Theme.S(28), Theme.S(24)),
             Theme.SidebarText, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);

@@ -51,9 +51,9 @@ internal sealed class ChoiceDialog : Form
         // accent tone.
         var glyph = kind switch
         {
-            BannerKind.Warning => "\uE7BA",
-            BannerKind.Success => "\uE930",
-            _ => "\uE946",
+            BannerKind.Warning => Glyphs.Warning,
+            BannerKind.Success => Glyphs.Completed,
+            _ => Glyphs.Info,
         };
         var glyphTone = kind switch
         {

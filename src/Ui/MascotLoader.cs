@@ -58,9 +58,9 @@ sealed class MascotLoader : Control, IThemed, IHeightForWidth
     // Orbiting tool glyph, drawn from the icon font.
     private string ToolGlyph => Kind switch
     {
-        LoadingKind.Searching => "\uE721",  // Search — magnifier over the scan
-        LoadingKind.Repairing => "\uE90F", // Repair/tools — wrench over the repair
-        _ => "\uE72C",                      // Refresh — cycles back over the re-check
+        LoadingKind.Searching => Glyphs.Scan,   // Search — magnifier over the scan
+        LoadingKind.Repairing => Glyphs.Repair, // Repair/tools — wrench over the repair
+        _ => Glyphs.Refresh,                    // Refresh — cycles back over the re-check
     };
 
     public int PreferredHeightFor(int width) => Theme.S(150);

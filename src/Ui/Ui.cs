@@ -169,7 +169,7 @@ internal sealed class ResultTile : Control, IThemed, ICopyText
         AccessibleName = $"{result.Title}: {Theme.StatusLabel(result.Status)}. {result.Summary}";
         if (onDetails is not null)
         {
-            detailsButton = new RoundedButton("View details", ButtonKind.Standard, "\uE72A") { Compact = true, AccessibleName = "View details: " + result.Title };
+            detailsButton = new RoundedButton("View details", ButtonKind.Standard, Glyphs.Next) { Compact = true, AccessibleName = "View details: " + result.Title };
             detailsButton.Click += (_, _) => onDetails();
             Controls.Add(detailsButton);
         }
