@@ -15,7 +15,7 @@ using WindowsRepairAssistant.Diagnostics;
 namespace WindowsRepairAssistant.Ui;
 
 /// <summary>
-/// Owner-drawn pill button. Four kinds, every one drawn from theme colors so it renders
+/// Owner-drawn pill button. Three kinds, every one drawn from theme colors so it renders
 /// correctly in dark mode without any ControlPaint involvement. Hover and press animate.
 /// </summary>
 internal sealed class RoundedButton : Button, IThemed
