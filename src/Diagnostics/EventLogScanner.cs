@@ -185,7 +185,7 @@ internal static class EventLogScanner
         firstLine = Regex.Replace(firstLine, @"\s+", " ");
         // A 250-character line becomes its first 179 characters plus an ellipsis, 180 in all,
         // which equals MaxMessageLength.
-        return firstLine.Length > MaxMessageLength ? firstLine[..179] + "…" : firstLine;
+        return firstLine.Length > MaxMessageLength ? firstLine[..(MaxMessageLength - 1)] + "…" : firstLine;
     }
 
     /// <summary>The message for one event in the detail view, whitespace collapsed and capped at 600 characters.</summary>
