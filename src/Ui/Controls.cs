@@ -418,12 +418,12 @@ internal sealed class NavItem : Control, IThemed
 
         // The glyph sits Theme.S(14) into the row, and the label starts Theme.S(32) after it. The
         // label width leaves room on the right, and EndEllipsis shortens long names.
-        int textX = (int)row.X + Theme.S(14);
+        int glyphX = (int)row.X + Theme.S(14);
         Theme.DrawText(graphics, Glyph, Theme.Icon(13),
-            new Rectangle(textX, 0, Theme.S(24), Height), selected ? Theme.SidebarAccent : Theme.SidebarText,
+            new Rectangle(glyphX, 0, Theme.S(24), Height), selected ? Theme.SidebarAccent : Theme.SidebarText,
             TextFormatFlags.NoPadding | TextFormatFlags.VerticalCenter);
         Theme.DrawText(graphics, Text, selected ? Theme.Semibold(10.5f) : Theme.Ui(10.5f),
-            new Rectangle(textX + Theme.S(32), 0, Width - textX - Theme.S(40), Height), Theme.SidebarText,
+            new Rectangle(glyphX + Theme.S(32), 0, Width - glyphX - Theme.S(40), Height), Theme.SidebarText,
             TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
 }
