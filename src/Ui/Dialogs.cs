@@ -125,8 +125,8 @@ internal sealed class ChoiceDialog : Form
 
         // The content area is as tall as the taller of the badge and the text column. If the text
         // column is 80 high, the client height is pad + 80 + pad + the height of the button row.
-        var textHeight = Math.Max(badge.Height, text.Height);
-        ClientSize = new Size(clientWidth, pad + textHeight + pad + bottom.Height);
+        var contentHeight = Math.Max(badge.Height, text.Height);
+        ClientSize = new Size(clientWidth, pad + contentHeight + pad + bottom.Height);
         if (def is not null) AcceptButton = def;
         Theme.Apply(this);
         // The glyph colour is set after Theme.Apply, so it is the last colour assigned to the
