@@ -638,7 +638,7 @@ internal sealed class MotherboardIllustration : Control, IThemed
             case "qcode":
                 using (var led = new Font(Theme.Mono(9).FontFamily, 11, FontStyle.Bold, GraphicsUnit.Pixel))
                 using (var red = new SolidBrush(Rgb(255, 72, 72)))
-                    g.DrawString(statuses.TryGetValue(PcPart.Errors, out var e) ? (e == CheckStatus.Good ? "A0" : "E!") : "--", led, red, r.X + 3, r.Y + 3);
+                    g.DrawString(statuses.TryGetValue(PcPart.Errors, out var status) ? (status == CheckStatus.Good ? "A0" : "E!") : "--", led, red, r.X + 3, r.Y + 3);
                 break;
             case "tpm":
                 using (var shield = new GraphicsPath())
