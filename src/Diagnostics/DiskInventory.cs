@@ -85,10 +85,10 @@ static class DiskInventory
             foreach (dynamic partition in partitions)
             {
                 object? deviceId = partition.Properties_.Item("DeviceID").Value;
-                string? caption = Convert.ToString(deviceId);
+                string? deviceIdText = Convert.ToString(deviceId);
                 // A DeviceID such as "Disk #0, Partition #2" yields 0. The HashSet drops repeats
                 // when several partitions sit on one disk.
-                Match match = Regex.Match(caption ?? "", @"Disk #(\d+),");
+                Match match = Regex.Match(deviceIdText ?? "", @"Disk #(\d+),");
                 if (match.Success && int.TryParse(match.Groups[1].Value, out int index))
                 {
                     indexes.Add(index);
