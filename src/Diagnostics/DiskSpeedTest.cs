@@ -47,7 +47,7 @@ internal static class DiskSpeedTest
     // show how a result compares with what the drive SHOULD be able to do, rather than
     // only being comparable with other results from this same tool.
     //
-    // (lowMBps, highMBps) — uncached, incompressible data.
+    // (low, high) in MB/s — uncached, incompressible data.
     private static (double low, double high)[] Typical(string category) => category switch
     {
         "NVMe SSD" => [(1500, 7000), (1000, 6500), (35, 90), (90, 260)],
