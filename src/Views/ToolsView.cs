@@ -20,7 +20,7 @@ sealed class ToolsView : CardStack
             "Review each action before using it — some of them can change your device.",
             "App settings are below."]);
         // Each block is paired with false, so neither the banner nor the settings card is marked
-        // Responsive.
+        // Grow.
         SetBlocks([
             (banner, false),
             (new SettingsCard(), false),
