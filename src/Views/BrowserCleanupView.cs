@@ -23,7 +23,7 @@ internal sealed class BrowserCleanupView : LoadingPage
         var browsers = await Task.Run(BrowserCleaner.Scan);
         var open = browsers.Where(b => b.IsRunning).Select(b => b.Name).ToList();
 
-        var blocks = new List<(Control Control, bool Fill)>();
+        var blocks = new List<(Control Card, bool Grow)>();
 
         var note = new List<string>
         {

@@ -1,9 +1,9 @@
 /*
- * Turns a checkup report into an ordered list of (control, fill) blocks for a results page, with
+ * Turns a checkup report into an ordered list of (control, grow) blocks for a results page, with
  * every button routed through an AppCommands object from the caller. The order is the optional
  * score header, then an issues or success banner carrying the same five buttons, then one tile per
  * result that wasn't skipped, then a backup card when the report has one. Only result tiles are
- * marked to fill. ScoreHeader pairs a score ring with a mascot bubble whose wording depends on the
+ * marked to grow. ScoreHeader pairs a score ring with a mascot bubble whose wording depends on the
  * issue count.
  */
 using WindowsRepairAssistant.Diagnostics;
@@ -43,7 +43,7 @@ internal static class ResultBlocks
     /// The score (optional), the issues banner with its service actions, a tile per result
     /// that wasn't skipped, and the backup recommendation when there is one.
     /// </summary>
-    public static List<(Control Control, bool Fill)> Build(
+    public static List<(Control Control, bool Grow)> Build(
         CheckupReport report, AppCommands commands, bool includeScore = false)
     {
         var blocks = new List<(Control, bool)>();

@@ -156,7 +156,7 @@ internal sealed class TemperatureView : CardStack, ILivePage
             banner.AddButton(ResultBlocks.Button("Restart as administrator", ButtonKind.Accent, Glyphs.Defender, () => Elevation.RestartAsAdministrator(FindForm())));
         }
 
-        var sections = new List<(Control Control, bool Expands)> { (banner, false) };
+        var sections = new List<(Control Control, bool Grow)> { (banner, false) };
         var ordered = new List<Control>();
 
         // Display order is by kind, then by name, independent of the order the reader returned.
