@@ -131,8 +131,7 @@ internal sealed class DrivePieCard : Control, IThemed
         Theme.Prepare(g);
 
         var border = HoverAnimation.Blend(p.Border, p.Accent, hover.Value * 0.6f);
-        var card = Theme.Inner(this);
-        Theme.FillRound(g, p.Surface, border, card, Theme.S(8));
+        Theme.FillRound(g, p.Surface, border, Theme.Inner(this), Theme.S(8));
 
         int pad = Theme.S(18);
         var title = drive.Name.TrimEnd('\\') + (drive.Label.Length > 0 ? "  " + drive.Label : "") + (drive.IsSystem ? "  (Windows)" : "");
