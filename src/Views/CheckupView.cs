@@ -253,9 +253,9 @@ internal sealed class StepCard : Control, IThemed, ICopyText
         var status = result?.Status ?? CheckStatus.Unknown;
         // Before a result exists the accent bar uses the accent colour, and after it the status
         // colour; the pill shows Info while checking, although status defaults to Unknown.
-        Color tone = result is null ? p.Accent : Theme.StatusColor(status, p);
+        Color accent = result is null ? p.Accent : Theme.StatusColor(status, p);
         Theme.FillRound(g, p.Surface, p.Border, Theme.Inner(this), Theme.S(10));
-        Theme.FillRound(g, tone, null, new RectangleF(Theme.S(1), Theme.S(18), Theme.S(4), Theme.S(40)), Theme.S(2));
+        Theme.FillRound(g, accent, null, new RectangleF(Theme.S(1), Theme.S(18), Theme.S(4), Theme.S(40)), Theme.S(2));
 
         if (check is null) return;
 
@@ -286,7 +286,7 @@ internal sealed class StepCard : Control, IThemed, ICopyText
         // Summary and explanation are measured at the text width first, so each is drawn in a box
         // exactly its wrapped height and y moves past it.
         int summaryH = Theme.MeasureWrappedHeight(result.Summary, Theme.Semibold(13f), w);
-        TextRenderer.DrawText(g, result.Summary, Theme.Semibold(13f), new Rectangle(pad, y, w, summaryH), tone, wrap);
+        TextRenderer.DrawText(g, result.Summary, Theme.Semibold(13f), new Rectangle(pad, y, w, summaryH), accent, wrap);
         y += summaryH + Theme.S(8);
 
         int explainH = Theme.MeasureWrappedHeight(result.Explanation, Theme.Ui(11f), w);
